@@ -1,0 +1,18 @@
+using System;
+using CallFlowFramework.Nodes;
+using CallFlowFramework;
+
+using DomainModel.Entities;
+
+namespace CallFlowFramework.CrossDomainExecution
+{
+    public class WaitDurationProxy : CallFlowNodeProxyBase
+    {
+        public WaitDurationProxy(CallFlowContextProxy ctx, TimeSpan duration)
+        {
+            // Passes no call name, since the wait belongs to the context and not to any single
+            // call.
+            CreateNodeInTelephonyDomain(typeof(WaitDuration), new object[] { ctx.RemoteRef, duration });
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CallFlowFramework.Factories
+{
+    public enum TalkType
+    {
+        DTMFDetector,
+        WaitForPrompts,
+    }
+}

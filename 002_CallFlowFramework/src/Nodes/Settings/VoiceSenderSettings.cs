@@ -1,0 +1,28 @@
+using System;
+using CallFlowFramework.Factories;
+using RtpStack.Audio;
+
+namespace CallFlowFramework.Nodes.Settings
+{
+    /// <summary>
+    /// Settings for playing a file into the call. The timeout is not an error here, so playback
+    /// simply ends on time. It is paired with the adaptive jitter buffer.
+    /// </summary>
+    [Serializable]
+    public class VoiceSenderSettings : TalkSettings
+    {
+        public override CallFlowFramework.Factories.TalkType TalkType { get { return CallFlowFramework.Factories.TalkType.VoiceSender; } }
+        public override bool TreatTimeoutAsError { get { return false; } }
+        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.Adaptive; } }
+
+        public string FileName { get; private set; }
+        public bool LoopPlayback { get; private set; }        
+
+        public VoiceSenderSettings(string call_name, CallFlowContext ctx, TimeSpan timeout, string file_name, bool loop_playback)
+            : base(call_name, ctx, timeout)
+        {
+            FileName = file_name;
+            LoopPlayback = loop_playback;
+        }        
+    }
+}

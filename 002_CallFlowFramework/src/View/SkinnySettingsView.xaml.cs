@@ -1,0 +1,22 @@
+using System.Windows;
+using System.Windows.Controls;
+using CallFlowFramework.Common;
+using CallFlowFramework.Configuration;
+
+namespace CallFlowFramework.View
+{
+    /// <summary>
+    /// Interaction logic for SkinnySettingsView.xaml
+    /// </summary>
+    public partial class SkinnySettingsView : UserControl
+    {
+
+        /// <summary>
+        /// Only loads the XAML; the settings come through bindings on the data context.
+        /// </summary>
+        public SkinnySettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

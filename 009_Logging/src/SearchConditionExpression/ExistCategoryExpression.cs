@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace Logging.SearchConditionExpression
+{
+  public class ExistCategoryExpression : CategoryExpression
+  {
+    public override void Accept(IVisitor visitor)
+    {
+      visitor.Visit(this);
+    }
+
+    public LinkedList<CategoryExpression> Operands { get; private set; }
+
+    /// <summary>
+    /// Operands are restricted to category nodes, so log entry nodes cannot be mixed in here.
+    /// </summary>
+    public ExistCategoryExpression()
+    {
+      Operands = new LinkedList<CategoryExpression>();
+    }
+  }
+}

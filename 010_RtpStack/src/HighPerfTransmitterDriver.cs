@@ -1,0 +1,29 @@
+using System.Net.Sockets;
+using RtpStack.Utils;
+
+namespace RtpStack
+{
+    public class HighPerfTransmitterDriver : MediaChannelDriverBase
+    {
+        protected override void DriveChannels(SingleSocket_DrivenMediaChannelBase[] channels)
+        {
+            foreach (SingleSocket_DrivenMediaTransmitter channel in channels)
+            {
+                #region Process Packets
+
+                // A channel whose send fails is dropped from the driver.
+                if (!channel.SendData())
+                {
+                        RemoveChannel(channel);
+                }
+
+                #endregion
+            }
+        }
+
+        public HighPerfTransmitterDriver() : base("High Perf Transmitter Drv")
+        {
+            MediaUtils.MM_BeginPeriod(1);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+namespace SipStack.Core.Transactions
+{
+    #region using
+
+    using System;
+
+    using SIPSorcery.SIP;
+
+    using SipStack.Core.Dialogs;
+    using SipStack.Core.TransactionOperations;
+    using SipStack.PacketModels;
+    using SipStack.PacketModels.Sdp;
+    using SipStack.Transport;
+    using SipStack.Utils;
+    using SipStack.Workflow;
+
+    #endregion
+
+    public class Registration_UacTransaction : UacTransaction_NonInvite
+    {
+        /// <summary>
+        /// Order matters: the destination and transport must exist before the STUN wait and the
+        /// REGISTER send, and termination runs last.
+        /// </summary>
+        protected override AsyncInvokerSequence CreateWorkflowSequence()
+        {
+            var tx_ctx = Context<ITransactionContext>();
+            var seq = new AsyncInvokerSequence(string.Format("REGISTER {0} Sequence",
+                                                        tx_ctx.RemoteTarget.ToString()), TimeSpan.MaxValue);
+
+            var evt_1 = new ComputeRequestDestination_TransactionOperation(this);
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, evt_1));
+
+            var evt_2 = new WaitFortTransportStun_TransactionOperation(this); 
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, evt_2));
+
+            // ExpiresSec is read when the sequence is built, so later changes to the property do
+            // not affect this run.
+            var evt_3 = new Register_UacTransactionOperation(this, ExpiresSec);
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, evt_3));
+
+            var terminate_tx = new TerminateTransaction_TransactionOperation(this);
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, terminate_tx));
+
+            return seq;
+        }
+
+        public int ExpiresSec { get; set; }
+
+        public Registration_UacTransaction(
+            Registration_PseudoDialog ctx,
+            int expires_sec,
+            SIPAuthenticationHeader auth_hdr = null)
+            : base(ctx, auth_hdr)
+        {
+            ExpiresSec = expires_sec;
+        }
+
+    }
+}

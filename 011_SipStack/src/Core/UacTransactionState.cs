@@ -1,0 +1,15 @@
+namespace SipStack.Core
+{
+    /// <summary>
+    /// Outcome of a client transaction; challenged and other failures are kept apart.
+    /// </summary>
+    public enum UacTransactionState
+    {
+        TryingOrCalling,
+        Proceeding,
+        CompletedSuccessfully,
+        CompletedUnsuccessfully_AuthenticationChallenged,
+        CompletedUnsuccessfully_Other,
+        Terminated
+    }
+}

@@ -1,0 +1,11 @@
+namespace SipStack.PacketModels
+{
+    /// <summary>
+    /// Whether the packet is a request or a response.
+    /// </summary>
+    public enum SipPacketType
+    {
+        Request,
+        Response
+    }
+}

@@ -1,0 +1,12 @@
+namespace SipStack.Workflow
+{
+    /// <summary>
+    /// Invokers move only forward through these states.
+    /// </summary>
+    public enum AsyncInvocationState
+    {
+        Initial,
+        Executing,
+        Terminated
+    }
+}

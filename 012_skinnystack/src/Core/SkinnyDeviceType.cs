@@ -1,0 +1,120 @@
+namespace skinny_stack.Core
+{
+    /// <summary>
+    /// Values are the numeric device type codes carried on the wire, so each number must stay
+    /// fixed; names may change but numbers may not.
+    /// </summary>
+    public enum SkinnyDeviceType: int
+    {
+        /// <summary>
+        /// Names starting with an underscore exist only because a C# identifier cannot begin with a
+        /// digit.
+        /// </summary>
+        _30SPplus = 1,
+        _12SPplus = 2,
+        _12SP = 3,
+        _12 = 4,
+        _30VIP = 5,
+        Cisco_7910 = 6,
+        Cisco_7960 = 7,
+        Cisco_7940 = 8,
+        Cisco_7935 = 9,
+        VGC = 10,
+        ATA = 12,
+        Virtual30SPplus = 20,
+        PhoneApplication = 21,
+        AnalogAccess = 30,
+        DigitalAccessPRI = 40,
+        DigitalAccessT1 = 41,
+        DigitalAccessTitan2 = 42,
+        DigitalAccessLennon = 43,
+        AnalogAccessElvis = 47,
+        ConferenceBridge = 50,
+        ConferenceBridgeYoko = 51,
+        ConferenceBridgeDixieLand = 52,
+        ConferenceBridgeSummit = 53,
+        H225 = 60,
+        H323Phone = 61,
+        H323Trunk = 62,
+        MusicOnHold = 70,
+        Pilot = 71,
+        TapiPort = 72,
+        TapiRoutePoint = 73,
+        VoiceInBox = 80,
+        VoiceInboxAdmin = 81,
+        LineAnnunciator = 82,
+        SoftwareMtpDixieLand = 83,
+        CiscoMediaServer = 84,
+        ConferenceBridgeFlint = 85,
+        RouteList = 90,
+        LoadSimulator = 100,
+        MediaTerminationPoint = 110,
+        MediaTerminationPointYoko = 111,
+        MediaTerminationPointDixieLand = 112,
+        MediaTerminationPointSummit = 113,
+        Cisco_7941 = 115,
+        Cisco_7971 = 119,
+        MGCPStation = 120,
+        MGCPTrunk = 121,
+        RASProxy = 122,
+        Cisco_7914 = 124,
+        Trunk = 125,
+        Annunciator = 126,
+        MonitorBridge = 127,
+        Recorder = 128,
+        MonitorBridgeYoko = 129,
+        SipTrunk = 131,
+        Cisco_7915_12BUTTONS = 227,
+        Cisco_7915 = 228,
+        Cisco_7916_12BUTTONS = 229,
+        Cisco_7916 = 230,
+        UnknownMGCPGateway = 254,
+        /// <summary>
+        /// Values above 255 exist, so a device type never fits in a single byte and the int
+        /// underlying type is required.
+        /// </summary>
+        NotDefined = 255,
+        Nokia_E_Series = 275,
+        Cisco_7985 = 302,
+        Cisco_7911 = 307,
+        Cisco_7961GE = 308,
+        Cisco_7941GE = 309,
+        Cisco_7931 = 348,
+        Cisco_7921 = 365,
+        Cisco_7906 = 369,
+        Nokia_Mobile = 376,
+        Cisco_7962 = 404,
+        Cisco_7937 = 431,
+        Cisco_7942 = 434,
+        Cisco_7945 = 435,
+        Cisco_7965 = 436,
+        Cisco_7975 = 437,
+        Cisco_7925 = 484,
+        Cisco_6921 = 495,
+        Cisco_6941 = 496,
+        Cisco_6961 = 497,
+        Cisco_8961 = 540,
+        Cisco_6901 = 547,
+        Cisco_6911 = 548,
+        Cisco_6945 = 564,
+        Cisco_8945 = 585,
+        Cisco_8941 = 586,
+        /// <summary>
+        /// Numbering is sparse and not ordered by model, so ranges or arithmetic on these values
+        /// say nothing about device family.
+        /// </summary>
+        Cisco_7905 = 20000,
+        Cisco_7920 = 30002,
+        Cisco_7970 = 30006,
+        Cisco_7912 = 30007,
+        Cisco_7902 = 30008,
+        Cisco_IP_Communicator = 30016,
+        Cisco_7961 = 30018,
+        Cisco_7936 = 30019,
+        Cisco_Gateway_AN = 30027,
+        Cisco_Gateway_BRI = 30028,
+        Linksys_SPA521S = 80000,
+        Linksys_SPA525G = 80005,
+        Linksys_SPA525G2 = 80009
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+
+namespace SkinnyCore.PacketLayer
+{
+    /// <summary>
+    /// CapabilitiesRequest from CallManager to Phone
+    /// </summary>
+    public class CapabilitiesRequest : SkinnyPacketBase
+    {
+        #region Properties
+        /// <summary>
+        /// Packet type returned by this message
+        /// </summary>
+        public override SkinnyPacketType PacketType { get { return SkinnyPacketType.CapabilitiesRequest; } }
+        /// <summary>
+        /// Summary string - describing the packet
+        /// </summary>
+        public override string Summary { get { return "Capabilities Request"; } }
+        
+        #endregion
+
+
+        /// <summary>
+        /// Creates the message, builds the packet and appends the payload.
+        /// </summary>
+        public CapabilitiesRequest() : base(1 * 4) { }
+
+        /// <summary>
+        /// Creates the message, parsing the specific payload
+        /// </summary>
+        /// <param name="image">Full message buffer. </param>
+        public CapabilitiesRequest(byte[] image) : base(image) { }
+
+        /// <summary>
+        /// Throws exception if packet leng thid pacified incorrectly / Phone specific
+        /// </summary>
+        protected override void ValidatePacketLength()
+        {
+            // This message has no fields, and its length is one 4-byte word.
+            if (Image.Length != 1 * 4)
+                throw new Exception("Invalid CapabilitiesRequest message length: " + Image.Length);
+        }
+
+        /// <summary>
+        /// Parses entire packet payload
+        /// </summary>
+        protected override void ParsePacket() { }
+
+        /// <summary>
+        /// Builds the entire packet payload - used in the constructor
+        /// </summary>
+        protected override void BuildPacket() { }
+    }
+}
