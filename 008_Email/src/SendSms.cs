@@ -9,8 +9,8 @@ namespace Email
     public class SendSms
     {
         /// <summary>
-        /// Returns true once a nonblank recipient address is built and handed to SendMail. Returns
-        /// false if the address is blank or building it throws.
+        /// Returns true once a nonblank recipient address is built and SendMail delivers the message.
+        /// Returns false if the address is blank, building it throws or SendMail fails.
         /// </summary>
         public static bool SendSMS(string dst_number, string text, string fbdst1 = null, string fbdst2 = null)
         {
@@ -74,8 +74,7 @@ namespace Email
                 // A blank recipient means nothing is sent and the method returns false.
                 if (!string.IsNullOrWhiteSpace(dstObject))
                 {
-                    SendEmail.SendMail(email_settings, dstObject, subject, body);
-                    retcode = true;
+                    retcode = SendEmail.SendMail(email_settings, dstObject, subject, body);
                 }
             }
             catch (Exception)

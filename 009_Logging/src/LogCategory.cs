@@ -19,6 +19,16 @@ public class LogCategory : ILogCategory {
         // upper-casing only the query.
         _category = category.ToUpper();
     } // ctor();
+
+    // Equal names are one category, so Distinct over categories drops duplicates.
+    public override bool Equals(object obj) {
+        LogCategory other = obj as LogCategory;
+        return other != null && other._category == _category;
+    }
+
+    public override int GetHashCode() {
+        return _category.GetHashCode();
+    }
 } // class LogCategory;
 
 /// <summary>

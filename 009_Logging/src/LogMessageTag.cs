@@ -2,6 +2,7 @@ namespace Logging
 {
     public enum LogMessageTag
     {
+        None = 0,
         Info = 1 << 0,
         Warning = 1 << 1,
         /// <summary>

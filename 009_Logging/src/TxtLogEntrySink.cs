@@ -100,9 +100,8 @@ namespace Logging
 			// The time stamp makes each sink write a new file. For example, Log becomes
 			// Log-2011-Mar-05_14.30.12.txt.
 			log_file_path = log_file_path + "-" + DateTime.Now.ToString("yyyy-MMM-dd_HH.mm.ss"); 
-			// ChangeExtension is applied after the stamp, so any extension in the given path is
-			// lost and the dots in the time are not taken as one.
-			log_file_path = Path.ChangeExtension(log_file_path, ".txt");
+			// The extension is appended after the stamp, so the seconds of the time are kept.
+			log_file_path = log_file_path + ".txt";
 
 			_targetPath = Path.GetFullPath(log_file_path);
 			_createPathIfRequired();

@@ -41,7 +41,7 @@ namespace SkinnyCore.PacketLayer
         /// <param name="alarm_parameter_1">Alarm defined extra info 1</param>
         /// <param name="alarm_parameter_2">Alarm defined extra info 2</param>
         public AlarmMessage(int alarm_severity, string display_message, int alarm_parameter_1, int alarm_parameter_2)
-            : base((display_message.Length / 4 + 4) * 4)
+            : base((display_message.Length / 4 + 5) * 4)
         {
             AlarmSeverity = alarm_severity;
             DisplayMessage = display_message;

@@ -32,7 +32,7 @@ namespace SkinnyCore.PacketLayer
         /// <param name="display_message">Display message</param>
         /// <param name="unknown_part">Same as in StationRegisterAck and StationRegister.</param>
         public RegisterRejectMessage(string display_message, int[] unknown_part)
-            : base((display_message.Length / 4 + 1) * 4)
+            : base((1 + display_message.Length / 4 + 1 + unknown_part.Length) * 4)
         {
             DisplayMessage = display_message;
             UnknownPart = unknown_part;

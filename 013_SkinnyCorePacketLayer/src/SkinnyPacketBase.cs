@@ -15,12 +15,13 @@ namespace SkinnyCore.PacketLayer
         public abstract string Summary { get; }
 
         /// <summary>
-        /// Allocates a zero-filled buffer and checks its length. The derived constructor sets its
-        /// fields and builds afterwards.
+        /// Allocates a zero-filled buffer, writes the message id into its first word and checks its
+        /// length. The derived constructor sets its fields and builds afterwards.
         /// </summary>
         public SkinnyPacketBase(int length)
         {
             Image = new byte[length];
+            System.Array.Copy(System.BitConverter.GetBytes((int)PacketType), Image, 4);
             ValidatePacketLength();
         }
 

@@ -66,26 +66,30 @@ namespace SkinnyCore.PacketLayer
                                                 (SkinnyPacketType)data_type : 
                                                 SkinnyPacketType.UnknownMessage;
 
+                    SkinnyPacketBase packet;
                     byte[] packet_data = new byte[_packetSize];
                     _innerBuffer.CopyTo(0,packet_data, 0,_packetSize);
 
                     switch (packet_type)
                     {
                         case SkinnyPacketType.RegisterMessage:
-                            new RegisterMessage(packet_data); break;
+                            packet = new RegisterMessage(packet_data); break;
                         case SkinnyPacketType.CapabilitiesResponse:
-                            new CapabilitiesResponse(packet_data); break;
+                            packet = new CapabilitiesResponse(packet_data); break;
                         case SkinnyPacketType.KeyPadButtonMessage:
-                            new KeyPadButtonMessage(packet_data); break;
+                            packet = new KeyPadButtonMessage(packet_data); break;
                         case SkinnyPacketType.StartMediaTransmission:
-                            new StartMediaTransmission(packet_data); break;
+                            packet = new StartMediaTransmission(packet_data); break;
                         case SkinnyPacketType.CallStateMessage:
-                            new CallStateMessage(packet_data); break;
+                            packet = new CallStateMessage(packet_data); break;
                         default:
-                            new UnknownMessage(packet_data); break;
+                            packet = new UnknownMessage(packet_data); break;
                     }                                       
 
                     _innerBuffer.RemoveRange(0, _packetSize);
+
+                    if (PacketReceived != null)
+                        PacketReceived(packet);
                 }
                 catch (Exception )
                 {
@@ -99,6 +103,11 @@ namespace SkinnyCore.PacketLayer
             }
 
         }
+
+        /// <summary>
+        /// Raised with each packet parsed from the aggregated bytes, in order.
+        /// </summary>
+        public event Action<SkinnyPacketBase> PacketReceived;
 
         public void AggregateBytes(byte[] bytes_on_wire)
         {

@@ -91,7 +91,7 @@ namespace SkinnyCore.PacketLayer
         /// <param name="total_soft_key_sets_count">Total number of soft key sets</param>
         /// <param name="soft_key_sets">Soft key sets: [(soft key events, soft key info indexes), ...]</param>
         public SoftKeySetResMessage(int soft_key_set_offset, int soft_key_sets_count, int total_soft_key_sets_count, Tuple<SoftKeyEvent[], SoftKeyInfo[]>[] soft_key_sets)
-            : base((soft_key_sets.Length * 3 + 4) * 4)
+            : base((soft_key_sets.Length * 12 + 4) * 4)
         {
             // The three counts are written exactly as given; they are not checked against
             // soft_key_sets.Length.
@@ -114,7 +114,7 @@ namespace SkinnyCore.PacketLayer
         protected override void ValidatePacketLength()
         {
             // Miufimum packet length
-            if (Image.Length < 4 * 4 || (Image.Length - 4 * 4) % (3 * 4) != 0)
+            if (Image.Length < 4 * 4 || (Image.Length - 4 * 4) % (12 * 4) != 0)
                 throw new Exception("Invalid SoftKeySetRes message length: " + Image.Length);
         }
 
@@ -129,16 +129,16 @@ namespace SkinnyCore.PacketLayer
             TotalSoftKeySetsCount = parser.GetInt();
 
             // The long cast keeps the expected length from overflowing for a huge count. For
-            // example, a total of 2 needs (2 * 3 + 4) * 4 = 40 bytes.
-            if (TotalSoftKeySetsCount < 0 || Image.Length < ((long)TotalSoftKeySetsCount * 3 + 4) * 4)
-                throw new Exception("Invalid SoftKeyTemplateRes message length. Expected length = " + ((long)TotalSoftKeySetsCount * 3 + 4) * 4 + ", received packet length = " + Image.Length);
+            // example, a total of 2 needs (2 * 12 + 4) * 4 = 112 bytes.
+            if (TotalSoftKeySetsCount < 0 || Image.Length < ((long)TotalSoftKeySetsCount * 12 + 4) * 4)
+                throw new Exception("Invalid SoftKeyTemplateRes message length. Expected length = " + ((long)TotalSoftKeySetsCount * 12 + 4) * 4 + ", received packet length = " + Image.Length);
 
             // One tuple is built per counted set, so a count of zero gives an empty array.
             SoftKeySets = new Tuple<SoftKeyEvent[], SoftKeyInfo[]>[TotalSoftKeySetsCount];
             for (int i = 0; i < TotalSoftKeySetsCount; i++)
             {
                 // Each set is 16 event bytes followed by 16 info shorts, 48 bytes in all, which is
-                // the 12 bytes per set that the length check counts.
+                // the 12 words per set that the length check counts.
                 var loopPackets = new SoftKeyEvent[16];
                 for (int j = 0; j < 16; j++)
                     loopPackets[j] = (SoftKeyEvent)parser.GetByte();

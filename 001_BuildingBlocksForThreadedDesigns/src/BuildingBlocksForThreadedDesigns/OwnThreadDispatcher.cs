@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
 using Logging;
-using Logging.LogServices;
+using static Logging.LogServices;
 
 namespace BuildingBlocksForThreadedDesigns
 {

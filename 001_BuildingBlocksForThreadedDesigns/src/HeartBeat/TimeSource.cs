@@ -54,8 +54,9 @@ namespace HeartBeat
 		
 		protected override void ThreadProc()
 		{
-			SetStartedState();
+			// Set before Started is raised, so a Stop() from a StateChanged handler is not lost.
 			_isRunning = true;
+			SetStartedState();
 			// Targets are advanced from the previous marker, not from the current time, so
 			// lateness on one pulse does not accumulate. With a 1 s resolution and factor 2,
 			// markers fall every 500 ms.

@@ -23,7 +23,7 @@ namespace Email.Model
                     return "";
                 }
 
-                var ascii = new ASCIIEncoding();
+                var ascii = new UTF8Encoding();
                 var clearbytes = ascii.GetBytes(input);
                 var sensitiveData = ProtectedData.Protect(clearbytes, null, DataProtectionScope.LocalMachine);
 
@@ -43,7 +43,7 @@ namespace Email.Model
                 {
                     return "";
                 }
-                var ascii = new ASCIIEncoding();
+                var ascii = new UTF8Encoding();
                 
                 var encryptedBytes = System.Convert.FromBase64String(input);
                 var clearbytes = ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine);

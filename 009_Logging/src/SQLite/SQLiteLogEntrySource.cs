@@ -347,7 +347,7 @@ namespace Logging.SQLite
 			{
 				command.CommandText = "DELETE FROM Session";
 				command.ExecuteNonQuery();
-				command.CommandText = "SELECT Id, Category FROM Category";
+				command.CommandText = "DELETE FROM Category";
 				command.ExecuteNonQuery();
 			}
 		}

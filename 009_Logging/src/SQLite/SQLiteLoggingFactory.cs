@@ -28,8 +28,9 @@ namespace Logging.SQLite
       System.Reflection.Assembly Result = null;
 
       // Appends the extraction folder to the process Path only once, so repeated resolve events do
-      // not keep growing the variable.
-      if (!System.Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.Process).Contains(EmbeddedResourceManager.TempDir))
+      // not keep growing the variable. Where there is no "Path" variable (Linux), nothing is appended.
+      string processPath = System.Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.Process);
+      if (processPath != null && !processPath.Contains(EmbeddedResourceManager.TempDir))
       {
         System.Environment.SetEnvironmentVariable("Path",
                                  System.Environment.GetEnvironmentVariable("Path", EnvironmentVariableTarget.Process) + ";" + EmbeddedResourceManager.TempDir,
@@ -39,6 +40,8 @@ namespace Logging.SQLite
       // Any other assembly name returns null, which leaves the request to the remaining resolvers.
       if (args.Name.Contains("System.Data.SQLite"))
       {
+        // Mono reads the library's dllmap (native e_sqlite3) from the .config file beside it.
+        EmbeddedResourceManager.Extract("System.Data.SQLite.dll.config");
         Result = EmbeddedResourceManager.ExtractAssemblyFromResourcesAndLoad("System.Data.SQLite.dll");
       }
 

@@ -46,6 +46,9 @@ namespace Logging.SQLite
 		///Used to add a where SQL clause.
 		private static string s_strSqlWhereTemplate;
 
+		///Used to sort the selected log entries newest first.
+		private static string s_strSqlOrderByDateDesc;
+
 		///Used to add a limit offset SQL clause.
 		private static string s_strSqlFirstSkipTemplate;
 
@@ -127,6 +130,8 @@ namespace Logging.SQLite
 
 			s_strSqlWhereTemplate = @" WHERE {0}";
 
+			s_strSqlOrderByDateDesc = @" ORDER BY LogEntry.""DATE"" DESC, LogEntry.Id DESC";
+
 			s_strSqlFirstSkipTemplate = @" LIMIT {0} OFFSET {1}";
 
 			// An entry matches when at least one of its categories satisfies the collected
@@ -199,8 +204,8 @@ namespace Logging.SQLite
 		///@return The processed constant.
 		private string _processConstant(object constant)
 		{
-			// Types other than string, int and LogMessageTag become an empty operand and give
-			// invalid SQL.
+			// Types other than string, int, long, DateTime and LogMessageTag become an empty operand
+			// and give invalid SQL.
 			string strConstant = string.Empty;
 
 			// Single quotes are doubled so a text constant stays one SQL string literal.
@@ -210,6 +215,9 @@ namespace Logging.SQLite
 				int num = (int)constant;
 				strConstant = num.ToString();
 			}
+			else if (constant is Int64) strConstant = ((long)constant).ToString(System.Globalization.CultureInfo.InvariantCulture);
+			// Dates are stored as ISO-8601 text, so the constant is written in that form.
+			else if (constant is DateTime) strConstant = @"'" + ((DateTime)constant).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", System.Globalization.CultureInfo.InvariantCulture) + @"'";
 			else if (constant is LogMessageTag) 
 			{
 				// The tag is compared as its integer value, matching how it is stored.
@@ -441,6 +449,8 @@ namespace Logging.SQLite
 			{
 				query.AppendFormat(s_strSqlWhereTemplate, _sbldLogEntryCondition);
 			}
+
+			query.Append(s_strSqlOrderByDateDesc);
 
 			// Paging is added only when count is positive and from is not negative. For example,
 			// from 20 and count 10 give LIMIT 10 OFFSET 20, and a count of 0 or -1 returns every

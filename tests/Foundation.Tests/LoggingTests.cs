@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using Logging;
+using Logging.SearchConditionExpression;
+using Logging.SQLite;
+using Xunit;
+
+public class LoggingTests
+{
+    static string NewDir()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "foundation-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    [Fact]
+    public void LogServicesWritesSQLiteAndSourceReadsBackFilteredNewestFirst()
+    {
+        string dir = NewDir();
+        string db = Path.Combine(dir, "calls.db3");
+        DateTime start = DateTime.Now.AddSeconds(-1);
+        LogServices.FileName = db;
+        try
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                LogServices.Log.EnqueueWarningMessage(new[] { "Net", "NET" }, "net warning {0}", i);
+                LogServices.Log.EnqueueInfoMessage(new[] { "Net" }, "net info {0}", i);
+                LogServices.Log.EnqueueWarningMessage(new[] { "Media" }, "media warning {0}", i);
+            }
+        }
+        finally
+        {
+            // Stops the writer thread after the queued entries are written.
+            LogServices.Shutdown();
+        }
+
+        // The SQLite sink was used, not the text fallback.
+        Assert.Empty(Directory.GetFiles(dir, "*.txt"));
+        using (var source = SQLiteLoggingFactory.CreateSource(db))
+        {
+            var netWarnings = new AnyExpression();
+            var category = new ExistCategoryExpression();
+            category.Operands.AddLast(new CategoryPredicateExpression(CategoryPredicateExpression.ECategoryField.Category, ERelationalOperator.Equal, "NET"));
+            netWarnings.Operands.AddLast(category);
+            netWarnings.Operands.AddLast(new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Tag, ERelationalOperator.Equal, LogMessageTag.Warning));
+
+            Assert.Equal(5, source.SelectCount(netWarnings));
+            var page = source.SelectRowRange(netWarnings, 1, 3);
+            Assert.Equal(new[] { "net warning 3", "net warning 2", "net warning 1" }, page.Select(e => e.Message).ToArray());
+            Assert.All(page, e => Assert.Equal(LogMessageTag.Warning, e.Tag));
+
+            // Date and Timestamp constants make valid SQL.
+            var recent = new AnyLogEntryExpression();
+            recent.Operands.AddLast(new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Date, ERelationalOperator.GreaterOrEqual, start));
+            recent.Operands.AddLast(new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Timestamp, ERelationalOperator.GreaterOrEqual, 0L));
+            Assert.Equal(source.SelectCount(null), source.SelectCount(recent));
+            Assert.Equal(0, source.SelectCount(new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Date, ERelationalOperator.Greater, DateTime.Now.AddDays(1))));
+
+            // Clearing removes the sessions with their entries, and the categories.
+            source.ClearSource();
+            Assert.Equal(0, source.SelectCount(null));
+            Assert.Empty(source.GetLogCategories());
+        }
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void TextSinkWritesEntriesAndKeepsLogsOfOneMinuteApart()
+    {
+        string dir = NewDir();
+        string log = Path.Combine(dir, "calls");
+        LogServices.TextLogFileName = log;
+        try
+        {
+            LogServices.Log.EnqueueErrorMessage("text sink error {0}", 42);
+        }
+        finally
+        {
+            LogServices.Shutdown();
+        }
+        string first = Directory.GetFiles(dir, "calls-*.txt").Single();
+        Assert.Contains("text sink error 42", File.ReadAllText(first));
+
+        // A second log started a second later gets its own file.
+        string stamp = DateTime.Now.ToString("yyyy-MMM-dd_HH.mm.ss");
+        while (DateTime.Now.ToString("yyyy-MMM-dd_HH.mm.ss") == stamp)
+            System.Threading.Thread.Sleep(20);
+        new TxtLogEntrySink(log).Close();
+        Assert.Equal(2, Directory.GetFiles(dir, "calls-*.txt").Length);
+        Directory.Delete(dir, true);
+    }
+}

@@ -1,0 +1,52 @@
+using System;
+using System.Threading;
+using BuildingBlocksForThreadedDesigns;
+using HeartBeat;
+using Logging;
+using Xunit;
+
+public class TimerTests
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    [Fact]
+    public void SynchronizedTimerTimeoutRunsOnItsDispatcherThread()
+    {
+        var dispatcher = new OwnThreadDispatcher("timer-test");
+        var timeSource = new TimeSource(LogServices.Log, "timer-test-clock") { Resolution = TimeSpan.FromMilliseconds(10) };
+        try
+        {
+            timeSource.Start();
+            var timer = new SynchronizedTimer(LogServices.Log, timeSource, dispatcher);
+            var fired = new ManualResetEventSlim();
+            Thread firedOn = null;
+            dispatcher.BeginInvoke(() => timer.Schedule(TimeSpan.FromMilliseconds(50),
+                new RelayTimeoutable(() => { firedOn = Thread.CurrentThread; fired.Set(); })));
+
+            Assert.True(fired.Wait(Wait));
+            Assert.Same(dispatcher.Thread, firedOn);
+        }
+        finally
+        {
+            if (timeSource.State == ThreadedElementState.Started)
+                timeSource.Stop();
+            dispatcher.Shutdown();
+        }
+    }
+
+    [Fact]
+    public void TimeSourceStopFromStartedHandlerStopsTheClock()
+    {
+        var timeSource = new TimeSource(LogServices.Log, "stop-test-clock") { Resolution = TimeSpan.FromMilliseconds(10) };
+        var stopped = new ManualResetEventSlim();
+        timeSource.StateChanged += (s, e) =>
+        {
+            if (e.NewState == ThreadedElementState.Started)
+                timeSource.Stop();
+            else if (e.NewState == ThreadedElementState.Stopped)
+                stopped.Set();
+        };
+        timeSource.Start();
+        Assert.True(stopped.Wait(Wait));
+    }
+}
