@@ -9,7 +9,6 @@ using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
 using DomainModel;
 using Logging;
-using Logging.Extensions;
 using RtpStack.Audio.MediaSinks;
 using CallFlowFramework.TelephonyConfigurations;
 using System.Security.Cryptography;
@@ -177,8 +176,9 @@ namespace CallFlowFramework
 		        if (activeNode != null)
 		        {
 		            // GetCallCount takes _lock again. It is called after the lock above is
-		            // released, and the node is invoked outside the lock.
-		            int call_count = GetCallCount(CallState.Connected);
+		            // released, and the node is invoked outside the lock. Active calls are the
+		            // answered ones, which the stacks raise as InCall.
+		            int call_count = GetCallCount(CallState.InCall);
 		            activeNode.HandleCallStateChanged(call_name, call, e.NewState, e.Reason, call_count);
 		        }
 		    }

@@ -134,20 +134,20 @@ namespace CallFlowFramework
             //Build the root image of the XML Tree.
             XElement root = new XElement("CallFlowGraph",
             new XAttribute("TelephonyType", TelephonyType),
-            new XAttribute("LineId", LineId),
-            new XAttribute("AuthUsername", AuthUsername),
-            new XAttribute("Password", Password),
-            new XAttribute("Proxy", Proxy),
-            new XAttribute("Domain", Domain),
-            new XAttribute("StunHost", StunHost),
+            LineId == null ? null : new XAttribute("LineId", LineId),
+            AuthUsername == null ? null : new XAttribute("AuthUsername", AuthUsername),
+            Password == null ? null : new XAttribute("Password", Password),
+            Proxy == null ? null : new XAttribute("Proxy", Proxy),
+            Domain == null ? null : new XAttribute("Domain", Domain),
+            StunHost == null ? null : new XAttribute("StunHost", StunHost),
             new XAttribute("UseStun", UseStun),
-            new XAttribute("DeviceId", DeviceId),
+            DeviceId == null ? null : new XAttribute("DeviceId", DeviceId),
             new XAttribute("DeviceType", DeviceType),
-            new XAttribute("UccmAddress", UccmAddress),
+            UccmAddress == null ? null : new XAttribute("UccmAddress", UccmAddress),
             new XAttribute("UccmPort", UccmPort),
             new XAttribute("ProvisioningId", ProvisioningId),
-            new XAttribute("ProvisioningLineId", ProvisioningLineId),
-            new XAttribute("LicensingServerAddress", LicensingServerIP),
+            ProvisioningLineId == null ? null : new XAttribute("ProvisioningLineId", ProvisioningLineId),
+            LicensingServerIP == null ? null : new XAttribute("LicensingServerAddress", LicensingServerIP),
             new XAttribute("LicensingServerPort", LicensingServerPort));
 
             //Iterate over the "this" and append our children.
@@ -155,7 +155,7 @@ namespace CallFlowFramework
                 root.Add(factory.Serialize());
 
             // Attributes are written from the current property values. A null string property is
-            // left out of the output by XAttribute, and Deserialize then reads it back as
+            // left out of the output (XElement skips null content), and Deserialize then reads it back as
             // String.Empty or its default. Enums are written by name, and Deserialize parses them
             // back case-insensitively.
             return root;

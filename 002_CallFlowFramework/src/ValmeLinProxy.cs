@@ -206,7 +206,9 @@ namespace CallFlowFramework
             {
                 throw new CallFlowError(string.Format("BRIVEVIO Licensing Server is not available at {0}:{1}", remote_ip_address, remote_port), ErrorSource.Licensing);
             }
-            _reciverThread = new Thread(_tcpReceiver);
+            // A background thread: after a refusal nothing shuts the proxy down, and the receiver
+            // must not keep the process alive.
+            _reciverThread = new Thread(_tcpReceiver) { IsBackground = true };
             _reciverThread.Start();
         }
     }

@@ -5,6 +5,7 @@ namespace CallFlowFramework
 	/// <summary>
 	/// An INodeInvokeResult that contains the information from a WaitForPrompts.
 	/// </summary>
+	[Serializable]
 	public class WaitForPromptsInvokeResult : INodeInvokeResult
 	{
         /// <summary>

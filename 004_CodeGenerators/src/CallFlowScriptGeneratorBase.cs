@@ -66,6 +66,15 @@ namespace CodeGenerators
         }
 
         /// <summary>
+        /// Escapes backslashes and quotes so a text, file name or path (a Windows path keeps its
+        /// backslashes) can stand inside a quoted C# or Java string literal of the script.
+        /// </summary>
+        protected static String EscapeString( String text )
+        {
+            return ( text ?? String.Empty ).Replace( "\\", "\\\\" ).Replace( "\"", "\\\"" );
+        }
+
+        /// <summary>
         /// Throws KeyNotFoundException for a factory that was not in the graph given to the
         /// constructor.
         /// </summary>

@@ -93,7 +93,8 @@ namespace RtpStack
         {
             
             // Requests a 1 ms timer resolution so the driver loop's Sleep(1) stays close to 1 ms.
-            MediaUtils.MM_BeginPeriod(1);
+            if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT)
+                MediaUtils.MM_BeginPeriod(1);
             
 			_socketMap = new Dictionary<Socket, List<SingleSocket_DrivenMediaReceiver>>();
 			_socketList = new List<Socket>();

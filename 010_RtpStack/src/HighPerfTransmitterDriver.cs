@@ -23,7 +23,8 @@ namespace RtpStack
 
         public HighPerfTransmitterDriver() : base("High Perf Transmitter Drv")
         {
-            MediaUtils.MM_BeginPeriod(1);
+            if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT)
+                MediaUtils.MM_BeginPeriod(1);
         }
     }
 }

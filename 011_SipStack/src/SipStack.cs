@@ -8,7 +8,6 @@ using SIPSorcery.SIP;
 using BuildingBlocksForThreadedDesigns;
 using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
-using BuildingBlocksForThreadedDesigns.Iteratives;
 
 using NetworkingUtils.Stun;
 using NetworkingUtils.Dns;
@@ -186,7 +185,7 @@ namespace SipStack {
 			this._transportManager.PacketReceived += this._handlePacketReceived;
 			this.IsSecure = false;
 
-			this._garbageCollector = new HeartBeat.RelayTimeoutable(this._releaseTerminatedTransactions);
+			this._garbageCollector = new HeartBeat.RelayTimeoutable(this._releaseTerminatedTransactions, null, false);
 
 			this._statelessUas = new StatelessUas(this);
 
@@ -299,7 +298,7 @@ namespace SipStack {
 										(dialog as InviteSession_Dialog).CancelOrBye();
 									}
 								} else _statelessUas.Reply_481_Call_Transaction_Does_Not_Exist(request, e.Transport);
-							} else _statelessUas.Reply_481_Call_Transaction_Does_Not_Exist(request, e.Transport);
+							} else if(request.Method != SIPMethodsEnum.ACK) _statelessUas.Reply_481_Call_Transaction_Does_Not_Exist(request, e.Transport);
 						}
 					} else {
 						if(String.IsNullOrEmpty(request.Header.To.ToTag)) {

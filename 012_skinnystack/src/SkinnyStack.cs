@@ -12,14 +12,12 @@ using BuildingBlocksForThreadedDesigns.General;
 using NetworkingUtils.Stun;
 using NetworkingUtils.Dns;
 using DomainModel;
-using DomainModel.SessionSpecifications;
 using RtpStack;
 using RtpStack.Audio;
 using Logging;
 
 
 using skinny_stack.Core;
-using skinny_stack.Core.SoftPhone;
 using skinny_stack.Transport;
 
 namespace skinny_stack
@@ -157,11 +155,11 @@ namespace skinny_stack
         public SkinnyClient CreateSkinnyClient(string uccm_address, int uccm_port, string device_id, SkinnyDeviceType device_type)
         {
             SkinnyClient phone = null;
-            // An already registered client is dropped and rebuilt, while an unregistered one is
-            // handed back for reuse.
+            // A client that is not registered (e.g. Failed) is dropped and rebuilt, while a
+            // registered one is handed back for reuse.
             if (_phones.TryGetValue(device_id, out phone))
             {
-                if (phone.RegState == RegistrationState.Registered)
+                if (phone.RegState != RegistrationState.Registered)
                 {
                     // The old client stays subscribed to EmergedCall, so its events still reach
                     // this stack.

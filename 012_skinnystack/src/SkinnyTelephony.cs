@@ -5,13 +5,11 @@ using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
 using HeartBeat;
 using DomainModel;
-using DomainModel.SessionSpecifications;
 using RtpStack;
 using RtpStack.Audio;
 
 using skinny_stack.Core;
 using skinny_stack.Transport;
-using skinny_stack.Core.SoftPhone;
 using skinny_stack.TelephonyModel;
 
 namespace skinny_stack

@@ -117,7 +117,8 @@ namespace CallFlowFramework.CrossDomainExecution
 
                             // The COM host is released even if enumeration throws, after closing
                             // the enumerator.
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(host);
+                            if (System.Runtime.InteropServices.Marshal.IsComObject(host))
+                                System.Runtime.InteropServices.Marshal.ReleaseComObject(host);
                         }
                     }                                       
                 }
@@ -209,14 +210,15 @@ namespace CallFlowFramework.CrossDomainExecution
         protected void CreateNodeInTelephonyDomain(Type type, params object[] args)
         {
             // The node lives in the telephony domain; the cast gives a proxy, so CallFlowNode must
-            // be marshalled by reference for calls to run there.
+            // be marshalled by reference for calls to run there. Non-public constructors are
+            // included because Talk is built through its private Talk(TalkSettings).
             this.Node =
                 (CallFlowNode)
                     AppDomainHelper.TelephonyAppDomain.CreateInstanceAndUnwrap(
                         type.Assembly.FullName,
                         type.FullName,
                         true,
-                        BindingFlags.Default,
+                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                         null,
                         args,
                         null,
@@ -226,11 +228,11 @@ namespace CallFlowFramework.CrossDomainExecution
         /// <summary>
         /// Runs the node
         /// </summary>
-        public void Invoke()
+        public INodeInvokeResult Invoke()
         {
             // Runs inside the telephony domain; Invoke before construction throws because Node is
             // null.
-            this.Node.Invoke();
+            return this.Node.Invoke();
         }
 
         #endregion Methods

@@ -4,9 +4,6 @@ using CallFlowFramework.Nodes;
 using CallFlowFramework;
 using CallFlowFramework.CrossDomainExecution;
 
-using DomainModel.Entities;
-
-
 namespace CallFlowFramework.CrossDomainExecution
 {
     public class CallFlowContextProxy: CrossDomainProxyBase
@@ -48,8 +45,9 @@ namespace CallFlowFramework.CrossDomainExecution
             Type client_type = typeof(CallFlowContext);
 
             // The context is created inside the telephony app domain and only a proxy is returned
-            // here, so every call on RemoteRef crosses the domain boundary.
-            RemoteRef = (CallFlowContext)(AppDomainHelper.TelephonyAppDomain.CreateInstanceAndUnwrap(client_type.Assembly.FullName, client_type.FullName, true, System.Reflection.BindingFlags.Default, null, new object[] { graph_file_name, controller_name }, null, null));
+            // here, so every call on RemoteRef crosses the domain boundary. Reflection cannot fill in
+            // optional arguments, so the constructor's defaults are passed explicitly.
+            RemoteRef = (CallFlowContext)(AppDomainHelper.TelephonyAppDomain.CreateInstanceAndUnwrap(client_type.Assembly.FullName, client_type.FullName, true, System.Reflection.BindingFlags.Default, null, new object[] { graph_file_name, controller_name, (ushort)0, (ushort)0, (ushort)1024, (ushort)65534, true }, null, null));
 
             // Events from the remote context are passed on as this proxy's own events, so
             // listeners never subscribe across the domain themselves.

@@ -3,8 +3,6 @@ using System;
 using CallFlowFramework.Nodes;
 using CallFlowFramework;
 
-using DomainModel.Entities;
-
 namespace CallFlowFramework.CrossDomainExecution
 {
     // This class creates properly constructed Talk node, returns its proxy
@@ -111,7 +109,7 @@ namespace CallFlowFramework.CrossDomainExecution
         {
             TalkProxy tp = new TalkProxy();
             tp.CreateNodeInTelephonyDomain(typeof(Talk),    new object[] { new Nodes.Settings.WaitForPrompt2Settings(call_name, ctx.RemoteRef, timeout, file_name_to_record, pattern_file_name,
-                                                                                                               signal_fingerprint_len_ms, fingerprint_hashing_step_ms, etalon_step_ms, threshold_percent)});
+                                                                                                               threshold_percent, signal_fingerprint_len_ms, fingerprint_hashing_step_ms, etalon_step_ms)});
             return tp;
         }
 
@@ -119,11 +117,17 @@ namespace CallFlowFramework.CrossDomainExecution
                                                  string file_name_to_record, string pattern_file_name, int threshold_percent)
         {
             TalkProxy tp = new TalkProxy();
-            // The values are passed in a different order from the detailed overload:
             // threshold_percent comes right after the pattern file, and the fixed numbers fill the
-            // three step and length slots after it.
+            // three length and step slots after it.
             tp.CreateNodeInTelephonyDomain(typeof(Talk), new object[] { new Nodes.Settings.WaitForPrompt2Settings(call_name, ctx.RemoteRef, timeout,
                                                                                                             file_name_to_record, pattern_file_name, threshold_percent, 0, 0, 16)});
+            return tp;
+        }
+        public static TalkProxy CreateWaitForPrompts(string call_name, CallFlowContextProxy ctx, TimeSpan timeout,
+                                                     string file_name_to_record, System.Collections.Generic.List<string> pattern_file_names, int threshold_percent)
+        {
+            TalkProxy tp = new TalkProxy();
+            tp.CreateNodeInTelephonyDomain(typeof(Talk), new object[] { new Nodes.Settings.WaitForPromptsSettings(call_name, ctx.RemoteRef, timeout, file_name_to_record, pattern_file_names, threshold_percent, 0, 0, 16) });
             return tp;
         }
         /// <summary>

@@ -2,8 +2,6 @@ using System;
 using CallFlowFramework.Nodes;
 using CallFlowFramework;
 
-using DomainModel.Entities;
-
 namespace CallFlowFramework.CrossDomainExecution
 {
     public class WaitForAnswerProxy : CallFlowNodeProxyBase

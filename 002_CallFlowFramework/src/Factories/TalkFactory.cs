@@ -103,7 +103,7 @@ namespace CallFlowFramework.Factories
             // An unknown or misspelled TalkType leaves the value set by TryParse rather than
             // failing the load.
             var mode = TalkType.DTMFSender;
-            System.Enum.TryParse(GetStringFromElement(parent_element, @"DtmfSender", @"TalkType"), out mode);
+            System.Enum.TryParse(GetStringFromElement(parent_element, @"DTMFSender", @"TalkType"), out mode);
             TalkType = mode;
         }
 
@@ -161,6 +161,8 @@ namespace CallFlowFramework.Factories
                     return Nodes.Talk.CreateWaitForPrompts(CallName, ctx, Timeout, FileNameToRecord, PatternFileNames,FidelityThreshold);
                 case TalkType.WaitForSilence:
                     return Nodes.Talk.CreateWaitForSilence(CallName, ctx, Timeout, FileNameToRecord, SilenceDuration);
+                case TalkType.WaitForSound:
+                    return Nodes.Talk.CreateWaitForSound(CallName, ctx, Timeout, FileNameToRecord, SilenceDuration);
                 case TalkType.Echo:
                     return Nodes.Talk.CreateEcho(CallName, ctx, Timeout);
                 case TalkType.RTTTest:

@@ -28,7 +28,7 @@ namespace CallFlowFramework.Infrastructure
 
         public string FormattedVersion
         {
-            get { return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Revision); }
+            get { return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build); }
         }
     }
 }

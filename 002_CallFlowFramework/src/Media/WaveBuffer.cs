@@ -94,9 +94,9 @@ namespace CallFlowFramework.Media
         public WaveBuffer(WaveFormat wave_format, TimeSpan max_recording_duration)
         {
             WaveFormat = wave_format;
-            // Example: 8 kHz mono 16-bit has BlockAlign 2, so 10 seconds allocates 10 * 8000 * 2 *
-            // 1 = 160000 bytes.
-            Buffer = new byte[(int)(max_recording_duration.TotalSeconds * wave_format.SampleRate * wave_format.BlockAlign * wave_format.Channels)];
+            // Example: 8 kHz mono 16-bit has BlockAlign 2, so 10 seconds allocates 10 * 8000 * 2 =
+            // 160000 bytes. BlockAlign already counts the channels.
+            Buffer = new byte[(int)(max_recording_duration.TotalSeconds * wave_format.SampleRate * wave_format.BlockAlign)];
             _length = 0;
         }
     }

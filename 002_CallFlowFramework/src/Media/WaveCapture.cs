@@ -254,19 +254,6 @@ namespace CallFlowFramework.Media
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_48S16))
         sup_sampleRate.Add(new NAudio.Wave.WaveFormat(48000, 16, 2));
 
-
-      if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4M08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(4000, 8, 1));
-
-      if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4M16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(4000, 16, 1));
-
-      if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4S08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(4000, 8, 2));
-
-      if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4S16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(4000, 16, 2));
-
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96M08))
         sup_sampleRate.Add(new NAudio.Wave.WaveFormat(96000, 8, 1));
 

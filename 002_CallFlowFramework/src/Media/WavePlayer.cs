@@ -275,14 +275,6 @@ namespace CallFlowFramework.Media
                 l.Add(new WaveFormat(48000, 8, 2));
             if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_48S16))
                 l.Add(new WaveFormat(48000, 16, 2));
-            if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_4M08))
-                l.Add(new WaveFormat(4000, 8, 1));
-            if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_4M16))
-                l.Add(new WaveFormat(4000, 16, 1));
-            if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_4S08))
-                l.Add(new WaveFormat(4000, 8, 2));
-            if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_4S16))
-                l.Add(new WaveFormat(4000, 16, 2));
             if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_96M08))
                 l.Add(new WaveFormat(96000, 8, 1));
             if(WaveOut.GetCapabilities(output_device.Num).SupportsWaveFormat(SupportedWaveFormat.WAVE_FORMAT_96M16))

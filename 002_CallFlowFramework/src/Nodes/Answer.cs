@@ -32,7 +32,8 @@ namespace CallFlowFramework.Nodes
     }
 
     /// <summary>
-    /// Only a ringing call is answered here. Success arrives later through OnCallStateChanged.
+    /// Only a ringing call (LocalNotAnswered for an inbound SIP call) is answered here. Success
+    /// arrives later through OnCallStateChanged.
     /// </summary>
     protected override void OnInvoke(ICall call)
     {
@@ -49,6 +50,7 @@ namespace CallFlowFramework.Nodes
             break;
           // States not listed in this switch neither fail nor answer.
           case CallState.Ringing:
+          case CallState.LocalNotAnswered:
             call.Answer();
             break;
         }

@@ -61,10 +61,14 @@ namespace CallFlowFramework.Nodes
             else
             {
                 call = Context.CreateCall(_remoteNo, _wholeCallRecordFileNamePreambula);
-                // The call is added to the context before Run so that the state events it raises
-                // resolve by name.
-                Context.AddCall(_callName, call);
-                call.Run();
+                // A null call means CreateCall has already failed this node through the context.
+                if (call != null)
+                {
+                    // The call is added to the context before Run so that the state events it
+                    // raises resolve by name.
+                    Context.AddCall(_callName, call);
+                    call.Run();
+                }
             }
         }
         public override string ReadableNodeDescription

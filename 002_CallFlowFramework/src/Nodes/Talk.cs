@@ -10,11 +10,8 @@ using CallFlowFramework.Factories;
 using BuildingBlocksForThreadedDesigns.General;
 using DomainModel;
 
-using CallFlowFramework.Components;
 using System.Diagnostics.Contracts;
 using CallFlowFramework.Nodes.Settings;
-using CallFlowFramework.Models;
-using CallFlowFramework.ResultTypes;
 
 namespace CallFlowFramework.Nodes
 {
@@ -1190,18 +1187,17 @@ namespace CallFlowFramework.Nodes
         }
 
         /// <summary>
-        /// Runs _init before copying the talk type and timeout flag from the settings, so a
-        /// _prepare that sets _treatTimeoutAsError runs before line 1090 assigns it.
+        /// Copies the timeout flag from the settings before _init, so a _prepare that sets
+        /// _treatTimeoutAsError (PESQ, CrossPESQ) has the last word.
         /// </summary>
         private Talk(TalkSettings settings) : base(settings)
         {
             _settings = settings;
+            // A later _init on re-invite runs the _prepare overloads again without repeating this
+            // line.
+            _treatTimeoutAsError = settings.TreatTimeoutAsError;
             _init();
             _talkType = settings.TalkType;
-            // This assignment follows _init, so after construction the field holds the settings
-            // value. A later _init on re-invite runs the _prepare overloads again without
-            // repeating this line.
-            _treatTimeoutAsError = settings.TreatTimeoutAsError;
         }
 
         protected Talk(string call_name, CallFlowContext ctx, TimeSpan timeout) : base(call_name, ctx, timeout)

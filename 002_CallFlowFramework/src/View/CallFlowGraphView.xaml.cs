@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -44,6 +45,10 @@ namespace CallFlowFramework.View
             // as an argument into the application's resource dictionary.
             foreach (string uri in uris)
             {
+                // A dictionary an earlier view already merged is not merged again.
+                if (Application.Current.Resources.MergedDictionaries.Any(rd => rd.Source != null && rd.Source.OriginalString == uri))
+                    continue;
+
                 // Each URI gets its own dictionary, merged in the order given, so later
                 // dictionaries can use keys from earlier ones.
                 System.Windows.ResourceDictionary RD = new ResourceDictionary();

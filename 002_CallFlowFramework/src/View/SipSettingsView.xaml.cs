@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using CallFlowFramework.Common;
-using CallFlowFramework.Configuration;
 using CallFlowFramework.ViewModel.TelephonySettings;
 
 namespace CallFlowFramework.View

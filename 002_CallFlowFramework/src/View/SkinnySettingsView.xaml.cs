@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using CallFlowFramework.Common;
-using CallFlowFramework.Configuration;
 
 namespace CallFlowFramework.View
 {

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using CallFlowFramework.ViewModel.TalkFactoryViewModel;
+using static CallFlowFramework.ViewModel.TalkFactoryViewModel;
 
 
 namespace CallFlowFramework.View
@@ -51,9 +51,25 @@ namespace CallFlowFramework.View
 				this.viewModel.WaveformChanged += this.HandleViewModelWaveformChanged;
 
 				// Pushes the current size at once, since the view model may be set after layout.
-				// Before the first layout pass ActualWidth and ActualHeight are still zero.
-				this.viewModel.ResetViewSize(this.ActualWidth, this.ActualHeight);
+				// Before the first layout pass ActualWidth and ActualHeight are still zero, and
+				// HandleThisSizeChanged pushes the size once layout has made it.
+				if(this.ActualWidth > 0)
+					this.viewModel.ResetViewSize(this.ActualWidth, this.ActualHeight);
 			}
+		}
+
+
+		//*************************************************************
+		/// <summary>
+		/// Pushes the size layout has given the view, so cached samples are drawn and
+		/// click-to-seek has a width to divide by.
+		/// </summary>
+		void HandleThisSizeChanged(
+			object sender,
+			SizeChangedEventArgs e)
+		{
+			if(this.viewModel != null && this.ActualWidth > 0)
+				this.viewModel.ResetViewSize(this.ActualWidth, this.ActualHeight);
 		}
 
 

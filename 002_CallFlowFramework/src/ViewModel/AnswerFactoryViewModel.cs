@@ -2,7 +2,6 @@ using GalaSoft.MvvmLight.Command;
 using System;
 using System.Collections.Generic;
 using global::CallFlowFramework.Factories;
-using global::CallFlowFramework.ViewModel.Constants;
 
 namespace CallFlowFramework.ViewModel
 {

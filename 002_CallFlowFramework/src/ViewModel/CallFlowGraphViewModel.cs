@@ -4,7 +4,6 @@ using CallFlowFramework.Dialogs;
 using CallFlowFramework.Factories;
 using CallFlowFramework.Infrastructure;
 using CallFlowFramework.TelephonyConfigurations;
-using CallFlowFramework.ValidationBinding;
 using CallFlowFramework.ViewModel;
 using CallFlowFramework.ViewModel.TelephonySettings;
 using GalaSoft.MvvmLight;
@@ -99,8 +98,9 @@ namespace CallFlowFramework.ViewModel
             this.AddLicenseCommand = new RelayCommand(AddLicenseExecute);
             this.ViewHelpCommand = new RelayCommand(ViewHelpExecute);
 
-            // The validator returns an empty string for a valid entry and a message otherwise.
-            // Accepted ports are 1 to 65535.
+            // The editor starts from the port the file holds. The validator returns an empty
+            // string for a valid entry and a message otherwise. Accepted ports are 1 to 65535.
+            _licensingServerPort = graph.LicensingServerPort;
             this.LicensingServerPortViewModel =
                 new IntEditorViewModel(5, this.LicensingServerPort, (value) =>
                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using CallFlowFramework.Events;
 using CallFlowFramework.Factories;
 using System.IO;
 using Microsoft.Win32;

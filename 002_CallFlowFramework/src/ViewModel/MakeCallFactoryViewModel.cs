@@ -1,4 +1,3 @@
-using CallFlowFramework.Actions;
 using CallFlowFramework.Factories;
 using GalaSoft.MvvmLight.Command;
 using System;

@@ -3,7 +3,6 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using System;
 using System.Collections.Generic;
-using global::CallFlowFramework.ViewModel.Constants;
 using BuildingBlocksForThreadedDesigns.Extensions;
 
 namespace CallFlowFramework.ViewModel

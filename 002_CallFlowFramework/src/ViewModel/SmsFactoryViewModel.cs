@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using CallFlowFramework.Events;
 using CallFlowFramework.Factories;
 using Microsoft.Win32;
 using Logging;
@@ -71,7 +70,7 @@ namespace CallFlowFramework.ViewModel
             _messageEditorViewModel.Changed += (s, e) => this.Message = _messageEditorViewModel.Value;
         }
 
-        protected override CallFlowFramework.Factories.CallFlowNodeFactory CreateDefaultFactory()
+        protected override CallFlowFramework.CallFlowNodeFactory CreateDefaultFactory()
         {
             return new CallFlowFramework.Factories.SmsFactory();
         }

@@ -708,7 +708,7 @@ namespace CallFlowFramework.ViewModel
             #region private members
 
             private string _patternFilename = string.Empty;
-            private TimeSpan _patternFileLen = TimeSpan.MinValue;
+            private TimeSpan _patternFileLen = TimeSpan.Zero;
 
             /// <summary>
             /// Opens the recorder, preloaded with the current pattern file if it exists in the
@@ -866,7 +866,7 @@ namespace CallFlowFramework.ViewModel
             #region private members
 
             private string _patternFilename = string.Empty;
-            private TimeSpan _patternFileLen = TimeSpan.MinValue;
+            private TimeSpan _patternFileLen = TimeSpan.Zero;
 
             /// <summary>
             /// Preloads the existing pattern, if any, and accepts the new one only on Ok.
@@ -1192,10 +1192,10 @@ namespace CallFlowFramework.ViewModel
                     var prompts = "";
                     // Lengths are known only for files chosen in this session, so a list loaded
                     // from the factory shows no lines until Browse. Entries are joined with
-                    // "\n\r".
+                    // line breaks.
                     for (int i = 0; i < Math.Min(patternFileLens.Count, patternFilenames.Count); i++)
                     {
-                        prompts += ((i != 0) ? "\n\r" : "") + string.Format("{0} - {1}", patternFilenames[i], patternFileLens[i].ToString(@"hh\:mm\:ss"));
+                        prompts += ((i != 0) ? Environment.NewLine : "") + string.Format("{0} - {1}", patternFilenames[i], patternFileLens[i].ToString(@"hh\:mm\:ss"));
                     }
                     return prompts;
                 }
@@ -1439,7 +1439,7 @@ namespace CallFlowFramework.ViewModel
 
             private readonly IDialogService dialogService;
             private string patternFilename = string.Empty;
-            private TimeSpan patternFileLen = TimeSpan.MinValue;
+            private TimeSpan patternFileLen = TimeSpan.Zero;
             #endregion private members
 
         }
@@ -1607,7 +1607,7 @@ namespace CallFlowFramework.ViewModel
 
             private readonly IDialogService dialogService;
             private string patternFilename = string.Empty;
-            private TimeSpan patternFileLen = TimeSpan.MinValue;
+            private TimeSpan patternFileLen = TimeSpan.Zero;
             #endregion private members
 
         }
@@ -2383,6 +2383,9 @@ namespace CallFlowFramework.ViewModel
                             graphViewModel.RaiseFileAdded(Filename);
                         }
 
+                        // The devices are released before the dialog closes.
+                        waveCapture.ShutDown();
+                        wavePlayer.ShutDown();
                         RaiseCloseRequested();
                     }
 
@@ -2434,6 +2437,8 @@ namespace CallFlowFramework.ViewModel
 
                 // Cancel always reports Cancel, whatever was recorded.
                 dialogResult = RecordFileViewModelDialogResult.Cancel;
+                waveCapture.ShutDown();
+                wavePlayer.ShutDown();
                 RaiseCloseRequested();
             }
 
@@ -2832,7 +2837,7 @@ namespace CallFlowFramework.ViewModel
             #region Private data
 
             private readonly IDialogService dialogService;
-            private TimeSpan fileLen = TimeSpan.MinValue;
+            private TimeSpan fileLen = TimeSpan.Zero;
             private string filename = string.Empty;
 
             #endregion Private data
@@ -3203,7 +3208,7 @@ namespace CallFlowFramework.ViewModel
                 if (soundDurationEditorViewModel.IsInvalid || SoundDurationSec <= 0)
                 {
                     success = false;
-                    errors.Add(TalkFactoryViewModel.Description + " Node :  Silence Duration must be a valid positive integer");
+                    errors.Add(TalkFactoryViewModel.Description + " Node :  Sound Duration must be a valid positive integer");
                 }
 
                 return success;

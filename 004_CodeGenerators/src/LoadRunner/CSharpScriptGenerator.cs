@@ -71,7 +71,7 @@ namespace CodeGenerators.LoadRunner
                 {
                     // Booleans go through ToLower because bool.ToString gives "True" and "False",
                     // and lowercase true and false are what the script accepts.
-                    talk_variable_instance = string.Format( "Talk.CreateDTMFDetector( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5}, {6} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, factory.DTMFSequence, factory.SkipDTMF.ToString().ToLower(), factory.SkipSilence.ToString().ToLower() );
+                    talk_variable_instance = string.Format( "Talk.CreateDTMFDetector( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5}, {6} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), factory.DTMFSequence, factory.SkipDTMF.ToString().ToLower(), factory.SkipSilence.ToString().ToLower() );
                     break;
                 }
 
@@ -95,20 +95,20 @@ namespace CodeGenerators.LoadRunner
                 {
                     // The recorder always receives a literal true in this position; no factory
                     // property drives it.
-                    talk_variable_instance = string.Format( "Talk.CreateVoiceRecorder( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", {4}, {5}, {6} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, true.ToString().ToLower(), factory.SkipDTMF.ToString().ToLower(), factory.SkipSilence.ToString().ToLower() );
+                    talk_variable_instance = string.Format( "Talk.CreateVoiceRecorder( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", {4}, {5}, {6} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), true.ToString().ToLower(), factory.SkipDTMF.ToString().ToLower(), factory.SkipSilence.ToString().ToLower() );
                     break;
                 }
 
                 case CallFlowFramework.Factories.TalkType.VoiceSender:
                 {
-                    talk_variable_instance = string.Format( "Talk.CreateVoiceSender( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", {4} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToSend, factory.LoopPlayback.ToString().ToLower() );
+                    talk_variable_instance = string.Format( "Talk.CreateVoiceSender( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", {4} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToSend ), factory.LoopPlayback.ToString().ToLower() );
                     break;
                 }
 
                 case CallFlowFramework.Factories.TalkType.WaitForSilence:
                 {
                     // Silence duration is emitted in whole seconds, so 1.5 s becomes 1.
-                    talk_variable_instance = string.Format( "Talk.CreateWaitForSilence( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", TimeSpan.FromSeconds( {4} ) );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, (int)factory.SilenceDuration.TotalSeconds );
+                    talk_variable_instance = string.Format( "Talk.CreateWaitForSilence( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", TimeSpan.FromSeconds( {4} ) );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), (int)factory.SilenceDuration.TotalSeconds );
                     break;
                 }
 
@@ -116,19 +116,19 @@ namespace CodeGenerators.LoadRunner
                 {
                     // Uses the same SilenceDuration property as the silence wait, truncated to
                     // whole seconds in the same way.
-                    talk_variable_instance = string.Format( "Talk.CreateWaitForSound( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", TimeSpan.FromSeconds( {4} ) );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, (int)factory.SilenceDuration.TotalSeconds );
+                    talk_variable_instance = string.Format( "Talk.CreateWaitForSound( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", TimeSpan.FromSeconds( {4} ) );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), (int)factory.SilenceDuration.TotalSeconds );
                     break;
                 }
 
                 case CallFlowFramework.Factories.TalkType.WaitForPrompt:
                 {
-                    talk_variable_instance = string.Format( "Talk.CreateWaitForPrompt( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, factory.PatternFileName, factory.FidelityThreshold );
+                    talk_variable_instance = string.Format( "Talk.CreateWaitForPrompt( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), EscapeString( factory.PatternFileName ), factory.FidelityThreshold );
                     break;
                 }
 
                 case CallFlowFramework.Factories.TalkType.WaitForPrompt2:
                 {
-                    talk_variable_instance = string.Format( "Talk.CreateWaitForPrompt2( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, factory.PatternFileName, factory.FidelityThreshold );
+                    talk_variable_instance = string.Format( "Talk.CreateWaitForPrompt2( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), EscapeString( factory.PatternFileName ), factory.FidelityThreshold );
                     break;
                 }
 
@@ -137,19 +137,19 @@ namespace CodeGenerators.LoadRunner
                     // Joining with a quote, comma, space, quote separator and wrapping the result
                     // in one pair of quotes yields a list of quoted literals, so a and b become
                     // "a", "b". The doubled braces produce literal braces in string.Format.
-                    talk_variable_instance = string.Format( "Talk.CreateWaitForPrompts( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", new List<string>() {{ \"{4}\" }}, {5} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, string.Join( "\", \"", factory.PatternFileNames ), factory.FidelityThreshold );
+                    talk_variable_instance = string.Format( "Talk.CreateWaitForPrompts( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", new List<string>() {{ \"{4}\" }}, {5} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), string.Join( "\", \"", factory.PatternFileNames.ConvertAll( EscapeString ) ), factory.FidelityThreshold );
                     break;
                 }
 
                 case CallFlowFramework.Factories.TalkType.PESQMark:
                 {
-                    talk_variable_instance = string.Format( "Talk.CreatePESQMark( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\" );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, factory.PatternFileName );
+                    talk_variable_instance = string.Format( "Talk.CreatePESQMark( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\" );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), EscapeString( factory.PatternFileName ) );
                     break;
                 }
 
                 case CallFlowFramework.Factories.TalkType.CrossPESQMark:
                 {
-                    talk_variable_instance = string.Format( "Talk.CreateCrossPESQMark( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\" );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.FileNameToRecord, factory.PatternFileName );
+                    talk_variable_instance = string.Format( "Talk.CreateCrossPESQMark( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\" );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), EscapeString( factory.PatternFileName ) );
                     break;
                 }
 
@@ -204,7 +204,7 @@ namespace CodeGenerators.LoadRunner
             // The generated MakeCall always receives a literal true in its fifth argument; the
             // extension comes before the call name, unlike the other steps.
             var make_call        = string.Format( "MakeCall {0} = new MakeCall( \"{1}\", \"{2}\", {3}, TimeSpan.FromSeconds( {4} ), true, \"{5}\" );",
-                variable_name, factory.Extension, factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.WholeCallRecordFileNamePrefix );
+                variable_name, factory.Extension, factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.WholeCallRecordFileNamePrefix ) );
             AppendLine( indent_level, make_call, sb );
         }
 
@@ -250,7 +250,7 @@ namespace CodeGenerators.LoadRunner
         {
             var variable_name      = GetVariableName( factory );
             var wait_for_call      = string.Format( "WaitForCall {0} = new WaitForCall( \"{1}\", {2}, TimeSpan.FromSeconds( {3} ), \"{4}\" );",
-                variable_name, factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, factory.WholeCallRecordFileNamePrefix );
+                variable_name, factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, EscapeString( factory.WholeCallRecordFileNamePrefix ) );
             AppendLine( indent_level, wait_for_call, sb );
         }
 

@@ -132,7 +132,7 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
+                                                           EscapeString( factory.FileNameToRecord ), // 3
                                                            factory.DTMFSequence, // 4
                                                            factory.SkipDTMF.ToString().ToLower(), // 5
                                                            factory.SkipSilence.ToString().ToLower() ); // 6
@@ -151,14 +151,13 @@ namespace CodeGenerators.LoadRunner
                                                            ( int )factory.DTMFPause.TotalMilliseconds ); // 6
                     break;
                 case CallFlowFramework.Factories.TalkType.TextToSpeech:
-                    // Text, voice name, rate and volume are written as they stand. The text and
-                    // voice name go inside quotes and nothing is escaped, so a quote in the text
-                    // ends up inside the generated string literal.
+                    // Voice name, rate and volume are written as they stand. The text and voice
+                    // name go inside quotes; quotes and backslashes in the text are escaped.
                     generator_method_call = String.Format( "Talk.CreateTextToSpeech( \"{0}\", {1}, {2}, \"{3}\", \"{4}\", {5}, {6} );",
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.TextToSpeechText, // 3
+                                                           EscapeString( factory.TextToSpeechText ), // 3
                                                            factory.TextToSpeechVoiceName, // 4
                                                            factory.TextToSpeechRate, // 5
                                                            factory.TextToSpeechVolume ); // 6
@@ -170,7 +169,7 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
+                                                           EscapeString( factory.FileNameToRecord ), // 3
                                                            "true", // 4
                                                            factory.SkipDTMF.ToString().ToLower(), // 5
                                                            factory.SkipSilence.ToString().ToLower() ); // 6
@@ -182,7 +181,7 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToSend, // 3
+                                                           EscapeString( factory.FileNameToSend ), // 3
                                                            factory.LoopPlayback.ToString().ToLower() ); // 4
                     break;
                 case CallFlowFramework.Factories.TalkType.WaitForSilence:
@@ -192,17 +191,17 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
+                                                           EscapeString( factory.FileNameToRecord ), // 3
                                                            ( int )factory.SilenceDuration.TotalSeconds ); // 4
                     break;
-                case CallFlowFramework.Factories.TalkType.WaitForSilenceNoFile:
+                case CallFlowFramework.Factories.TalkType.WaitForSound:
                     // This type is emitted as CreateWaitForSound with the same argument layout as
                     // WaitForSilence, including FileNameToRecord.
                     generator_method_call = String.Format( "Talk.CreateWaitForSound( \"{0}\", {1}, {2}, \"{3}\", {4} );",
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
+                                                           EscapeString( factory.FileNameToRecord ), // 3
                                                            ( int )factory.SilenceDuration.TotalSeconds ); // 4
                     break;
                 case CallFlowFramework.Factories.TalkType.WaitForPrompt:
@@ -211,8 +210,8 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
-                                                           factory.PatternFileName, // 4
+                                                           EscapeString( factory.FileNameToRecord ), // 3
+                                                           EscapeString( factory.PatternFileName ), // 4
                                                            factory.FidelityThreshold ); // 5
                     break;
                 case CallFlowFramework.Factories.TalkType.WaitForPrompt2:
@@ -221,8 +220,8 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
-                                                           factory.PatternFileName, // 4
+                                                           EscapeString( factory.FileNameToRecord ), // 3
+                                                           EscapeString( factory.PatternFileName ), // 4
                                                            factory.FidelityThreshold ); // 5
                     break;
                 case CallFlowFramework.Factories.TalkType.WaitForPrompts:
@@ -233,8 +232,8 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
-                                                           String.Join( "\", \"", ( IEnumerable<string> )factory.PatternFileNames ), // 4
+                                                           EscapeString( factory.FileNameToRecord ), // 3
+                                                           String.Join( "\", \"", factory.PatternFileNames.ConvertAll( EscapeString ) ), // 4
                                                            factory.FidelityThreshold ); // 5
                     break;
                 case CallFlowFramework.Factories.TalkType.PESQMark:
@@ -244,16 +243,16 @@ namespace CodeGenerators.LoadRunner
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
-                                                           factory.PatternFileName ); // 4
+                                                           EscapeString( factory.FileNameToRecord ), // 3
+                                                           EscapeString( factory.PatternFileName ) ); // 4
                     break;
                 case CallFlowFramework.Factories.TalkType.CrossPESQMark:
                     generator_method_call = String.Format( "Talk.CreateCrossPESQMark( \"{0}\", {1}, {2}, \"{3}\", \"{4}\" );",
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
-                                                           factory.FileNameToRecord, // 3
-                                                           factory.PatternFileName ); // 4
+                                                           EscapeString( factory.FileNameToRecord ), // 3
+                                                           EscapeString( factory.PatternFileName ) ); // 4
                     break;
                 case CallFlowFramework.Factories.TalkType.Echo:
                     // Echo and RTTTest take only the name, context and timeout.
@@ -268,7 +267,6 @@ namespace CodeGenerators.LoadRunner
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds ); // 2
                     break;
-                case CallFlowFramework.Factories.TalkType.Noop:
                 default:
                     generator_method_call = "null; // not implemented yet";
                     break;
@@ -325,7 +323,7 @@ namespace CodeGenerators.LoadRunner
                                             factory.CallName, // 2
                                             ContextVariableName, // 3
                                             ( int )factory.Timeout.TotalSeconds, // 4
-                                            factory.WholeCallRecordFileNamePrefix ); // 5
+                                            EscapeString( factory.WholeCallRecordFileNamePrefix ) ); // 5
 
             AppendLine( indent_level, content, sb );
         }
@@ -335,10 +333,8 @@ namespace CodeGenerators.LoadRunner
                                                         StringBuilder sb )
         {
             string variable_name = GetVariableName( factory );
-            // The timeout is wrapped in TimeSpan.FromSeconds in the generated text, where the
-            // other steps pass a bare integer. The phone number and message are quoted without
-            // escaping.
-            string generator_method_call = "Sms {0} = new Sms( \"{1}\", \"{2}\", {3}, TimeSpan.FromSeconds( {4} ) );";
+            // The phone number and message are quoted without escaping.
+            string generator_method_call = "Sms {0} = new Sms( \"{1}\", \"{2}\", {3}, {4} );";
             string content = String.Format( generator_method_call,
                                             variable_name, // 0
                                             factory.RemoteNo,
@@ -406,7 +402,7 @@ namespace CodeGenerators.LoadRunner
                                             factory.CallName, // 1
                                             ContextVariableName, // 2
                                             ( int )factory.Timeout.TotalSeconds, // 3
-                                            factory.WholeCallRecordFileNamePrefix ); // 4
+                                            EscapeString( factory.WholeCallRecordFileNamePrefix ) ); // 4
 
             AppendLine( indent_level, content, sb );
         }

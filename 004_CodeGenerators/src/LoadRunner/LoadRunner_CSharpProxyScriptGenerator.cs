@@ -6,7 +6,7 @@ namespace CodeGenerators.LoadRunner
     /// Builds a LoadRunner script around CallFlowContextProxy and forwards log data and metrics to
     /// lr calls.
     /// </summary>
-    public class LoadRunner_CSharpProxyScriptGenerator : CSharpScriptGenerator
+    public class LoadRunner_CSharpProxyScriptGenerator : CSharpProxyScriptGenerator
     {
         #region Constructors
 
@@ -33,7 +33,7 @@ namespace CodeGenerators.LoadRunner
         {
             // Logging hooks are emitted straight after the declaration so they are attached before
             // any step runs.
-            var context_call = string.Format( "CallFlowContextProxy {0} = new CallFlowContextProxy( \"{1}\", lr.get_master_host_name() );", ContextVariableName, graph_file_name );
+            var context_call = string.Format( "CallFlowContextProxy {0} = new CallFlowContextProxy( \"{1}\", lr.get_master_host_name() );", ContextVariableName, EscapeString( graph_file_name ) );
             AppendLine( indent_level, context_call, sb );
             GenerateLoggingCode( indent_level, sb );
         }

@@ -33,7 +33,7 @@ namespace CodeGenerators.LoadRunner
         public override void GenerateContextDeclaration( int indent_level, string graph_file_name, StringBuilder sb )
         {
             // The context takes the master host name from LoadRunner, then gets its logging hooks.
-            var context_call = string.Format( "CallFlowContext {0} = new CallFlowContext( \"{1}\", lr.get_master_host_name() );", ContextVariableName, graph_file_name );
+            var context_call = string.Format( "CallFlowContext {0} = new CallFlowContext( \"{1}\", lr.get_master_host_name() );", ContextVariableName, EscapeString( graph_file_name ) );
             AppendLine( indent_level, context_call, sb );
             GenerateLoggingCode( indent_level, sb );
         }

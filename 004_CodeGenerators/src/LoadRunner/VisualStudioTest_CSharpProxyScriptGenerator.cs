@@ -7,7 +7,7 @@ namespace CodeGenerators.LoadRunner
     /// Test-tool variant that uses the proxy context with a null host and writes events to the
     /// console.
     /// </summary>
-    public class VisualStudioTest_CSharpProxyScriptGenerator : CSharpScriptGenerator
+    public class VisualStudioTest_CSharpProxyScriptGenerator : CSharpProxyScriptGenerator
     {
         #region Constructors
 
@@ -32,7 +32,7 @@ namespace CodeGenerators.LoadRunner
         public override void GenerateContextDeclaration( int indent_level, string graph_file_name, StringBuilder sb )
         {
             // Passes null for the host argument, since no lr object exists in this script.
-            var context_call = string.Format( "CallFlowContextProxy {0} = new CallFlowContextProxy( \"{1}\", null );", ContextVariableName, graph_file_name );
+            var context_call = string.Format( "CallFlowContextProxy {0} = new CallFlowContextProxy( \"{1}\", null );", ContextVariableName, EscapeString( graph_file_name ) );
             AppendLine( indent_level, context_call, sb );
             GenerateLoggingCode( indent_level, sb );
         }

@@ -32,7 +32,7 @@ namespace CodeGenerators.LoadRunner
         public override void GenerateContextDeclaration( int indent_level, string graph_file_name, StringBuilder sb )
         {
             // Logging hooks follow the declaration so they are attached before any step runs.
-            var context_call = string.Format( "CallFlowContext {0} = new CallFlowContext( \"{1}\", null );", ContextVariableName, graph_file_name );
+            var context_call = string.Format( "CallFlowContext {0} = new CallFlowContext( \"{1}\", null );", ContextVariableName, EscapeString( graph_file_name ) );
             AppendLine( indent_level, context_call, sb );
             GenerateLoggingCode( indent_level, sb );
         }

@@ -160,20 +160,22 @@ namespace RtpStack.Audio
             {
                 var codec = (AudioCodec)_rtpHeader.PayloadType;
                 // The first valid packet fixes the SSRC, and later packets from another source
-                // raise an exception.
+                // are dropped (an exception here would make the driver stop this receiver).
                 if (_SSRC != 0
                     && (_SSRC != _rtpHeader.SSRC))
                 {
-                    throw new Exception("RTP Packet with incorrect SSRC was received.");
+                    LogServices.Log.EnqueueWarningMessage("RTP Packet with incorrect SSRC was received.");
+                    return;
                 }
 
                 if (codec != AudioStartCondition.Codec
                     && codec != AudioCodec.RTPEvent
                     && codec != AudioCodec.ComfortNoise)
                 {
-                    throw new Exception(String.Format("Unexpected payload type: expected {0} received {1}",
+                    LogServices.Log.EnqueueWarningMessage(String.Format("Unexpected payload type: expected {0} received {1}",
                         AudioStartCondition.Codec,
                         codec));
+                    return;
                 }
 
                 bool isPacketSizeCorrect = false;

@@ -13,6 +13,8 @@ namespace RtpStack.Audio
         : SingleSocket_DrivenMediaTransmitter
     {
         private UInt16                 _packetSequenceNumber;
+        // Frames since the start in 32 bits, so the timestamp does not wrap with the sequence number.
+        private UInt32                 _packetCount;
         private Int64                  _lastPacketTime;
 
         private IMediaSourceMixer      _mixer;
@@ -65,7 +67,7 @@ namespace RtpStack.Audio
                 // Only the first packet of an event is flagged.
                 var isDTMF = codec == AudioCodec.RTPEvent && _dtmfDigitPackets == 0;
                 _rtpHeader.Prepare(_packetSequenceNumber,
-                             ((uint)_packetSequenceNumber - _dtmfDigitPackets) * (uint)_packetDataSize,
+                             (_packetCount - _dtmfDigitPackets) * (uint)_packetDataSize,
                              codec,
                              isDTMF);
 
@@ -86,9 +88,8 @@ namespace RtpStack.Audio
             Int64 curTicks = DateTime.Now.Ticks;
             if (_lastPacketTime == 0)
             {
-                // This subtracts milliseconds as raw ticks, so the first check sees almost no
-                // elapsed time.
-                _lastPacketTime = curTicks - _audioStartCondition.FrameSizeMs;
+                // One frame period back, so the first packet goes out at once.
+                _lastPacketTime = curTicks - _frameTimeTicks;
             }
 
             if (curTicks - _lastPacketTime >= _frameTimeTicks)
@@ -98,6 +99,7 @@ namespace RtpStack.Audio
                 skipped                 = (int)((curTicks - _lastPacketTime) / _frameTimeTicks) - 1;
                 SkippedPacketCount     += skipped;
                 _packetSequenceNumber  += (ushort)(skipped + 1);
+                _packetCount           += (uint)(skipped + 1);
                 _lastPacketTime        += (skipped + 1) * _frameTimeTicks;
 
                 var packetData = GetPacket();

@@ -121,7 +121,7 @@ namespace RtpStack.Audio
         /// </summary>
         void _addInstantSymbolToHist( int symbol_num )
         {
-            int firstBlockSymbol = _instantSymbolBuffer[(_bufferPos + 1) % _instantSymbolBuffer.Length];
+            int firstBlockSymbol = _instantSymbolBuffer[_bufferPos];
             if (firstBlockSymbol < 16)
                 _digitHistogram[firstBlockSymbol]--;
 

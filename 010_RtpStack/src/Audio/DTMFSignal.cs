@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using SoundFingerprinting.Audio;
 
 namespace RtpStack.Audio
 {

@@ -4,9 +4,7 @@ namespace SipStack.Core
 
 
     using SIPSorcery.SIP;
-    using SIPSorcery.SIP.App;
 
-    using SipStack.Utils;
 
     #endregion
 

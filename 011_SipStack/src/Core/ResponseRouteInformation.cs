@@ -25,7 +25,7 @@ namespace SipStack.Core
             // For TCP the server puts the response on the existing TCP connection.
 
             SIPViaHeader via_header = response.Header.Vias.TopViaHeader;
-            TransportType = via_header.Transport;
+            TransportType = (SipTransportType)via_header.Transport;
 
             // A Via with no port uses the transport's default port.
             if ( via_header.Port > 0 ) {
@@ -85,7 +85,6 @@ namespace SipStack.Core
 
             _extractDestinationUri( response, delivery_transport );
 
-            DestinationPort = 5060;
             Response = new SipPacket( response, null );
         }
     }

@@ -7,10 +7,9 @@ using NetworkingUtils.Dns;
 using NetworkingUtils.Dns.Rfc3263DnsResolve;
 
 using Logging;
-using Logging.LogServices;
+using static Logging.LogServices;
 
 using SipStack.Transport;
-using SipStack.PacketProcessing.Utils;
 
 using SIPSorcery.SIP;
 
@@ -140,7 +139,7 @@ namespace SipStack.Core
 
         #region Responses section
 
-        public void Reply_500_Server_Internal_Error(SIPRequest request, ISipTransport req_delivery_transport, string to_tag)
+        public void Reply_500_Server_Internal_Error(SIPRequest request, ISipTransport req_delivery_transport, string to_tag = null)
         {
             var resp = SIPTransport.GetResponse(request, SIPResponseStatusCodesEnum.InternalServerError, "Internal Server Error");
             resp.Header.Allow = _context.AllowedSipMethods.ToString();
@@ -151,7 +150,7 @@ namespace SipStack.Core
             this.SendResponse(resp, req_delivery_transport, request.URI.User);
         }
 
-        public void Reply_405_Method_Not_Allowed(SIPRequest request, ISipTransport req_delivery_transport, string to_tag)
+        public void Reply_405_Method_Not_Allowed(SIPRequest request, ISipTransport req_delivery_transport, string to_tag = null)
         {
             var resp = SIPTransport.GetResponse(request, SIPResponseStatusCodesEnum.MethodNotAllowed, "Method Not Allowed");
             resp.Header.Allow = _context.AllowedSipMethods.ToString();
@@ -160,7 +159,7 @@ namespace SipStack.Core
             this.SendResponse(resp, req_delivery_transport, request.URI.User);
         }
 
-        public void Reply_481_Call_Transaction_Does_Not_Exist(SIPRequest request, ISipTransport req_delivery_transport, string to_tag)
+        public void Reply_481_Call_Transaction_Does_Not_Exist(SIPRequest request, ISipTransport req_delivery_transport, string to_tag = null)
         {
             var resp = SIPTransport.GetResponse(request, SIPResponseStatusCodesEnum.CallLegTransactionDoesNotExist, "Call/Transaction Does Not Exist");
             resp.Header.Allow = _context.AllowedSipMethods.ToString();
@@ -187,7 +186,7 @@ namespace SipStack.Core
             this.SendResponse(resp, req_delivery_transport, request.URI.User);
         }
 
-        public void Reply_200_OK(SIPRequest request, ISipTransport req_delivery_transport, string to_tag)
+        public void Reply_200_OK(SIPRequest request, ISipTransport req_delivery_transport, string to_tag = null)
         {
             var resp = SIPTransport.GetResponse(request, SIPResponseStatusCodesEnum.Ok, "OK");
             resp.Header.Allow = _context.AllowedSipMethods.ToString();

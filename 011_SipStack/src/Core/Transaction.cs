@@ -6,7 +6,6 @@ using SipStack.Core.Transactions;
 using SipStack.Transport;
 using SipStack.Workflow;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 using System;
 using System.Net;
 

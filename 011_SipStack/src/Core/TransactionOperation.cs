@@ -22,7 +22,7 @@ namespace SipStack.Core
 
         public abstract TimeSpan Timeout { get; }
     
-        protected void RaiseInvocationTerminated(bool is_terminal, string reason)
+        protected void RaiseInvocationTerminated(bool is_terminal = false, string reason = "")
         {
             InvocationTerminated.Raise( this, new AsyncInvocationResultEventArgs( is_terminal, reason ) );
         }

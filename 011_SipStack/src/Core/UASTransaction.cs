@@ -1,4 +1,3 @@
-using BuildingBlocksForThreadedDesigns.Async;
 using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
 using SIPSorcery.SIP;

@@ -1,9 +1,8 @@
 using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
-using Logging.LogServices;
+using static Logging.LogServices;
 using SipStack.PacketModels;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 using System;
 
 namespace SipStack.Core
@@ -111,9 +110,9 @@ namespace SipStack.Core
             var route_info            = tran_ctx.BuildRequestRoutingInformation();
             var request               = new SIPRequest(method, route_info.RequestUri);
 
-            request.LocalSIPEndPoint  = new SIPEndPoint(this.Transport.EndpointType, this.Transport.LocalEndpoint);
+            request.LocalSIPEndPoint  = new SIPEndPoint((SIPProtocolsEnum)this.Transport.EndpointType, this.Transport.LocalEndpoint);
 
-            var contact               = new SIPEndPoint(this.Transport.EndpointType, this.Transport.InboundEndpoint);
+            var contact               = new SIPEndPoint((SIPProtocolsEnum)this.Transport.EndpointType, this.Transport.InboundEndpoint);
             var contact_header        = new SIPContactHeader(null, new SIPURI(SIPSchemesEnum.sip, contact));
             var from                  = new SIPFromHeader(tran_ctx.LocalDisplayName, tran_ctx.LocalUri, tran_ctx.LocalTag);
             var to                    = new SIPToHeader(null, tran_ctx.RemoteUri, tran_ctx.RemoteTag);
@@ -139,7 +138,7 @@ namespace SipStack.Core
                 return request;
         }
 
-        public override bool ProcessPacket(ISipPacket packet, SipStack.Transport.ISipTransport transport)
+        public override bool ProcessPacket(ISipPacket packet, global::SipStack.Transport.ISipTransport transport)
         {
             var ret = false;
 

@@ -127,7 +127,7 @@ namespace SipStack.Core
                         // A 401 or 407 with no digest challenge cannot be retried with
                         // credentials, so it ends as a plain failure. Otherwise the digest is
                         // stored for a retry.
-                        SIPAuthorisationDigest auth_challenge_digest = response.Header.AuthenticationHeader.SIPDigest;
+                        SIPAuthorisationDigest auth_challenge_digest = response.Header.AuthenticationHeader == null ? null : response.Header.AuthenticationHeader.SIPDigest;
                         if ( auth_challenge_digest == null ) {
                             final_status_desc += " [No WWW-Authenticate or Proxy-Authenticate Found]";
                             tx.SetState( UacTransactionState.CompletedUnsuccessfully_Other, final_status_desc );

@@ -10,6 +10,10 @@ namespace SipStack.Core
         CompletedSuccessfully,
         CompletedUnsuccessfully_AuthenticationChallenged,
         CompletedUnsuccessfully_Other,
-        Terminated
+        Terminated,
+
+        // The names the dialogs use for "no progress yet": the state a new transaction starts in.
+        NotSet = TryingOrCalling,
+        Created = TryingOrCalling
     }
 }

@@ -1,6 +1,5 @@
-using Logging.LogServices;
+using static Logging.LogServices;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 
 namespace SipStack.Core
 {

@@ -10,8 +10,9 @@ namespace SipStack.Core
 
     using SIPSorcery.SIP;
 
-    using SipStack.Transport;
-    using SipStack.Workflow;
+    using global::SipStack.Core.Dialogs;
+    using global::SipStack.Transport;
+    using global::SipStack.Workflow;
 
     #endregion
 

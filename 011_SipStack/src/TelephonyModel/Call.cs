@@ -8,7 +8,6 @@ using DomainModel;
 
 using SipStack.Core;
 using SipStack.Core.Dialogs;
-using SipStack.Core.Sdp;
 using SipStack.Core.Transactions;
 using SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
 
@@ -75,7 +74,7 @@ namespace SipStack.TelephonyModel {
         private void _handlePrimSessionModeChanged(Object sender, EventArgs e) {
             CallState oldState = this.State;
             if(this._primarySession.Mode == MediaStreamMode.sendrecv) {
-                this.State = CallState.Connected;
+                this.State = CallState.InCall;
             } else {
                 this.State = CallState.RemoteHold;
             }
@@ -140,16 +139,16 @@ namespace SipStack.TelephonyModel {
                     break;
                 case InviteSessionState.Established_Idle:
                     if(_primarySession.Mode == MediaStreamMode.sendrecv) {
-                        this.State = CallState.Connected;
+                        this.State = CallState.InCall;
                     } else {
                         this.State = CallState.RemoteHold;
                     }
                     break;
                 case InviteSessionState.Establishing_Inbound:
-                    this.State = CallState.Ringing;
+                    this.State = CallState.LocalNotAnswered;
                     break;
                 case InviteSessionState.Establishing_Outbound:
-                    this.State = CallState.Dialing;
+                    this.State = CallState.Ringing;
                     break;
                 case InviteSessionState.Terminated:
                     this.State = CallState.Ended;
@@ -228,14 +227,14 @@ namespace SipStack.TelephonyModel {
         }
 
         public void Run() {
-            // Captures the state before Run because Run may move the session on; the Ringing event
+            // Captures the state before Run because Run may move the session on; the LocalNotAnswered event
             // is raised here by hand since inbound calls never raise it otherwise.
             this._primarySession.DialogContext.UaCoreDispatcher.BeginInvoke(() => { // must provide this wrap since nothing else here is thread controlled to serial thread; necessary to proper error handling.
                 var oldState = this._primarySession.SessionState;
                 this._primarySession.Run();
                 if(oldState == InviteSessionState.Establishing_Inbound) {
                     // the event that would notify the above if (i.e. this._primarySession.SessionStateChanged) never gets raised for inbound calls
-                    this.State = CallState.Ringing;
+                    this.State = CallState.LocalNotAnswered;
                     // Raised without _eventLock, unlike the other raises, and always reports None
                     // as the old state.
                     this._stateChangedEvent.Raise(this, new StateChangeEventArgs<CallState>(CallState.None, this.State, "SIPInviteSessionState is Establishing_Inbound, Method: SipCall.Run()"));

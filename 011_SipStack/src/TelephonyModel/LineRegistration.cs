@@ -5,7 +5,6 @@ using BuildingBlocksForThreadedDesigns.Extensions;
 
 using SipStack.Core;
 using SipStack.Core.Dialogs;
-using SipStack.Core.TransactionOperations.Fixtures_RegistrationRelated;
 
 using DomainModel;
 

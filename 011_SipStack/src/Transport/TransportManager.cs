@@ -95,7 +95,7 @@ namespace SipStack.Transport
                             transport.Shutdown();
                             _unsubscribeFromTransport(transport);
 
-                            _lock.AcquireReaderLock(Timeout.Infinite);
+                            _lock.AcquireWriterLock(Timeout.Infinite);
                             try
                             {
                                 // Removes every key that maps to this transport, since one
@@ -106,7 +106,7 @@ namespace SipStack.Transport
                             }
                             finally
                             {
-                                _lock.ReleaseReaderLock();
+                                _lock.ReleaseWriterLock();
                             }
 
                         }
@@ -244,7 +244,7 @@ namespace SipStack.Transport
 
         public void RemoveTransportIfExists(IPEndPoint remote_ep)
         {
-            _lock.AcquireReaderLock(Timeout.Infinite);
+            _lock.AcquireWriterLock(Timeout.Infinite);
             try
             {
                 foreach (Dictionary<IPEndPoint, ISipTransport> hash in _transportMap.Values)
@@ -259,7 +259,7 @@ namespace SipStack.Transport
             }
             finally
             {
-                _lock.ReleaseReaderLock();
+                _lock.ReleaseWriterLock();
             }
         }
 

@@ -159,9 +159,10 @@ namespace SipStack.Transport
                 // parsed as signalling.
                 if (!_stunAgent.ProcessPacketAsRequired(actual_buffer, remote_ep as IPEndPoint))
                 {
-                    // Create returns null on parse failure, so handlers can get a null packet.
+                    // Create returns null on parse failure; such a datagram is dropped here.
                     var packet = SipPacketFactory.Create(actual_buffer, (IPEndPoint)remote_ep);
 
+                    if (packet != null)
                     _uaCoreDispatcher.BeginInvoke(() =>
                     {
                         PacketReceived.Raise(this, new RefEventArgs<ISipPacket>(packet));

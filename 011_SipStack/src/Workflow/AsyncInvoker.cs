@@ -48,7 +48,7 @@ namespace SipStack.Workflow
             {
                 // Undo the schedule and subscription so a later timeout or termination cannot act
                 // on an invoker already marked Terminated.
-                _timer.Unschedule(this);
+                _timer.Unschedule(this, false);
                 _invokable.InvocationTerminated -= _handleInvocableTerminated;
 
                 Logging.LogServices.Log.EnqueueErrorMessage("Invocable \"{0}\" raised an exception unpon invocation: {1}", _invokable.Name, ex);
@@ -168,7 +168,7 @@ namespace SipStack.Workflow
             if (_state == AsyncInvocationState.Executing)
             {
                 _state = AsyncInvocationState.Terminated;
-                _timer.Unschedule(this);
+                _timer.Unschedule(this, false);
                 _invokable.InvocationTerminated -= _handleInvocableTerminated;
                 _terminationStatus = AsyncInvokerTerminationStatus.Aborted;
                 _fireStateChange(new AsyncInvokerStateChangeEventArgs(AsyncInvocationState.Executing, AsyncInvocationState.Terminated, "Aborted"));

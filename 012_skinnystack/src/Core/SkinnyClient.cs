@@ -135,7 +135,7 @@ namespace skinny_stack.Core
       }
       else
       {
-        _pending_outbound_call = new SkinnyCall(this, target_number);
+        _pending_outbound_call = new SkinnyCall(this, DeviceID, target_number);
         result = _pending_outbound_call;
       }
       return result;
@@ -145,7 +145,7 @@ namespace skinny_stack.Core
     {
       if(_transport != null)
       {
-        _transport.BeginSendPacket(packet);
+        _transport.BeginSendPacket(packet, null);
       }
     }
 
@@ -189,7 +189,7 @@ namespace skinny_stack.Core
       {
         _transport = null;
         RegState = RegistrationState.Failed;
-        ClientContext.Timer.Unschedule(_keep_aliver);
+        ClientContext.Timer.Unschedule(_keep_aliver, false);
         _ClearCalls();
       }
     }
@@ -451,7 +451,7 @@ namespace skinny_stack.Core
     {
       if(_transport != null)
       {
-        _transport.BeginSendPacket(new SkinnyPacket_KeepAlive());
+        _transport.BeginSendPacket(new SkinnyPacket_KeepAlive(), null);
         _lastKeepAliveMessageTime = DateTime.Now;
       }
     }
@@ -502,7 +502,7 @@ namespace skinny_stack.Core
       DeviceID = device_id;
       DeviceType = device_type;
       _uccm_address = call_manager_address;
-      _keep_aliver = new RelayTimeoutable(_SendKeepAlive, null);
+      _keep_aliver = new RelayTimeoutable(_SendKeepAlive, null, false);
       _calls = new Dictionary<int, SkinnyCall>();
       _pending_outbound_call = null;
     }

@@ -27,6 +27,8 @@ namespace skinny_stack.PacketModels
           // raw ID.
           var packet_type = (SkinnyPacketType)(System.Enum.IsDefined(typeof(SkinnyPacketType), packet_id) ?
             packet_id : 0xFFFF);
+          try
+          {
           switch(packet_type)
           {
             case SkinnyPacketType.RegisterAckMessage:
@@ -72,9 +74,13 @@ namespace skinny_stack.PacketModels
               result = new SkinnyPacket_Unknown(packet_id);
               break;
           }
-          // The read position always jumps to the message end, so a parser that reads too little
-          // or too much cannot shift the next packet.
+          }
+          finally
+          {
+          // The read position always jumps to the message end, also when a parser throws, so a
+          // parser that reads too little or too much cannot shift the next packet.
           data.ReadPos = message_end;
+          }
         }
         else
         {

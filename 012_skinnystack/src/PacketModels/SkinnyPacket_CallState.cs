@@ -80,11 +80,11 @@ namespace skinny_stack.PacketModels
             this.LineInstance = ReadInt32(data);
             this.CallID = ReadInt32(data);
             int visibility = ReadInt32(data);
-            // An unknown visibility value maps to Default.
-            this.Visibility = (SkinnyCallVisibility)(Enum.IsDefined(typeof(SkinnyCallVisibility), visibility) ? visibility : (int)SkinnyCallVisibility.Default);
+            // An unknown visibility value maps to DEFAULT.
+            this.Visibility = (SkinnyCallVisibility)(Enum.IsDefined(typeof(SkinnyCallVisibility), visibility) ? visibility : (int)SkinnyCallVisibility.DEFAULT);
             int priority = ReadInt32(data);
-            // An unknown priority value maps to Lowest.
-            this.Priority = (SkinnyCallPriority)(Enum.IsDefined(typeof(SkinnyCallPriority), priority) ? priority : (int)SkinnyCallPriority.Lowest);
+            // An unknown priority value maps to NORMAL, the lowest.
+            this.Priority = (SkinnyCallPriority)(Enum.IsDefined(typeof(SkinnyCallPriority), priority) ? priority : (int)SkinnyCallPriority.NORMAL);
             this.Unknown = ReadInt32(data);
         }
 

@@ -68,7 +68,7 @@ namespace skinny_stack.PacketModels
         {
             // The field order must match ParsePacket. The chain returns false at the first failed
             // write.
-            return Write(dst, this.CalledPartyNumber, 4)
+            return Write(dst, this.CalledPartyNumber, 24)
                 && Write(dst, this.LineInstance)
                 && Write(dst, this.CallID);
         }

@@ -96,9 +96,8 @@ namespace skinny_stack.PacketModels
         protected override void ParsePacket(ByteBuffer data, int message_end_offset)
         {
             int msg_len = message_end_offset - data.ReadPos;
-            // Needs more than 32 bytes: 12 for the integers and 4 × 4 for the strings give 28, and
-            // the check asks for more than that.
-            if (msg_len <= 32)
+            // Needs 28 bytes: 12 for the integers and 4 × 4 for the strings.
+            if (msg_len < 28)
                 throw new Exception("Invalid DynCallInfoMessage content length: " + msg_len.ToString());
 
             this.LineInstance = ReadInt32(data);

@@ -33,8 +33,8 @@ namespace skinny_stack.PacketModels
         protected override void ParsePacket(ByteBuffer data, int message_end_offset)
         {
             int msg_len = message_end_offset - data.ReadPos;
-            // Needs more than 4 bytes left, even though only 4 are read.
-            if (msg_len <= 4)
+            // Needs the 4 bytes that are read.
+            if (msg_len < 4)
                 throw new Exception("Invalid IpPort content length: " + msg_len.ToString());
 
             // NetworkToHostOrder swaps the bytes of the 32-bit value, and the cast keeps its low

@@ -32,8 +32,8 @@ namespace skinny_stack.PacketModels
         protected override void ParsePacket(ByteBuffer data, int message_end_offset)
         {
             int msg_len = message_end_offset - data.ReadPos;
-            // Requires more than 4 bytes left, although only the 4-byte line number is read.
-            if (msg_len <= 4)
+            // Requires the 4-byte line number that is read.
+            if (msg_len < 4)
                 throw new Exception("Invalid LineStatReq content length: " + msg_len.ToString());
 
             this.LineNumber = ReadInt32(data);

@@ -75,8 +75,8 @@ namespace skinny_stack.PacketModels
             this.PassThruPartyID = ReadInt32(data);
             this.MsPerPacket = ReadInt32(data);
             int payload_code = ReadInt32(data);
-            // An undefined payload code maps to G711_Ulaw_64k.
-            this.PayloadCode = (SkinnyPayload.PayloadCode)(Enum.IsDefined(typeof(SkinnyPayload.PayloadCode), payload_code) ? payload_code : (int)SkinnyPayload.PayloadCode.G711_Ulaw_64k);
+            // An undefined payload code maps to G711_u_64k.
+            this.PayloadCode = (SkinnyPayload.PayloadCode)(Enum.IsDefined(typeof(SkinnyPayload.PayloadCode), payload_code) ? payload_code : (int)SkinnyPayload.PayloadCode.G711_u_64k);
             // Only the value 1 counts as true. Any other value, including 2, reads as false.
             this.EchoCancel = (1 == ReadInt32(data));
             this.G723BitRate = ReadInt32(data);

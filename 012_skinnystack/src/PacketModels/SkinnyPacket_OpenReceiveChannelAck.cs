@@ -73,8 +73,8 @@ namespace skinny_stack.PacketModels
                 throw new Exception("Invalid OpenReceiveChannelAck content length: " + msg_len.ToString());
 
             int status = ReadInt32(data);
-            // An undefined status maps to Failed, so an odd value is never taken as success.
-            this.Status = (SkinnyMediaStatus)(Enum.IsDefined(typeof(SkinnyMediaStatus), status) ? status : (int)SkinnyMediaStatus.Failed);
+            // An undefined status maps to Unknown, so an odd value is never taken as success.
+            this.Status = (SkinnyMediaStatus)(Enum.IsDefined(typeof(SkinnyMediaStatus), status) ? status : (int)SkinnyMediaStatus.Unknown);
             this.Address = ReadIPAddress(data);
             this.Port = ReadInt32(data);
             this.PassThruPartyID = ReadInt32(data);

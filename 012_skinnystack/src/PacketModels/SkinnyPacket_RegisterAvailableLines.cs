@@ -36,8 +36,8 @@ namespace skinny_stack.PacketModels
         protected override void ParsePacket(ByteBuffer data, int message_end_offset)
         {
             int msg_len = message_end_offset - data.ReadPos;
-            // More than 4 bytes are required before the single 4-byte read.
-            if(msg_len <= 4)
+            // 4 bytes are required for the single 4-byte read.
+            if(msg_len < 4)
                 throw new Exception("Invalid RegisterAvailableLines content length: " + msg_len.ToString());
 
             int line_count = ReadInt32(data);

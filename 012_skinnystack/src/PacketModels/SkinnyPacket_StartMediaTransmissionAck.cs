@@ -92,9 +92,6 @@ namespace skinny_stack.PacketModels
             if (msg_len < 24)
                 throw new Exception("Invalid StartMediaTransmissionAck content length: " + msg_len.ToString());
 
-            // The first 32-bit field is read and discarded, so CallIdentifier comes from the
-            // second field.
-            ReadInt32(data);
             this.CallIdentifier = ReadInt32(data);
             this.PassThruPartyID = ReadInt32(data);
             this.CallIdentifier2 = ReadInt32(data);
@@ -107,8 +104,7 @@ namespace skinny_stack.PacketModels
 
         protected override bool WritePacketFields(ByteBuffer dst)
         {
-            // Writing starts at CallIdentifier, and nothing is written for the value that parsing
-            // discards.
+            // The order mirrors ParsePacket.
             return Write(dst, this.CallIdentifier)
                 && Write(dst, this.PassThruPartyID)
                 && Write(dst, this.CallIdentifier2)

@@ -39,13 +39,13 @@ namespace skinny_stack.PacketModels
         {
             switch (codec)
             {
-                case AudioCodec.A:
+                case AudioCodec.G711a:
                     if (8000 == sampling_rate)
                     {
                         return new SkinnyPayload(SkinnyPayload.PayloadCode.G711_A_64k);
                     }
                     break;
-                case AudioCodec.U:
+                case AudioCodec.G711u:
                     if (8000 == sampling_rate)
                     {
                         return new SkinnyPayload(SkinnyPayload.PayloadCode.G711_u_64k);
@@ -80,10 +80,10 @@ namespace skinny_stack.PacketModels
             switch (code)
             {
                 case SkinnyPayload.PayloadCode.G711_A_64k:
-                    codec = AudioCodec.A;
+                    codec = AudioCodec.G711a;
                     break;
                 case SkinnyPayload.PayloadCode.G711_u_64k:
-                    codec = AudioCodec.U;
+                    codec = AudioCodec.G711u;
                     break;
                 case SkinnyPayload.PayloadCode.G722_64k:
                     codec = AudioCodec.G722;

@@ -34,11 +34,12 @@ namespace skinny_stack.TelephonyModel
         
         // If _numberToDial == null means that SccpLocalUser sent us the 
         // packet which initiated this call
-        internal SkinnyCall(ISkinnyCallContext context, string number_to_dial)
+        internal SkinnyCall(ISkinnyCallContext context, string local_device_id, string number_to_dial)
         {
             // Outbound form: line instance and call id stay zero until UpdateRequisites supplies
             // the real ones from the server.
             _context = context;
+            _localDeviceId = local_device_id;
             _lineInstance = 0;
             _callId = 0; 
             _numberToDial = number_to_dial;
@@ -137,7 +138,8 @@ namespace skinny_stack.TelephonyModel
 
         public string LocalLineId
         {
-            // Returns the device id given at construction, not the value stored by SetLocalLineId.
+            // Returns the device id given at construction, which is the line configuration id that
+            // 002 routes calls by, not the value stored by SetLocalLineId.
             get { return _localDeviceId; }
         }
         
@@ -253,7 +255,9 @@ namespace skinny_stack.TelephonyModel
                             break;
         
                         case SkinnyCallState.RingOut: 
-                            State = CallState.AlertingOutbound;
+                            // Outbound ringing is raised as Ringing, which MakeCall and
+                            // WaitForAnswer wait for.
+                            State = CallState.Ringing;
                             break;
                         
                         case SkinnyCallState.RingIn: 

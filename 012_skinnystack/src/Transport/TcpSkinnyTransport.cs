@@ -177,6 +177,12 @@ namespace skinny_stack.Transport
                     LogServices.Log.EnqueueErrorMessage("Exception in TcpSkinnyTransport TouchReadBuffer. " + exc.Message + " " + exc.StackTrace);
                 }
             }
+            else
+            {
+                // A socket reported readable with nothing to read was closed by the call manager;
+                // the noted error makes the manager's poll loop remove this transport.
+                _lastException = new SocketException((int)SocketError.ConnectionReset);
+            }
         }
         
         public Socket GetSocket()

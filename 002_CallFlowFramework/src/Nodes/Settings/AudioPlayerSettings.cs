@@ -3,10 +3,8 @@ namespace CallFlowFramework.Nodes.Settings
   using System;
 
   using RtpStack.Audio;
+  using RTPAudio = RtpStack.Audio.RTPAudio;
 
-  using DomainModel.Entities;
-
-  using CallFlowFramework.Descriptors;
   using CallFlowFramework.Factories;
 
   /// <summary>
@@ -17,7 +15,7 @@ namespace CallFlowFramework.Nodes.Settings
   {
     public override RTPAudio.JitterBufferType JitterBufferType
     {
-      get { return RTPAudio.JitterBufferType.Recording; }
+      get { return RTPAudio.JitterBufferType.SimpleWithZeroFilling; }
     }
 
     public override CallFlowFramework.Factories.TalkType TalkType

@@ -3,10 +3,8 @@ namespace CallFlowFramework.Nodes.Settings
   using System;
 
   using RtpStack.Audio;
+  using RTPAudio = RtpStack.Audio.RTPAudio;
 
-  using DomainModel.Entities;
-
-  using CallFlowFramework.Descriptors;
   using CallFlowFramework.Factories;
 
   /// <summary>
@@ -17,8 +15,8 @@ namespace CallFlowFramework.Nodes.Settings
   {
     public override RTPAudio.JitterBufferType JitterBufferType
     {
-      // Uses the recording jitter buffer, unlike the sender.
-      get { return RTPAudio.JitterBufferType.Recording; }
+      // Uses the gap-filling jitter buffer for recording, unlike the sender.
+      get { return RTPAudio.JitterBufferType.SimpleWithZeroFilling; }
     }
 
     public override CallFlowFramework.Factories.TalkType TalkType

@@ -1,5 +1,6 @@
 using System;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 
 namespace CallFlowFramework.Nodes.Settings
 {
@@ -46,7 +47,7 @@ namespace CallFlowFramework.Nodes.Settings
         {
             get
             {
-                return RTPAudio.JitterBufferType.Talking;
+                return RTPAudio.JitterBufferType.AlmostReal;
             }
         }
         public override CallFlowFramework.Factories.TalkType TalkType

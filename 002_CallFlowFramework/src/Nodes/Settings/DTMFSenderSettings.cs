@@ -3,10 +3,8 @@ namespace CallFlowFramework.Nodes.Settings
   using System;
 
   using RtpStack.Audio;
+  using RTPAudio = RtpStack.Audio.RTPAudio;
 
-  using DomainModel.Entities;
-
-  using CallFlowFramework.Descriptors;
   using CallFlowFramework.Factories;
 
   /// <summary>
@@ -17,8 +15,8 @@ namespace CallFlowFramework.Nodes.Settings
   {
     public override RTPAudio.JitterBufferType JitterBufferType
     {
-      // Uses the processing jitter buffer, unlike the detector and player, which use recording.
-      get { return RTPAudio.JitterBufferType.Processing; }
+      // Uses the transmitter-node jitter buffer, unlike the detector and player, which use the gap-filling one.
+      get { return RTPAudio.JitterBufferType.NullForTransmitterNodes; }
     }
 
     public override CallFlowFramework.Factories.TalkType TalkType

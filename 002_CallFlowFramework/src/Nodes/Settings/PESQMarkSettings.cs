@@ -1,6 +1,7 @@
 using System;
 using CallFlowFramework.Factories;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 
 namespace CallFlowFramework.Nodes.Settings
 {
@@ -13,7 +14,7 @@ namespace CallFlowFramework.Nodes.Settings
     {
         public override CallFlowFramework.Factories.TalkType TalkType { get { return CallFlowFramework.Factories.TalkType.PESQMark; } }
         public override bool TreatTimeoutAsError { get { return false; } }
-        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.Test; } }
+        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.AlmostReal; } }
 
         public string FileNameToRecord { get; private set; }
         public string EtalonFileName { get; private set; }

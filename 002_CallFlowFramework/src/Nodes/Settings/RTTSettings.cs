@@ -1,6 +1,7 @@
 using System;
 using CallFlowFramework.Factories;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 
 namespace CallFlowFramework.Nodes.Settings
 {

@@ -1,5 +1,6 @@
 using System;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 using CallFlowFramework.Factories;
 
 namespace CallFlowFramework.Nodes.Settings

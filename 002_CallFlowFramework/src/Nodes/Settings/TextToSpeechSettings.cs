@@ -1,6 +1,7 @@
 using System;
 using CallFlowFramework.Factories;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 
 namespace CallFlowFramework.Nodes.Settings
 {
@@ -13,7 +14,7 @@ namespace CallFlowFramework.Nodes.Settings
     {
         public override CallFlowFramework.Factories.TalkType TalkType { get { return CallFlowFramework.Factories.TalkType.TextToSpeech; } }
         public override bool TreatTimeoutAsError { get { return true; } }
-        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.Adaptive; } }
+        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.AlmostReal; } }
 
         public string Text { get; private set; }
         public string VoiceName { get; private set; }

@@ -1,11 +1,12 @@
 using System;
 using CallFlowFramework.Factories;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 
 namespace CallFlowFramework.Nodes.Settings
 {
     /// <summary>
-    /// Settings for the second prompt-waiting talk; a timeout counts as an error and the test
+    /// Settings for the second prompt-waiting talk; a timeout counts as an error and the almost-real
     /// jitter buffer is used.
     /// </summary>
     [Serializable]
@@ -13,7 +14,7 @@ namespace CallFlowFramework.Nodes.Settings
     {
         public override CallFlowFramework.Factories.TalkType TalkType { get { return CallFlowFramework.Factories.TalkType.WaitForPrompt2; } }
         public override bool TreatTimeoutAsError { get { return true; } }
-        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.Test; } }
+        public override RTPAudio.JitterBufferType JitterBufferType { get { return RTPAudio.JitterBufferType.AlmostReal; } }
 
         public string FileNameToRecord { get; private set; }
         public string PatternFileName { get; private set; }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using RtpStack.Audio;
+using RTPAudio = RtpStack.Audio.RTPAudio;
 
 namespace CallFlowFramework.Nodes.Settings
 {
@@ -43,7 +44,7 @@ namespace CallFlowFramework.Nodes.Settings
         {
             get
             {
-                return RTPAudio.JitterBufferType.Talking;
+                return RTPAudio.JitterBufferType.AlmostReal;
             }
         }
         public override CallFlowFramework.Factories.TalkType TalkType

@@ -128,6 +128,35 @@ namespace MideZa.VelteRel
         #region Package Members
 
         /// <summary>
+        /// Called by the shell once the package is sited: registers the .brivevio editor factory,
+        /// adds the menu command declared in VelteRel.vsct and checks the projects of every
+        /// solution that opens.
+        /// </summary>
+        protected override void Initialize()
+        {
+            base.Initialize();
+
+            RegisterEditorFactory(new EditorFactory(this));
+
+            OleMenuCommandService mcs = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
+            if (null != mcs)
+            {
+                CommandID menuCommandID = new CommandID(GuidList.guidVelteRelCmdSet, (int)PkgCmdIDList.cmdidAddCallFlowGraph);
+                MenuCommand menuItem = new MenuCommand(_menuItemCallback, menuCommandID);
+                mcs.AddCommand(menuItem);
+            }
+
+            // Kept in a field: the handler is dropped once the events object is collected.
+            _solutionEvents = ((EnvDTE.DTE)GetService(typeof(EnvDTE.DTE))).Events.SolutionEvents;
+            _solutionEvents.Opened += _solutionOpened;
+
+            // The package auto-loads when a solution exists, so that solution is already open.
+            _solutionOpened();
+        }
+
+        private EnvDTE.SolutionEvents _solutionEvents;
+
+        /// <summary>
         /// Returns the selected project, or the project containing the selected item. Returns null
         /// when nothing usable is selected or any step fails. For a multi-selection only the
         /// hierarchy and item id are used.
@@ -286,8 +315,8 @@ namespace MideZa.VelteRel
                 }
                 catch (Exception)
                 {
-                    System.Windows.MessageBox.Show("",
-                        "Directory CallFlowGraphs already exists in the project!", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    System.Windows.MessageBox.Show("Directory CallFlowGraphs already exists in the project!",
+                        "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             else

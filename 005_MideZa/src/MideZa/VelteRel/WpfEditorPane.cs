@@ -250,7 +250,7 @@ namespace MideZa.VelteRel
             ErrorHandler.ThrowOnFailure(hr);
 
             // Finally notify the document changed
-            hr = pRDT.NotifyDocumentChanged(uint32_DocCookie, (uint)_VSRDTATTRIB.RDTA_DocDataReloaded);
+            hr = pRDT.NotifyDocumentChanged(uint32_DocCookie, (uint)__VSRDTATTRIB.RDTA_DocDataReloaded);
             // Unlock the document in the running document table
             pRDT.UnlockDocument((int)_VSRDTFLAGS.RDT_ReadLock, uint32_DocCookie);
 
@@ -333,9 +333,9 @@ namespace MideZa.VelteRel
 
             List<String> errors = new List<string>();
 
-            // Validate fills errors by reference; the script is written only when it reports no
+            // Validate hands back the errors; the script is written only when it reports no
             // errors, otherwise every error is shown on its own line.
-            if(graph_vm.Validate(ref errors))
+            if(graph_vm.Validate(out errors))
             {
                 _generateScriptAction(graph_vm.GetGraph());
 
@@ -535,7 +535,7 @@ namespace MideZa.VelteRel
                 }
                 catch (Exception)
                 {
-                    MessageBox.Show("", "Directory CallFlowGraphs already exists in the project!", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    MessageBox.Show("Directory CallFlowGraphs already exists in the project!", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 }
             }
             else
@@ -581,29 +581,24 @@ namespace MideZa.VelteRel
         // ------------------------------------------------------------------------------------------
         #region SaveFile / NotifyDocChanged / _getResourceString
 
+        /// <summary>
+        /// A failed write throws on to Save, which reports it and leaves the document dirty.
+        /// </summary>
         private void SaveFile(string file_name)
         {
-            try
+            if (!File.Exists(file_name))
             {
-                if (!File.Exists(file_name))
+                // The file is created empty first so Save to a new path has a target; the XML
+                // save then replaces its contents.
+                using (File.Create(file_name))
                 {
-                    // The file is created empty first so Save to a new path has a target; the XML
-                    // save then replaces its contents.
-                    using (File.Create(file_name))
-                    {
-                    }
                 }
-
-                CallFlowGraph graph = _editorViewModel.GetGraph();
-
-                XElement xml = graph.Serialize();
-                xml.Save(file_name);
-
             }
-            catch (Exception err)
-            {
-                MessageBox.Show(err.ToString());
-            }
+
+            CallFlowGraph graph = _editorViewModel.GetGraph();
+
+            XElement xml = graph.Serialize();
+            xml.Save(file_name);
         }
         void _editorViewModel_Modified(object sender, EventArgs e)
         {
@@ -647,7 +642,7 @@ namespace MideZa.VelteRel
             // Finally notify the document changed
             hr = pRDT.NotifyDocumentChanged(
                 uint32_DocCookie,
-                (uint)_VSRDTATTRIB.RDTA_DocDataReloaded);
+                (uint)__VSRDTATTRIB.RDTA_DocDataReloaded);
 
             // Unlock the document in the running document table
             pRDT.UnlockDocument((int)_VSRDTFLAGS.RDT_ReadLock, uint32_DocCookie);
@@ -791,6 +786,11 @@ namespace MideZa.VelteRel
             // Held true for the whole save so SaveCompleted answers S_FALSE until the finally
             // block runs.
             _noScribbleMode = true;
+            // A null name saves to the current file.
+            if (file_name == null)
+            {
+                file_name = _fileName;
+            }
             try
             {
                 // If the save is an explicit save of all dirty docs '(SaveAs will have null here)' then we must suspend until we are done.

@@ -391,10 +391,9 @@ namespace RtpStack.Audio.MediaSinks
             {
                 _getetalonMaxPos();
 
+                _etalonLvlSmall = 0;
                 for (int i = _maxEtalonPos; i < _maxEtalonPos + _preliminarySearchFragmentLen; i++)
                 {
-                    // This accumulates onto whatever value the field already holds. It starts at 0
-                    // only on the first call.
                     _etalonLvlSmall += _etalon[i] * _etalon[i];
                 }
                 _etalonLvlSmall = Math.Sqrt(_etalonLvlSmall / _preliminarySearchFragmentLen);

@@ -205,11 +205,18 @@ namespace RtpStack.Audio.MediaSinks
 
         public override void Close()
         {
+            // A score is made only when detection was started.
+            if (!IsStarted)
+            {
+                base.Close();
+                return;
+            }
+
             //Выделяем из буфера фрагмент в позиции максимума ВКФ
             short[] pesqsample = new short[_etalon.Length];
-            // Needs _maxCorrPos + etalon length within the buffer. If no peak was found,
-            // _maxCorrPos stays 0 and the buffer start is scored.
-            Array.Copy(_buffer, _maxCorrPos, pesqsample, 0, _etalon.Length);
+            // If no peak was found, _maxCorrPos stays 0 and the buffer start is scored. A peak
+            // closer to the buffer end than the etalon length leaves the rest silent.
+            Array.Copy(_buffer, _maxCorrPos, pesqsample, 0, Math.Min(_etalon.Length, _buffer.Length - _maxCorrPos));
 
             //Оценка MOS
             PesqMos = _pesq.GetPesqMos(_etalon, pesqsample);

@@ -289,6 +289,7 @@ namespace RtpStack.Audio.MediaSinks
             if (!_correlWholePattern)
             {
                 _getPatternMaxPos();
+                _patternLvlSmall = 0;
                 for (int i = _maxPatternPos; i < _maxPatternPos + _preliminarySearchFragmentLen; i++)
                 {
                     _patternLvlSmall += _pattern[i] * _pattern[i];

@@ -1,6 +1,5 @@
 using BuildingBlocksForThreadedDesigns;
 using RtpStack.Audio.MediaSource;
-using RtpStack.Rtp.Rtcp;
 
 namespace RtpStack.Audio.MediaSinks
 {

@@ -42,6 +42,8 @@ namespace RtpStack.Audio.MediaSource
 			}
 			_symbolNum = (_symbolNum + 1) % DTMFSignal.DTMFSymbols.Length;
 			_changeSymbol = false;
+			// The new tone goes out from this packet on, so the stamp above is its send time.
+			_pos = 0;
 		}
 		
 		/// <summary>
@@ -95,13 +97,12 @@ namespace RtpStack.Audio.MediaSource
 			AudioCodec codec = AudioStartCondition.Codec;
 			if (codec == AudioCodec.G729)
 			{
-				// For G729 the tone is generated at eight times the packet length, as the silence
-				// source does.
-				_sourceDataLenFor1sec = PacketDataLen * 8;
+				// For G729 the tone fills the whole buffer at eight samples per coded byte.
+				_sourceDataLenFor1sec = data_len * 8;
 			}
 			else
 			{
-				_sourceDataLenFor1sec = PacketDataLen;
+				_sourceDataLenFor1sec = data_len;
 			}
 			// Only a sink already joined at start is subscribed. One attached later never triggers
 			// symbol changes.

@@ -67,9 +67,9 @@ namespace RtpStack.Audio.MediaSource
 		public override void Skip(int packets_count)
 		{
 			_pos += PacketDataLen * packets_count;
-			// The final whole packet counts as the end. Without stopping, the position is parked
-			// on it, so that packet repeats from then on.
-			if (_pos >= (_data.Length / PacketDataLen) * PacketDataLen - PacketDataLen)
+			// The end is reached once the final whole packet has been sent. Without stopping, the
+			// position is parked on it, so that packet repeats from then on.
+			if (_pos >= (_data.Length / PacketDataLen) * PacketDataLen)
 			{
 				if (_stopOnTextEnd)
 				{

@@ -1,7 +1,7 @@
 using System.Linq;
 using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
-using Logging.LogServices;
+using static Logging.LogServices;
 using SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
 using SipStack.PacketModels;
 using global::SipStack.Core.Transactions;
@@ -11,7 +11,6 @@ using SIPSorcery.SIP;
 using SipStack.Transport;
 using System;
 using System.Collections.Generic;
-using SIPSorcery.Sys;
 
 namespace SipStack.Core.Dialogs
 {
@@ -172,11 +171,11 @@ namespace SipStack.Core.Dialogs
                         this.Context.ChangeDialogState(DialogState.Early, e.Reason);
                         break;
                     case UacTransactionState.CompletedUnsuccessfully_Other:
-                        // If there is no final response, a 2xx, or an earlier provisional
-                        // response, the far end may hold a session or early dialog, so it is torn
-                        // down through CANCEL or BYE. A final 3xx with no provisional response
+                        // If there is no final response, or a 2xx, the far end may hold a
+                        // session or early dialog, so it is torn down through CANCEL or BYE. A
+                        // final 4xx-6xx ends the INVITE and any early dialog with it. A final 3xx
                         // matches neither branch, and the state stays as it is.
-                        if (this._invite.FinalResponse == null || this._invite.FinalResponse.StatusCode < 300 || this._invite.ProvisionalResponse != null)
+                        if (this._invite.FinalResponse == null || this._invite.FinalResponse.StatusCode < 300)
                         {
                             this.ChangeState(InviteSessionState.CancelOrByePending, e.Reason);
                         }
@@ -272,7 +271,7 @@ namespace SipStack.Core.Dialogs
                         break;
                     
                     case UasTransactionState_Invite.Confirmed_Error:
-                        this.ChangeState(InviteSessionState.ByePending, e.Reason);
+                        this.ChangeState(InviteSessionState.Terminated, e.Reason);
                         break;
 
                     case UasTransactionState_Invite.Confirmed_NoAck:
@@ -307,7 +306,7 @@ namespace SipStack.Core.Dialogs
 
                     // A CANCEL is sent only before the transaction has answered. Later, the flag
                     // makes Confirmed_Success lead to ByePending.
-                    if (this._invite.State == UasTransactionState_Invite.Initial)
+                    if (this._invite.State == UasTransactionState_Invite.Proceeding)
                     {
                         this._invite.Cancel();
                     }
@@ -436,7 +435,7 @@ namespace SipStack.Core.Dialogs
                     if (this._cancel != null)
                     {
                         this._cancel.StateChanged -= this._handleCancelProgress;
-                        this.Context.DialogContext.Timer.Unschedule(this._64_times_T1_timer);
+                        this.Context.DialogContext.Timer.Unschedule(this._64_times_T1_timer, false);
                     }
 
 
@@ -615,6 +614,12 @@ namespace SipStack.Core.Dialogs
                 switch (e.NewState)
                 {
                     case UasTransactionState_Invite.Confirmed_Success:
+                        // The answered direction becomes the session's mode, so a hold by the peer
+                        // is reported.
+                        if (this._invite.OfferAnswerNegotiationResult != null)
+                        {
+                            this.Context.Mode = this._invite.OfferAnswerNegotiationResult.AudioStreamMode;
+                        }
                         if (this._isCancelPending == false)
                         {
                             this.ChangeState(InviteSessionState.Established_Idle, "Target Refresh Succeeded");
@@ -651,7 +656,9 @@ namespace SipStack.Core.Dialogs
                 }
 
                 this._invite = new Invite_UasTransaction(true, this.Context._inboundSipTransport, this.Context._inboundInviteRequest, this.Context, this.Context._inboundInviteRequest.Header.Vias.TopViaHeader.Branch);
-                this._invite.StreamDirection = this.Context.Mode;
+                // The answer follows the direction this side last asked for itself; Mode may be
+                // the peer's hold, which must not stick to the next answer.
+                this._invite.StreamDirection = this.Context._requestedAudioStreamMode;
                 this._invite.StateChanged += _handleInviteProgress;
 
                 this.Context.DialogContext.TransactionContainer.AddTransaction(_invite);
@@ -796,6 +803,7 @@ namespace SipStack.Core.Dialogs
             this._stateContainer.Add(InviteSessionState.CancelOrByePending, new CancelOrByePending(this));
             this._stateContainer.Add(InviteSessionState.ByePending, new ByePending(this));
             this._stateContainer.Add(InviteSessionState.TargetRefreshPending_Outbound, new TargetRefreshPending_Outbound(this));
+            this._stateContainer.Add(InviteSessionState.TargetRefreshPending_Inbound, new TargetRefreshPending_Inbound(this));
 
             this._stateContainer.Add(InviteSessionState.Terminated, new InviteSession_StateBase(this, InviteSessionState.Terminated));
 
@@ -851,7 +859,7 @@ namespace SipStack.Core.Dialogs
         /// </summary>
         protected override void OnProcessPacket(ISipPacket packet, ISipTransport transport)
         {
-            if (packet.PacketType == SIPPacketTypesEnum.Request)
+            if (packet.PacketType == SipPacketType.Request)
             {
                 SIPRequest req = packet.PacketModel as SIPRequest;
                 string branch = req.Header.Vias.TopViaHeader.Branch;
@@ -873,7 +881,7 @@ namespace SipStack.Core.Dialogs
                             this._inboundInviteRequest = req;
                             this._inboundSipTransport = transport;
 
-                            this._changeSessionState(InviteSessionState.Establishing_Inbound, "Inbound Invite Processing");
+                            this._changeSessionState(InviteSessionState.TargetRefreshPending_Inbound, "Inbound Invite Processing");
 
                         }
 
@@ -1109,6 +1117,7 @@ namespace SipStack.Core.Dialogs
             this._inboundSipTransport = transport;
 
             this.Mode = MediaStreamMode.sendrecv;
+            this._requestedAudioStreamMode = MediaStreamMode.sendrecv;
 
             // The session starts in Unestablished and then transitions, so the
             // Establishing_Inbound enter hook runs and starts the server transaction.

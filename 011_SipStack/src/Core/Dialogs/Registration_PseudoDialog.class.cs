@@ -5,7 +5,7 @@ using SipStack.Core;
 using SipStack.Transport;
 using HeartBeat;
 using BuildingBlocksForThreadedDesigns.Extensions;
-using Logging.LogServices;
+using static Logging.LogServices;
 using DomainModel;
 using SipStack.Core.Transactions;
 using SIPSorcery.SIP;
@@ -127,9 +127,9 @@ namespace SipStack.Core.Dialogs
             }
 
             Registration_UacTransaction bind_tran = new Registration_UacTransaction(
-                dialog_context: this,
-                expires: expires,
-                auth_header: auth_header);
+                ctx: this,
+                expires_sec: expires,
+                auth_hdr: auth_header);
             
             this.DialogContext.TransactionContainer.AddTransaction(bind_tran);
             
@@ -237,6 +237,7 @@ namespace SipStack.Core.Dialogs
 
         public void Register()
         {
+            _unscheduleReRegister();
             _failedAuthentication = false;
 
             _changeState(RegistrationState.Registering, String.Empty);
@@ -253,9 +254,9 @@ namespace SipStack.Core.Dialogs
             switch (State)
             {
                 case RegistrationState.Active:
-                    // Removal of an active binding reports Registering until the expires-0
+                    // Removal of an active binding reports Unregistering until the expires-0
                     // transaction finishes.
-                    _changeState(RegistrationState.Registering, String.Empty);
+                    _changeState(RegistrationState.Unregistering, String.Empty);
                     _remBindingTran = _createTransaction(0, null);
                     _remBindingTran.StateChanged += this._handleRemBindingTran;
                     _remBindingTran.Start();
@@ -307,8 +308,8 @@ namespace SipStack.Core.Dialogs
             rem_target.User = null;
 
             return new RequestRouteInformation(
-                remote_target: rem_target, // Used to set the Request-URI.
-                route_set: this.RouteSet);
+                request_uri: rem_target, // Used to set the Request-URI.
+                route_hdr: this.RouteSet);
         }
 
         #endregion

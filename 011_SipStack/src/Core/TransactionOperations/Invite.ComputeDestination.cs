@@ -11,7 +11,7 @@ namespace SipStack.Core.TransactionOperations
 
     using SIPSorcery.SIP;
 
-    using SipStack.Transport;
+    using global::SipStack.Transport;
 
     #endregion
 
@@ -64,7 +64,7 @@ namespace SipStack.Core.TransactionOperations
                 {
                     // Results are tried in DNS order and the first one that yields a transport
                     // wins; later entries are never used.
-                    tx.ObtainTransport(target, _protocol);
+                    tx.ObtainTransport(target, (SipTransportType)_protocol);
 
                     has_success = (tx.Transport != null);
                     if (has_success)
@@ -165,7 +165,7 @@ namespace SipStack.Core.TransactionOperations
                 tx.DestinationEndpoint = new IPEndPoint(ResolvedDestination.Address, ResolvedDestination.Port);
                 try
                 {
-                    tx.ObtainTransport(tx.DestinationEndpoint, ResolvedDestination.Protocol);
+                    tx.ObtainTransport(tx.DestinationEndpoint, (SipTransportType)ResolvedDestination.Protocol);
                     // Completion is posted through the dispatcher so it is raised on the core
                     // thread and after Invoke returns, matching the asynchronous DNS path.
                     tx_ctx.DialogContext.UaCoreDispatcher.BeginInvoke(() =>
@@ -194,7 +194,7 @@ namespace SipStack.Core.TransactionOperations
                                 };
 
             new DnsRfc3263ResolveWorkflow(dns_query, tx_ctx.DialogContext.DnsManager)
-                .Resolve(TransportManager.GetDefaultPort(_protocol));
+                .Resolve(TransportManager.GetDefaultPort((SipTransportType)_protocol));
         }
 
         public SIPEndPoint ResolvedDestination { get; protected set; }

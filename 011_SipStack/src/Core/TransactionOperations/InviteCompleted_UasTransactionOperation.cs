@@ -2,7 +2,6 @@ using System;
 
 using SIPSorcery.SIP;
 using SipStack.Core.Transactions;
-using SipStack.Core.TransactionFixtures;
 using RtpStack;
 using SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
 
@@ -96,7 +95,7 @@ namespace SipStack.Core.TransactionOperations
             // When the INVITE carried the offer, the answer was already agreed and stored in
             // OfferAnswerNegotiationResult, so the ACK only starts the streams. Otherwise the ACK
             // body is the answer to process.
-            if ( tx.OfferAnswerModel == OfferAnswerModel.InitialOfferUasAnswer ) {
+            if ( tx.OfferAnswerModel == OfferAnswerModel.Invite_has_Offer_1xx_or_2xx_Has_Answer ) {
                 // Inject
                 try {
                     if ( tx.OfferAnswerNegotiationResult.AudioStream != null ) {
@@ -149,7 +148,7 @@ namespace SipStack.Core.TransactionOperations
 
             // Only a transaction still in Proceeding sends its final response. In any other state
             // the step ends with LastError as the reason.
-            if ( tx.State == UasTransactionState_Initial.Proceeding ) {
+            if ( tx.State == UasTransactionState_Invite.Proceeding ) {
                 tx.SetState( UasTransactionState_Invite.Completed, "OK" );
 
                 ITransactionContext tx_ctx = tx.Context<ITransactionContext>();

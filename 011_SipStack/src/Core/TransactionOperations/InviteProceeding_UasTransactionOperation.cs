@@ -1,6 +1,6 @@
 using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
-using Logging.LogServices;
+using static Logging.LogServices;
 using SipStack.Core.Transactions;
 using SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
 using SIPSorcery.SIP;
@@ -38,7 +38,7 @@ namespace SipStack.Core.TransactionOperations
 
         /// <summary>
         /// The CANCEL itself always gets a 200 OK, and then Cancel() answers the pending INVITE
-        /// with 486 Busy Here.
+        /// with 487 Request Terminated.
         /// </summary>
         protected override void HandleCancel(SIPSorcery.SIP.SIPRequest cancel)
         {
@@ -134,7 +134,7 @@ namespace SipStack.Core.TransactionOperations
             var tran = Context<Invite_UasTransaction>();
 
             tran.LastError = "Cancelled";
-            tran.FinalResponse = tran.CreateResponse(Invite, SIPResponseStatusCodesEnum.BusyHere, "Busy Here");
+            tran.FinalResponse = tran.CreateResponse(Invite, SIPResponseStatusCodesEnum.RequestTerminated, "Request Terminated");
 
             var dlg = tran.Context<IInviteTransactionContext>();
             dlg.DialogContext.StatelessUas.SendResponse(tran.FinalResponse, tran.Transport, dlg.LocalUri.User);

@@ -3,8 +3,8 @@ namespace SipStack.Core.TransactionOperations
     #region using
 
     using SIPSorcery.SIP;
-    using SipStack.Core.Transactions;
-    using SipStack.Workflow;
+    using global::SipStack.Core.Transactions;
+    using global::SipStack.Workflow;
 
     #endregion
 

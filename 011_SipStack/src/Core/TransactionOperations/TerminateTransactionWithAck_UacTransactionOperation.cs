@@ -7,10 +7,10 @@ namespace SipStack.Core.TransactionOperations
 
     using SIPSorcery.SIP;
 
-    using SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
-    using SipStack.Core.Transactions;
-    using SipStack.PacketModels;
-    using SipStack.PacketModels.Sdp;
+    using global::SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
+    using global::SipStack.Core.Transactions;
+    using global::SipStack.PacketModels;
+    using global::SipStack.PacketModels.Sdp;
 
     #endregion
 
@@ -80,7 +80,7 @@ namespace SipStack.Core.TransactionOperations
              
             // The ACK is sent even when media failed to start, so the peer still stops
             // retransmitting its 2xx.
-            tx.Transport.BeginSendPacket(new SipPacket(ack), dst);
+            tx.Transport.BeginSendPacket(new SipPacket(ack, null), dst);
         }
 
         public override bool HandleSipPacket(ISipPacket packet)

@@ -4,7 +4,6 @@ using SipStack.PacketModels;
 using SIPSorcery.SIP;
 using SipStack.Core.Transactions;
 using SipStack.Transport;
-using SipStack.Utils;
 
 namespace SipStack.Core.TransactionOperations
 {

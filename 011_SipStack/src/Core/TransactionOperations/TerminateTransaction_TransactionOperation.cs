@@ -4,7 +4,6 @@ using HeartBeat;
 using SipStack.PacketModels;
 using SIPSorcery.SIP;
 using BuildingBlocksForThreadedDesigns.Extensions;
-using SipStack.Utils;
 
 namespace SipStack.Core.TransactionOperations
 {
@@ -56,7 +55,7 @@ namespace SipStack.Core.TransactionOperations
         /// </summary>
         public override void HandleAbort()
         {
-            Context<Transaction>().Context<ITransactionContext>().DialogContext.Timer.Unschedule( _terminate );
+            Context<Transaction>().Context<ITransactionContext>().DialogContext.Timer.Unschedule( _terminate, false );
         }
 
         public TerminateTransaction_TransactionOperation( Transaction ctx )

@@ -1,6 +1,5 @@
 using SipStack.Core.TransactionOperations;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 using System;
 using SipStack.Workflow;
 

@@ -1,7 +1,6 @@
 using SipStack.Core.TransactionOperations;
 using SipStack.Workflow;
 using SIPSorcery.SIP;
-using SIPSorcery.SIP.App;
 using System;
 using SipStack.Transport;
 

@@ -78,9 +78,9 @@ namespace SipStack.Core.Transactions
         protected override void OnWorkflowTerminated(string reason)
         {
             // N.B. - When the Provisional response is valid & available,
-            // but by some reason the INVITE transaction is terminated,
+            // but the INVITE transaction is terminated without a final response,
             // this is treated as an indication of failure.
-            if (ProvisionalResponse != null)
+            if (ProvisionalResponse != null && FinalResponse == null)
             {
                 this.SetState(UacTransactionState.CompletedUnsuccessfully_Other, reason); // N.B. - there is no explicit state for TimeOut
                 this.RaiseReleased();

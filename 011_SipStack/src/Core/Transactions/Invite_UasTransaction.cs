@@ -2,7 +2,6 @@ using System;
 
 using BuildingBlocksForThreadedDesigns.Extensions;
 using BuildingBlocksForThreadedDesigns.General;
-using Logging.LogEngine;
 
 using SIPSorcery.SIP;
 using SipStack.Core.Dialogs;

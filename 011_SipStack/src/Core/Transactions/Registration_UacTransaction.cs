@@ -6,13 +6,12 @@ namespace SipStack.Core.Transactions
 
     using SIPSorcery.SIP;
 
-    using SipStack.Core.Dialogs;
-    using SipStack.Core.TransactionOperations;
-    using SipStack.PacketModels;
-    using SipStack.PacketModels.Sdp;
-    using SipStack.Transport;
-    using SipStack.Utils;
-    using SipStack.Workflow;
+    using global::SipStack.Core.Dialogs;
+    using global::SipStack.Core.TransactionOperations;
+    using global::SipStack.PacketModels;
+    using global::SipStack.PacketModels.Sdp;
+    using global::SipStack.Transport;
+    using global::SipStack.Workflow;
 
     #endregion
 

@@ -8,7 +8,7 @@ namespace SipStack.PacketModels.Sdp
     using System.Text.RegularExpressions;
     using System.Text;
     using System.Security.Cryptography;
-    using SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
+    using global::SipStack.Core.TransactionOperations.Fixtures_InviteRelated;
     using RtpStack;
 
     #endregion
@@ -126,7 +126,7 @@ namespace SipStack.PacketModels.Sdp
                     {
                         var m = new SdpMediaAnnouncement();
 
-                        MediaType type = MediaType.audio;
+                        MediaType type = MediaType.Audio;
                         // An unknown media type keeps the default audio, so unrecognised m= lines
                         // are treated as audio.
                         Enum.TryParse(result.Result("${type}"), true, out type);

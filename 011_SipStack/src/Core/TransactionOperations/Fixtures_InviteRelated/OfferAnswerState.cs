@@ -124,7 +124,7 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
 
             ///// audio negotiation result subset
             IMediaStream ans_audioStream = null;
-            AudioCodec ans_audioCodecPT = AudioCodec.PCMA; // PT8 by default
+            AudioCodec ans_audioCodecPT = AudioCodec.G711a; // PT8 by default
             IPEndPoint ans_audioStreamIPEndPoint = null;
             MediaStreamMode ans_audioStreamMode = MediaStreamMode.inactive;
             ///// 
@@ -154,7 +154,7 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
                     {
                         switch (myMediaStream.MediaType)
                         {
-                            case MediaType.audio:
+                            case MediaType.Audio:
                                 AudioStreamMetadata metadata = myMediaStream.Metadata<AudioStreamMetadata>();
                                 // The offered payload number is cast straight to AudioCodec, so
                                 // only static payload numbers can match; dynamic ones never match.
@@ -284,7 +284,7 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
 
                 switch (myStream.MediaType)
                 {
-                    case MediaType.audio:
+                    case MediaType.Audio:
                         foreach (var codec in metadata.Codecs)
                         {
                             // format
@@ -310,7 +310,7 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
             foreach (var media in answer_sdp.Media)
             {
                 var audioStream = (IMediaStream)null;
-                var audioCodecPT = AudioCodec.PCMA; // PT8 by default
+                var audioCodecPT = AudioCodec.G711a; // PT8 by default
                 // Unlike BuildAnswer, the answer's format order decides here; the first answered
                 // format that a local stream supports is taken.
                 foreach (var mediaFormat in media.MediaFormats)
@@ -319,7 +319,7 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
                     {
                         switch (myMediaStream.MediaType)
                         {
-                            case MediaType.audio:
+                            case MediaType.Audio:
                                 AudioStreamMetadata metadata = myMediaStream.Metadata<AudioStreamMetadata>();
                                 if (metadata.Codecs.Contains((AudioCodec)mediaFormat.FormatId))
                                 {
@@ -396,7 +396,7 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
             {
                 result = new OfferAnswerNegotiationResult(
                     MediaStreamMode.inactive, // need this to determine if we are starting TX, RX or both
-                    AudioCodec.PCMA, // need this to determine what codec to use, especially while decoding
+                    AudioCodec.G711a, // need this to determine what codec to use, especially while decoding
                     null, // no media stream, no null:-(
                     null,
                     answer_sdp_body);
