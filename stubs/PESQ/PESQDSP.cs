@@ -1,6 +1,8 @@
-// Stand-in for PESQ.PESQDSP of the PESQ library. This is NOT ITU-T P.862 (no perceptual model, no
-// time alignment): it is a plain segmental SNR of the degraded signal against the reference,
-// mapped linearly onto the MOS range 1.0 .. 4.5 (0 dB or worse gives 1.0, 30 dB or better 4.5).
+// Stand-in for PESQ.PESQDSP of the PESQ library. This is NOT ITU-T P.862 (no perceptual model): it
+// is a plain segmental SNR of the degraded signal against the reference, mapped linearly onto the
+// MOS range 1.0 .. 4.5 (0 dB or worse gives 1.0, 30 dB or better 4.5). Like P.862 it follows a
+// delay that changes within the signal (a frame lost or inserted on the way), here by up to one
+// frame from one frame to the next.
 using System;
 
 namespace PESQ
@@ -24,33 +26,44 @@ namespace PESQ
 
         /// <summary>
         /// Mean SNR over the frames where the reference is active (within 30 dB of its loudest
-        /// frame), each frame's SNR limited to -10 .. 35 dB, mapped onto 1.0 .. 4.5. Signals are
-        /// compared sample by sample over the shorter length; a silent reference gives 1.0.
+        /// frame), each frame's SNR limited to -10 .. 35 dB, mapped onto 1.0 .. 4.5. Each active
+        /// frame is compared with the degraded signal at the delay (starting at 0, moving by at
+        /// most one frame per frame) that gives it the least noise; a silent reference gives 1.0.
         /// </summary>
         public double GetPesqMos(short[] reference, short[] degraded)
         {
-            int frames = Math.Min(reference.Length, degraded.Length) / _frameLen;
+            int frames = reference.Length / _frameLen;
             double[] signal = new double[frames];
-            double[] noise = new double[frames];
             double max_signal = 0;
             for (int f = 0; f < frames; f++)
             {
                 for (int i = f * _frameLen; i < (f + 1) * _frameLen; i++)
                 {
-                    double diff = reference[i] - degraded[i];
                     signal[f] += (double)reference[i] * reference[i];
-                    noise[f] += diff * diff;
                 }
                 max_signal = Math.Max(max_signal, signal[f]);
             }
 
             double snr_sum = 0;
             int active = 0;
+            int delay = 0;
             for (int f = 0; f < frames; f++)
             {
                 if (signal[f] > 0 && signal[f] >= max_signal / 1000)
                 {
-                    double snr = noise[f] > 0 ? 10 * Math.Log10(signal[f] / noise[f]) : 35;
+                    double noise = double.MaxValue;
+                    int best_delay = delay;
+                    for (int d = delay - _frameLen; d <= delay + _frameLen; d++)
+                    {
+                        double n = _noise(reference, degraded, f * _frameLen, d);
+                        if (n < noise)
+                        {
+                            noise = n;
+                            best_delay = d;
+                        }
+                    }
+                    delay = best_delay;
+                    double snr = noise > 0 ? 10 * Math.Log10(signal[f] / noise) : 35;
                     snr_sum += Math.Max(-10, Math.Min(35, snr));
                     active++;
                 }
@@ -63,6 +76,22 @@ namespace PESQ
             double seg_snr = snr_sum / active;
             double mos = _minMos + (_maxMos - _minMos) * (seg_snr - _minSnrDb) / (_maxSnrDb - _minSnrDb);
             return Math.Max(_minMos, Math.Min(_maxMos, mos));
+        }
+
+        /// <summary>
+        /// Energy of the difference between the reference frame at start and the degraded signal
+        /// delay samples later; degraded samples outside the signal count as silence.
+        /// </summary>
+        private double _noise(short[] reference, short[] degraded, int start, int delay)
+        {
+            double noise = 0;
+            for (int i = start; i < start + _frameLen; i++)
+            {
+                int j = i + delay;
+                double diff = reference[i] - (j >= 0 && j < degraded.Length ? degraded[j] : 0);
+                noise += diff * diff;
+            }
+            return noise;
         }
     }
 }

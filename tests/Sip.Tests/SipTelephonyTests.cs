@@ -143,17 +143,19 @@ sealed class Media : IDisposable
     }
 }
 
-public class SipTelephonyTests : IClassFixture<Kamailio>, IDisposable
+/// <summary>
+/// Each test gets its own kamailio, so no binding or transaction of another test is left in it.
+/// </summary>
+public class SipTelephonyTests : IDisposable
 {
-    readonly Kamailio _kamailio;
+    readonly Kamailio _kamailio = new Kamailio();
     readonly Media _media = new Media();
     readonly Phone _a, _b;
 
-    public SipTelephonyTests(Kamailio kamailio)
+    public SipTelephonyTests()
     {
-        _kamailio = kamailio;
-        _a = new Phone(kamailio.HostPort, "1001", _media);
-        _b = new Phone(kamailio.HostPort, "1002", _media);
+        _a = new Phone(_kamailio.HostPort, "1001", _media);
+        _b = new Phone(_kamailio.HostPort, "1002", _media);
         _a.Register();
         _b.Register();
     }
@@ -163,6 +165,7 @@ public class SipTelephonyTests : IClassFixture<Kamailio>, IDisposable
         _a.Dispose();
         _b.Dispose();
         _media.Dispose();
+        _kamailio.Dispose();
     }
 
     /// <summary>

@@ -70,7 +70,8 @@ sealed class Loopback : IDisposable
     }
 
     /// <summary>
-    /// Waits until every packet sent so far has reached the receiver.
+    /// Waits until every packet sent so far has reached the receiver and the jitter buffer has
+    /// handed them all on (the play-out clock has stood still for a quarter of a second).
     /// </summary>
     public void WaitAllReceived(TimeSpan timeout)
     {
@@ -80,17 +81,18 @@ sealed class Loopback : IDisposable
             Assert(sw.Elapsed < timeout, "packets lost: sent " + Transmitter.SentPacketCount + ", received " + Receiver.ReceivedPacketCount);
             Thread.Sleep(20);
         }
-        // The jitter buffer hands the last packets on one frame period later.
-        Thread.Sleep(200);
-    }
-
-    /// <summary>
-    /// True when the stack neither skipped a packet on sending (a late transmitter thread) nor
-    /// missed one on receiving: the far side got the audio without inserted frames.
-    /// </summary>
-    public bool Undisturbed
-    {
-        get { return Transmitter.SkippedPacketCount == 0 && Receiver.MissedPacketCount == 0; }
+        long played = Receiver.LastPacketTimeTicks;
+        var still = Stopwatch.StartNew();
+        while (still.ElapsedMilliseconds < 250)
+        {
+            Assert(sw.Elapsed < timeout, "jitter buffer not drained");
+            Thread.Sleep(20);
+            if (Receiver.LastPacketTimeTicks != played)
+            {
+                played = Receiver.LastPacketTimeTicks;
+                still.Restart();
+            }
+        }
     }
 
     static void Assert(bool condition, string message)

@@ -227,8 +227,8 @@ namespace SipStack.TelephonyModel {
         }
 
         public void Run() {
-            // Captures the state before Run because Run may move the session on; the LocalNotAnswered event
-            // is raised here by hand since inbound calls never raise it otherwise.
+            // Captures the state before Run because Run may move the session on; the LocalNotAnswered
+            // event is raised here by hand since inbound calls never raise it otherwise.
             this._primarySession.DialogContext.UaCoreDispatcher.BeginInvoke(() => { // must provide this wrap since nothing else here is thread controlled to serial thread; necessary to proper error handling.
                 var oldState = this._primarySession.SessionState;
                 this._primarySession.Run();

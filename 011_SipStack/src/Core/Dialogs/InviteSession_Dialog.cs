@@ -271,7 +271,9 @@ namespace SipStack.Core.Dialogs
                         break;
                     
                     case UasTransactionState_Invite.Confirmed_Error:
-                        this.ChangeState(InviteSessionState.Terminated, e.Reason);
+                        // Only a session that was accepted (2xx) needs a BYE; a rejected INVITE
+                        // left no dialog behind.
+                        this.ChangeState(this._invite.FinalResponse.StatusCode < 300 ? InviteSessionState.ByePending : InviteSessionState.Terminated, e.Reason);
                         break;
 
                     case UasTransactionState_Invite.Confirmed_NoAck:
