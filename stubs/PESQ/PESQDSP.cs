@@ -1,8 +1,7 @@
 // Stand-in for PESQ.PESQDSP of the PESQ library. This is NOT ITU-T P.862 (no perceptual model): it
 // is a plain segmental SNR of the degraded signal against the reference, mapped linearly onto the
-// MOS range 1.0 .. 4.5 (0 dB or worse gives 1.0, 30 dB or better 4.5). Like P.862 it follows a
-// delay that changes within the signal (a frame lost or inserted on the way), here by up to one
-// frame from one frame to the next.
+// MOS range 1.0 .. 4.5 (0 dB or worse gives 1.0, 30 dB or better 4.5). It follows a delay that
+// changes within the signal (a frame lost or inserted on the way) by up to one frame per frame.
 using System;
 
 namespace PESQ

@@ -27,6 +27,7 @@ sealed class Seen<T>
         lock (_items)
         {
             _items.Add(item);
+            DebugLog.Note("state " + item);
             Monitor.PulseAll(_items);
         }
     }
@@ -44,6 +45,10 @@ sealed class Seen<T>
             while (_items.Count(i => i.Equals(item)) < count)
             {
                 var left = until - DateTime.UtcNow;
+                if (left <= TimeSpan.Zero)
+                {
+                    DebugLog.Note("TIMEOUT waiting " + item);
+                }
                 if (left <= TimeSpan.Zero)
                     throw new TimeoutException(string.Format("{0} not seen; seen: {1}", item, string.Join(", ", _items)));
                 Monitor.Wait(_items, left);

@@ -315,7 +315,16 @@ namespace MideZa.VelteRel
                 _editorViewModel.FileAdded -= _editorViewModel_FileAdded;
                 _editorViewModel.FileRemoved -= _editorViewModel_FileRemoved;
             }
-            _editorViewModel = new CallFlowGraphViewModel(graph, graph_root_dir);
+            try
+            {
+                _editorViewModel = new CallFlowGraphViewModel(graph, graph_root_dir);
+            }
+            catch
+            {
+                // A graph the designer cannot show (e.g. an unknown telephony type) opens as a new
+                // graph, like a file that fails to load.
+                _editorViewModel = new CallFlowGraphViewModel(new CallFlowGraph(), graph_root_dir);
+            }
 
             _editorView.DataContext = _editorViewModel;
 
