@@ -214,6 +214,8 @@ namespace SipStack {
 
 		public void ShutDown() {
 			this._transportManager.ShutDownThreads(true);
+			// Start only requests the time source's thread; Stop throws until that thread has started.
+			while(this._timeSrc.State == ThreadedElementState.Pending) System.Threading.Thread.Sleep(10);
 			this._timeSrc.Stop();
 			this.DnsManager.ShutDownThreads(true);
 			if(this.UaCoreDispatcher is OwnThreadDispatcher) {
