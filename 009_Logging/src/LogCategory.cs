@@ -24,11 +24,11 @@ public class LogCategory : ILogCategory {
     public override bool Equals(object obj) {
         LogCategory other = obj as LogCategory;
         return other != null && other._category == _category;
-    }
+    } // Equals();
 
     public override int GetHashCode() {
         return _category.GetHashCode();
-    }
+    } // GetHashCode();
 } // class LogCategory;
 
 /// <summary>

@@ -37,6 +37,9 @@ namespace RtpStack
                         {
                             int tryCount = 0;
                             Socket tmp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                            // Mono sets SO_REUSEADDR on every socket; without this a random port
+                            // could take over one that is in use.
+                            tmp.ExclusiveAddressUse = true;
                             // Each new socket tries up to 25 random ports before the refill gives
                             // up.
                             while (tryCount < 25)

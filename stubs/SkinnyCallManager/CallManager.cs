@@ -323,9 +323,11 @@ namespace SkinnyCallManager
                     }
                     break;
                 case SkinnyPacketType.UnregisterMessage:
-                    // The device's DN is no longer reachable.
+                    // The device's DN is no longer reachable, and its connection is ended, which
+                    // is how the device's registration leaves LeaveInProgress.
                     _log("{0}: unregisters", device.Name);
                     device.DirectoryNumber = null;
+                    _close(device);
                     break;
                 case SkinnyPacketType.SoftKeyEventMessage:
                     _handleSoftKey(device, new SkinnyPacket_SoftKeyEvent(data, end));

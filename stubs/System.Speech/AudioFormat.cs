@@ -4,30 +4,25 @@ namespace System.Speech.AudioFormat
 {
     public enum AudioBitsPerSample
     {
-        Eight = 8,
         Sixteen = 16
     }
 
     public enum AudioChannel
     {
-        Mono = 1,
-        Stereo = 2
+        Mono = 1
     }
 
     /// <summary>
-    /// Format of the raw PCM that the synthesizer writes to an output stream.
+    /// Format of the raw PCM that the synthesizer writes to an output stream: 16-bit mono (the only
+    /// one the callers ask for) at the given rate.
     /// </summary>
     public class SpeechAudioFormatInfo
     {
-        public int SamplesPerSecond { get; private set; }
-        public int BitsPerSample { get; private set; }
-        public int ChannelCount { get; private set; }
+        internal int SamplesPerSecond { get; private set; }
 
         public SpeechAudioFormatInfo(int samples_per_second, AudioBitsPerSample bits_per_sample, AudioChannel channel)
         {
             SamplesPerSecond = samples_per_second;
-            BitsPerSample = (int)bits_per_sample;
-            ChannelCount = (int)channel;
         }
     }
 }

@@ -66,10 +66,8 @@ public sealed class Kamailio : IDisposable
 
     public Kamailio()
     {
-        DebugLog.Init();
         Directory.CreateDirectory(_dir);
         Port = Servers.FreeUdpPort();
-        DebugLog.Note("kamailio port " + Port);
         _process = Servers.Start("kamailio", string.Format(
             "-f /etc/kamailio/kamailio.cfg -l udp:127.0.0.1:{0} -DD -E -n 2 -m 64 -M 8 -Y {1} -P {1}/kamailio.pid -w {1}",
             Port, _dir), _output);
@@ -111,7 +109,6 @@ public sealed class Kamailio : IDisposable
     public void Dispose()
     {
         Servers.Stop(_process);
-        if (DebugLog.Dir != null) lock (_output) File.WriteAllLines(Path.Combine(DebugLog.Dir, "kamailio-" + Port + ".log"), _output);
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 }

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
+using BuildingBlocksForThreadedDesigns;
 using BuildingBlocksForThreadedDesigns.Extensions;
 using DomainModel;
 using RtpStack;
@@ -12,6 +15,7 @@ using RtpStack.Audio.MediaSinks;
 using RtpStack.Audio.MediaSource;
 using RtpStack.Audio.RTPAudio;
 using SipStack;
+using SipStack.Transport;
 using Xunit;
 
 /// <summary>
@@ -27,7 +31,6 @@ sealed class Seen<T>
         lock (_items)
         {
             _items.Add(item);
-            DebugLog.Note("state " + item);
             Monitor.PulseAll(_items);
         }
     }
@@ -45,10 +48,6 @@ sealed class Seen<T>
             while (_items.Count(i => i.Equals(item)) < count)
             {
                 var left = until - DateTime.UtcNow;
-                if (left <= TimeSpan.Zero)
-                {
-                    DebugLog.Note("TIMEOUT waiting " + item);
-                }
                 if (left <= TimeSpan.Zero)
                     throw new TimeoutException(string.Format("{0} not seen; seen: {1}", item, string.Join(", ", _items)));
                 Monitor.Wait(_items, left);
@@ -300,6 +299,30 @@ public class DigestAuthenticationTests
             {
                 Servers.Stop(sipp);
             }
+        }
+    }
+}
+
+/// <summary>
+/// Mono sets SO_REUSEADDR on every socket, so without the transport's own guard a later UDP bind
+/// (an RTP socket on a random port) takes over a signalling port and receives its packets.
+/// </summary>
+public class UdpTransportTests
+{
+    [Fact]
+    public void SignallingPortCannotBeTakenOverByAnotherSocket()
+    {
+        var dispatcher = new OwnThreadDispatcher();
+        var transport = new UdpTransport(IPAddress.Loopback, dispatcher);
+        try
+        {
+            using (var other = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                Assert.Throws<SocketException>(() => other.Bind(transport.LocalEndpoint));
+        }
+        finally
+        {
+            transport.Shutdown();
+            dispatcher.Shutdown();
         }
     }
 }

@@ -99,8 +99,8 @@ public class SkinnyTelephonyTests
             inbound.Run();
             Assert.Equal(CallState.Ringing, inbound.State);
             // 002 routes inbound calls by the line configuration id.
-            Assert.Equal(DeviceB, inbound.LocalLineId);
-            Assert.Equal(DeviceA, outbound.LocalLineId);
+            Assert.Equal(b.Line.Id, inbound.LocalLineId);
+            Assert.Equal(a.Line.Id, outbound.LocalLineId);
 
             inbound.Answer();
             Wait(() => outbound.State == CallState.InCall && inbound.State == CallState.InCall, "both in call");

@@ -235,6 +235,9 @@ namespace SipStack.Transport
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             _socket.Blocking = false;
             _socket.UseOnlyOverlappedIO = true;
+            // Mono sets SO_REUSEADDR on every socket; without this a later UDP bind (an RTP socket
+            // picking a random port) could take over this port and receive our signalling.
+            _socket.ExclusiveAddressUse = true;
             
             var local_ip = IpRoutingTable.GetDefaultNICByDestinationIpAddress(dst);
 

@@ -126,6 +126,11 @@ namespace RtpStack.Audio.MediaSinks
                     ? new PatternCorrelatorSink(pattern_file_name, _detectThresholdCoef, Dispatcher, fragment_len)
                     : new PatternCorrelatorSink(pattern_file_name, _detectThresholdCoef, Dispatcher);
                 correlator.SetStartCondition(start_conditions);
+                // A channel restarted while detecting goes on detecting, as a PatternCorrelatorSink does.
+                if (IsStarted)
+                {
+                    correlator.StartDetecting();
+                }
                 _correlators.Add(correlator);
             }
         }
