@@ -62,8 +62,8 @@ namespace RtpStack
             {
                 IPEndPoint externalEp = null;
 
-                // Null while STUN binding is in progress or has failed; the local socket endpoint
-                // is used only when STUN never started.
+                // Null while STUN binding is in progress; the local socket endpoint is used when
+                // STUN is off or the agent gave up (both Uninitialized).
                 switch (StunAgent.CurrentState)
                 {
                     case StunAgentStateTag.StunBindingComplete:

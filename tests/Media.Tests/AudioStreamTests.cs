@@ -146,8 +146,8 @@ public class AudioStreamTests
             MediaRig.Connect(b, a, AudioCodec.G711u);
             MediaRig.Connect(a, b, AudioCodec.G711u);
             Assert.True(sent.Wait(MediaRig.Wait));
-            Thread.Sleep(300); // the last echoed packets are on their way
             var receiver = (AudioRtpReceiver)a.Receiver;
+            MediaRig.WaitUntil(() => receiver.ReceivedPacketCount >= 75); // 1.5 s of echo has come back
             receiver.Close();
 
             var recorded = MediaRig.ReadWav(receiver.GetMediaSink<FileRecorderSink>().RecordedFileName);

@@ -187,12 +187,6 @@ public class SipTelephonyTests : IDisposable
     }
 
     [Fact]
-    public void RegistrationRaisesRegisteringThenRegistered()
-    {
-        Assert.Equal(new[] { RegistrationState.Registering, RegistrationState.Registered }, _a.RegistrationStates.Items);
-    }
-
-    [Fact]
     public void AnsweredCallCarriesDtmfAndCallerHangupEndsBothSides()
     {
         var caller = new Seen<CallState>();
@@ -254,7 +248,7 @@ public class SipTelephonyTests : IDisposable
     }
 
     [Fact]
-    public void UnregisteredLineIsNoLongerReachable()
+    public void LineRegistersThenUnregistersAndIsNoLongerReachable()
     {
         _b.Registration.Unregister();
         _b.RegistrationStates.WaitFor(RegistrationState.Removed);

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace SIPSorcery.SIP
 {
-    public enum SIPAuthorisationHeadersEnum
+    internal enum SIPAuthorisationHeadersEnum
     {
         WWWAuthenticate,
         ProxyAuthenticate,
@@ -22,32 +22,32 @@ namespace SIPSorcery.SIP
     /// </summary>
     public class SIPAuthorisationDigest
     {
-        public SIPAuthorisationHeadersEnum AuthorisationType { get; private set; }
-        public string Realm { get; set; }
-        public string Nonce { get; set; }
-        public string Opaque { get; set; }
-        public string Algorithm { get; set; }
-        public string Qop { get; set; }
-        public string Username { get; private set; }
-        public string URI { get; private set; }
-        public string RequestType { get; private set; }
-        public string Cnonce { get; private set; }
-        public int NonceCount { get; private set; }
+        private SIPAuthorisationHeadersEnum AuthorisationType { get; set; }
+        private string Realm { get; set; }
+        private string Nonce { get; set; }
+        private string Opaque { get; set; }
+        private string Algorithm { get; set; }
+        private string Qop { get; set; }
+        private string Username { get; set; }
+        private string URI { get; set; }
+        private string RequestType { get; set; }
+        private string Cnonce { get; set; }
+        private int NonceCount { get; set; }
         public string Response { get; set; }
 
         private string _password;
 
-        public SIPAuthorisationHeadersEnum AuthorisationResponseType
+        internal SIPAuthorisationHeadersEnum AuthorisationResponseType
         {
             get
             {
-                return AuthorisationType == SIPAuthorisationHeadersEnum.ProxyAuthenticate || AuthorisationType == SIPAuthorisationHeadersEnum.ProxyAuthorization
+                return AuthorisationType == SIPAuthorisationHeadersEnum.ProxyAuthenticate
                     ? SIPAuthorisationHeadersEnum.ProxyAuthorization
                     : SIPAuthorisationHeadersEnum.Authorize;
             }
         }
 
-        public SIPAuthorisationDigest(SIPAuthorisationHeadersEnum authorisation_type)
+        private SIPAuthorisationDigest(SIPAuthorisationHeadersEnum authorisation_type)
         {
             AuthorisationType = authorisation_type;
         }
@@ -55,7 +55,7 @@ namespace SIPSorcery.SIP
         /// <summary>
         /// Parses "Digest realm="x", nonce="y", qop="auth", ...".
         /// </summary>
-        public static SIPAuthorisationDigest ParseChallenge(string value, SIPAuthorisationHeadersEnum authorisation_type)
+        internal static SIPAuthorisationDigest ParseChallenge(string value, SIPAuthorisationHeadersEnum authorisation_type)
         {
             var digest = new SIPAuthorisationDigest(authorisation_type);
             string text = value.Trim();
@@ -73,11 +73,6 @@ namespace SIPSorcery.SIP
                     case "opaque": digest.Opaque = v; break;
                     case "algorithm": digest.Algorithm = v; break;
                     case "qop": digest.Qop = v; break;
-                    case "username": digest.Username = v; break;
-                    case "uri": digest.URI = v; break;
-                    case "response": digest.Response = v; break;
-                    case "cnonce": digest.Cnonce = v; break;
-                    case "nc": digest.NonceCount = Convert.ToInt32(v, 16); break;
                 }
             }
             return digest;
@@ -141,27 +136,17 @@ namespace SIPSorcery.SIP
         public override string ToString()
         {
             var items = new List<string>();
-            if (Response != null)
+            items.Add(string.Format("username=\"{0}\"", Username));
+            items.Add(string.Format("realm=\"{0}\"", Realm));
+            items.Add(string.Format("nonce=\"{0}\"", Nonce));
+            items.Add(string.Format("uri=\"{0}\"", URI));
+            items.Add(string.Format("response=\"{0}\"", Response));
+            if (!string.IsNullOrEmpty(Algorithm)) items.Add("algorithm=" + Algorithm);
+            if (_qopAuth)
             {
-                items.Add(string.Format("username=\"{0}\"", Username));
-                items.Add(string.Format("realm=\"{0}\"", Realm));
-                items.Add(string.Format("nonce=\"{0}\"", Nonce));
-                items.Add(string.Format("uri=\"{0}\"", URI));
-                items.Add(string.Format("response=\"{0}\"", Response));
-                if (!string.IsNullOrEmpty(Algorithm)) items.Add("algorithm=" + Algorithm);
-                if (_qopAuth)
-                {
-                    items.Add(string.Format("cnonce=\"{0}\"", Cnonce));
-                    items.Add("qop=auth");
-                    items.Add(string.Format("nc={0:x8}", NonceCount));
-                }
-            }
-            else
-            {
-                items.Add(string.Format("realm=\"{0}\"", Realm));
-                items.Add(string.Format("nonce=\"{0}\"", Nonce));
-                if (!string.IsNullOrEmpty(Qop)) items.Add(string.Format("qop=\"{0}\"", Qop));
-                if (!string.IsNullOrEmpty(Algorithm)) items.Add("algorithm=" + Algorithm);
+                items.Add(string.Format("cnonce=\"{0}\"", Cnonce));
+                items.Add("qop=auth");
+                items.Add(string.Format("nc={0:x8}", NonceCount));
             }
             if (!string.IsNullOrEmpty(Opaque)) items.Add(string.Format("opaque=\"{0}\"", Opaque));
             return "Digest " + string.Join(",", items.ToArray());
@@ -178,20 +163,12 @@ namespace SIPSorcery.SIP
         }
 
         /// <summary>
-        /// The whole header line without CRLF, named after what the digest holds: credentials go
-        /// out as (Proxy-)Authorization, a bare challenge as WWW-/Proxy-Authenticate.
+        /// The whole header line without CRLF: Authorization answers a 401, Proxy-Authorization a
+        /// 407.
         /// </summary>
         public override string ToString()
         {
-            SIPAuthorisationHeadersEnum kind = SIPDigest.Response != null ? SIPDigest.AuthorisationResponseType : SIPDigest.AuthorisationType;
-            string name;
-            switch (kind)
-            {
-                case SIPAuthorisationHeadersEnum.WWWAuthenticate: name = "WWW-Authenticate"; break;
-                case SIPAuthorisationHeadersEnum.ProxyAuthenticate: name = "Proxy-Authenticate"; break;
-                case SIPAuthorisationHeadersEnum.ProxyAuthorization: name = "Proxy-Authorization"; break;
-                default: name = "Authorization"; break;
-            }
+            string name = SIPDigest.AuthorisationResponseType == SIPAuthorisationHeadersEnum.ProxyAuthorization ? "Proxy-Authorization" : "Authorization";
             return name + ": " + SIPDigest;
         }
     }

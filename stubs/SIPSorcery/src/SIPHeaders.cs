@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Text;
 
 namespace SIPSorcery.SIP
@@ -83,7 +82,7 @@ namespace SIPSorcery.SIP
         /// <summary>
         /// "SIP/2.0/UDP host[:port];params"; Port is 0 when the value names none.
         /// </summary>
-        public static SIPViaHeader Parse(string value)
+        internal static SIPViaHeader Parse(string value)
         {
             var via = new SIPViaHeader();
             string text = value.Trim();
@@ -136,7 +135,7 @@ namespace SIPSorcery.SIP
 
     public class SIPContactHeader
     {
-        public string ContactName { get; set; }
+        private string ContactName { get; set; }
         public SIPURI ContactURI { get; set; }
         public SIPParameters ContactParameters { get; private set; }
 
@@ -150,7 +149,7 @@ namespace SIPSorcery.SIP
         /// <summary>
         /// A Contact value may list several contacts separated by commas; "*" gives none.
         /// </summary>
-        public static List<SIPContactHeader> ParseContactHeader(string value)
+        internal static List<SIPContactHeader> ParseContactHeader(string value)
         {
             var result = new List<SIPContactHeader>();
             foreach (string part in SIPParse.SplitOutsideQuotes(value, ','))
@@ -172,9 +171,9 @@ namespace SIPSorcery.SIP
 
     public class SIPFromHeader
     {
-        public string FromName { get; set; }
+        private string FromName { get; set; }
         public SIPURI FromURI { get; set; }
-        public SIPParameters FromParameters { get; private set; }
+        private SIPParameters FromParameters { get; set; }
 
         public string FromTag
         {
@@ -190,7 +189,7 @@ namespace SIPSorcery.SIP
             FromTag = from_tag;
         }
 
-        public static SIPFromHeader ParseFromHeader(string value)
+        internal static SIPFromHeader ParseFromHeader(string value)
         {
             var na = SIPNameAddr.Parse(value);
             var from = new SIPFromHeader(na.Name, na.URI, null);
@@ -206,9 +205,9 @@ namespace SIPSorcery.SIP
 
     public class SIPToHeader
     {
-        public string ToName { get; set; }
-        public SIPURI ToURI { get; set; }
-        public SIPParameters ToParameters { get; private set; }
+        private string ToName { get; set; }
+        private SIPURI ToURI { get; set; }
+        private SIPParameters ToParameters { get; set; }
 
         public string ToTag
         {
@@ -224,7 +223,7 @@ namespace SIPSorcery.SIP
             ToTag = to_tag;
         }
 
-        public static SIPToHeader ParseToHeader(string value)
+        internal static SIPToHeader ParseToHeader(string value)
         {
             var na = SIPNameAddr.Parse(value);
             var to = new SIPToHeader(na.Name, na.URI, null);
@@ -232,7 +231,7 @@ namespace SIPSorcery.SIP
             return to;
         }
 
-        public SIPToHeader CopyOf()
+        internal SIPToHeader CopyOf()
         {
             var copy = new SIPToHeader(ToName, ToURI, null);
             copy.ToParameters = ToParameters.CopyOf();
@@ -251,7 +250,7 @@ namespace SIPSorcery.SIP
     /// </summary>
     public class SIPHeader
     {
-        public const int DEFAULT_MAX_FORWARDS = 70;
+        private const int DEFAULT_MAX_FORWARDS = 70;
 
         public SIPViaSet Vias { get; set; }
         public SIPFromHeader From { get; set; }
@@ -266,7 +265,6 @@ namespace SIPSorcery.SIP
         /// -1 when absent.
         /// </summary>
         public int Expires { get; set; }
-        public int MaxForwards { get; set; }
         public string ContentType { get; set; }
         public int ContentLength { get; set; }
         public string ContentDisposition { get; set; }
@@ -274,7 +272,7 @@ namespace SIPSorcery.SIP
         public string UserAgent { get; set; }
         /// <summary>
         /// Read from WWW-Authenticate / Proxy-Authenticate; written as Authorization /
-        /// Proxy-Authorization once it carries a response.
+        /// Proxy-Authorization.
         /// </summary>
         public SIPAuthenticationHeader AuthenticationHeader { get; set; }
 
@@ -285,7 +283,6 @@ namespace SIPSorcery.SIP
             Routes = new SIPRouteSet();
             RecordRoutes = new SIPRouteSet();
             Expires = -1;
-            MaxForwards = DEFAULT_MAX_FORWARDS;
         }
 
         public SIPHeader(SIPContactHeader contact, SIPFromHeader from, SIPToHeader to, int cseq, string call_id) : this()
@@ -306,7 +303,7 @@ namespace SIPSorcery.SIP
         /// <summary>
         /// Parses the header lines after the start line; folded lines are joined first.
         /// </summary>
-        public static SIPHeader ParseSIPHeaders(string[] lines)
+        internal static SIPHeader ParseSIPHeaders(string[] lines)
         {
             var unfolded = new List<string>();
             foreach (string line in lines)
@@ -367,12 +364,6 @@ namespace SIPSorcery.SIP
                             if (int.TryParse(value, out expires)) header.Expires = expires;
                         }
                         break;
-                    case "max-forwards":
-                        {
-                            int mf;
-                            if (int.TryParse(value, out mf)) header.MaxForwards = mf;
-                        }
-                        break;
                     case "content-type":
                         header.ContentType = value;
                         break;
@@ -399,14 +390,6 @@ namespace SIPSorcery.SIP
                         header.AuthenticationHeader = new SIPAuthenticationHeader(
                             SIPAuthorisationDigest.ParseChallenge(value, SIPAuthorisationHeadersEnum.ProxyAuthenticate));
                         break;
-                    case "authorization":
-                        header.AuthenticationHeader = new SIPAuthenticationHeader(
-                            SIPAuthorisationDigest.ParseChallenge(value, SIPAuthorisationHeadersEnum.Authorize));
-                        break;
-                    case "proxy-authorization":
-                        header.AuthenticationHeader = new SIPAuthenticationHeader(
-                            SIPAuthorisationDigest.ParseChallenge(value, SIPAuthorisationHeadersEnum.ProxyAuthorization));
-                        break;
                 }
             }
             return header;
@@ -415,7 +398,7 @@ namespace SIPSorcery.SIP
         /// <summary>
         /// The header block, each line ending in CRLF, without the blank line.
         /// </summary>
-        public string ToString(bool is_request, int body_length)
+        internal string ToString(bool is_request, int body_length)
         {
             var sb = new StringBuilder();
             foreach (var via in Vias.Via) sb.Append("Via: ").Append(via).Append("\r\n");
@@ -425,7 +408,7 @@ namespace SIPSorcery.SIP
             if (To != null) sb.Append("To: ").Append(To).Append("\r\n");
             if (CallId != null) sb.Append("Call-ID: ").Append(CallId).Append("\r\n");
             sb.Append("CSeq: ").Append(CSeq).Append(' ').Append(CSeqMethod).Append("\r\n");
-            if (is_request) sb.Append("Max-Forwards: ").Append(MaxForwards).Append("\r\n");
+            if (is_request) sb.Append("Max-Forwards: ").Append(DEFAULT_MAX_FORWARDS).Append("\r\n");
             if (Contact != null && Contact.Count > 0)
                 sb.Append("Contact: ").Append(string.Join(",", Contact.Select(c => c.ToString()).ToArray())).Append("\r\n");
             if (Expires >= 0) sb.Append("Expires: ").Append(Expires).Append("\r\n");

@@ -89,11 +89,11 @@ namespace SIPSorcery.SIP
     {
         public int StatusCode { get; private set; }
         public SIPResponseStatusCodesEnum Status { get { return (SIPResponseStatusCodesEnum)StatusCode; } }
-        public string ReasonPhrase { get; set; }
+        public string ReasonPhrase { get; private set; }
         public SIPHeader Header { get; set; }
         public string Body { get; set; }
 
-        public SIPResponse(SIPResponseStatusCodesEnum status, string reason_phrase)
+        internal SIPResponse(SIPResponseStatusCodesEnum status, string reason_phrase)
         {
             StatusCode = (int)status;
             ReasonPhrase = reason_phrase;

@@ -41,7 +41,7 @@ namespace SIPSorcery.SIP
             if (i < 0) _items.Add(kvp); else _items[i] = kvp;
         }
 
-        public void Remove(string name)
+        internal void Remove(string name)
         {
             int i = _indexOf(name);
             if (i >= 0) _items.RemoveAt(i);
@@ -52,7 +52,7 @@ namespace SIPSorcery.SIP
             _items.Clear();
         }
 
-        public SIPParameters CopyOf()
+        internal SIPParameters CopyOf()
         {
             var copy = new SIPParameters();
             copy._items.AddRange(_items);
@@ -62,7 +62,7 @@ namespace SIPSorcery.SIP
         /// <summary>
         /// Parses "a=1;b;c=x" (no leading ';').
         /// </summary>
-        public static SIPParameters Parse(string text)
+        internal static SIPParameters Parse(string text)
         {
             var result = new SIPParameters();
             if (!string.IsNullOrEmpty(text))
@@ -119,11 +119,11 @@ namespace SIPSorcery.SIP
     /// </summary>
     public class SIPURI
     {
-        public SIPSchemesEnum Scheme { get; set; }
+        private SIPSchemesEnum Scheme { get; set; }
         public string User { get; set; }
         public string Host { get; set; }
         public SIPParameters Parameters { get; private set; }
-        public string Headers { get; set; }
+        private string Headers { get; set; }
 
         public SIPProtocolsEnum Protocol
         {
@@ -174,7 +174,7 @@ namespace SIPSorcery.SIP
             Parameters = SIPParameters.Parse(text);
         }
 
-        public static SIPURI ParseSIPURI(string text)
+        internal static SIPURI ParseSIPURI(string text)
         {
             text = text.Trim();
             int colon = text.IndexOf(':');
@@ -328,7 +328,7 @@ namespace SIPSorcery.SIP
             return result;
         }
 
-        public static SIPRouteSet ParseSIPRouteSet(string value, SIPRouteSet into)
+        internal static SIPRouteSet ParseSIPRouteSet(string value, SIPRouteSet into)
         {
             foreach (string part in SIPParse.SplitOutsideQuotes(value, ','))
             {

@@ -10,12 +10,10 @@ namespace RtpStack.Audio.RTPAudio
     {
         private const int _fixedSize = 12;
 
+        private bool   _marker;
+
         public Int32   Size { get; private set; }
         public Int32   Version { get; private set; }
-        public bool    Padding { get; private set; }
-        public bool    Extension { get; private set; }
-        public Int32   CsrcCount { get; private set; }
-        public bool    Marker { get; private set; }
         public Int32   PayloadType { get; private set; }
         public UInt16  SequenceNumber { get; private set; }
         public UInt32  Timestamp { get; private set; }
@@ -30,17 +28,14 @@ namespace RtpStack.Audio.RTPAudio
                 return false;
 
             Version        = data[0] >> 6;
-            Padding        = (data[0] & 0x20) != 0;
-            Extension      = (data[0] & 0x10) != 0;
-            CsrcCount      = data[0] & 0x0f;
-            Marker         = (data[1] & 0x80) != 0;
             PayloadType    = data[1] & 0x7f;
             SequenceNumber = (UInt16)((data[2] << 8) | data[3]);
             Timestamp      = ((UInt32)data[4] << 24) | ((UInt32)data[5] << 16) | ((UInt32)data[6] << 8) | data[7];
             SSRC           = ((UInt32)data[8] << 24) | ((UInt32)data[9] << 16) | ((UInt32)data[10] << 8) | data[11];
 
-            Size = _fixedSize + 4 * CsrcCount;
-            if (Extension)
+            // The first byte holds the CSRC count in its low four bits and the extension flag 0x10.
+            Size = _fixedSize + 4 * (data[0] & 0x0f);
+            if ((data[0] & 0x10) != 0)
             {
                 if (data.Length < Size + 4)
                     return false;
@@ -56,7 +51,7 @@ namespace RtpStack.Audio.RTPAudio
             SequenceNumber = sequence_number;
             Timestamp      = timestamp;
             PayloadType    = (Int32)codec;
-            Marker         = marker;
+            _marker        = marker;
         }
 
         /// <summary>
@@ -65,7 +60,7 @@ namespace RtpStack.Audio.RTPAudio
         public void WriteToPacket(Byte[] packet)
         {
             packet[0]  = (Byte)(Version << 6);
-            packet[1]  = (Byte)((Marker ? 0x80 : 0) | (PayloadType & 0x7f));
+            packet[1]  = (Byte)((_marker ? 0x80 : 0) | (PayloadType & 0x7f));
             packet[2]  = (Byte)(SequenceNumber >> 8);
             packet[3]  = (Byte)SequenceNumber;
             packet[4]  = (Byte)(Timestamp >> 24);

@@ -877,7 +877,7 @@ namespace SipStack.Core.Dialogs
                         else
                         {
                             // The flag and the stored request are set before the transition,
-                            // because Establishing_Inbound reads them in its enter hook.
+                            // because TargetRefreshPending_Inbound reads the request in its enter hook.
                             this.IsTargetRefresh = true;
 
                             this._inboundInviteRequest = req;
