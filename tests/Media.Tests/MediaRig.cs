@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Speech.AudioFormat;
+using System.Speech.Synthesis;
 using System.Threading;
 using BuildingBlocksForThreadedDesigns;
 using NAudio.Wave;
@@ -22,13 +25,8 @@ sealed class MediaRig : IDisposable
     public readonly HighPerfReceiverDriver ReceiverDriver = new HighPerfReceiverDriver();
     public readonly HighPerfTransmitterDriver TransmitterDriver = new HighPerfTransmitterDriver();
     public readonly RTPReceiverDispatcher RtpDispatcher = new RTPReceiverDispatcher();
-    public readonly string Dir = Path.Combine(Path.GetTempPath(), "media-tests-" + Guid.NewGuid().ToString("N"));
+    public readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "media-tests-" + Guid.NewGuid().ToString("N"))).FullName;
     readonly List<AudioStream> _streams = new List<AudioStream>();
-
-    public MediaRig()
-    {
-        Directory.CreateDirectory(Dir);
-    }
 
     public RtpReceiverPipelineFactory Receiver(JitterBufferType jitter = JitterBufferType.Null)
     {
@@ -47,6 +45,20 @@ sealed class MediaRig : IDisposable
         var stream = new AudioStream(Dispatcher, receiver.CreateChannel(), sender.CreateChannel(), socket);
         _streams.Add(stream);
         return stream;
+    }
+
+    /// <summary>
+    /// A near stream sending through the source and a far one receiving into the sinks behind an
+    /// AlmostReal jitter buffer, as Talk wires a call's streams; Connect(near, far, ...) starts them.
+    /// </summary>
+    public AudioStream[] Talk(IMediaSourceSpecification source, params IMediaSinkSpecification[] sinks)
+    {
+        var send = Sender();
+        send.AddMediaSourceSpecification(source);
+        var receive = Receiver(JitterBufferType.AlmostReal);
+        foreach (var sink in sinks)
+            receive.AddMediaSinkSpecification(sink, null);
+        return new[] { Stream(Receiver(), send), Stream(receive, Sender()) };
     }
 
     public static IPEndPoint EndPoint(AudioStream stream)
@@ -112,6 +124,65 @@ sealed class MediaRig : IDisposable
                 throw new TimeoutException();
             Thread.Sleep(20);
         }
+    }
+
+    /// <summary>
+    /// Waits until every packet near has sent so far has reached far and the jitter buffer has
+    /// handed them all on (the play-out clock has stood still for a quarter of a second).
+    /// </summary>
+    public static void WaitAllReceived(AudioStream near, AudioStream far, TimeSpan timeout)
+    {
+        var transmitter = (AudioRtpTransmitter)near.Transmitter;
+        var receiver = (AudioRtpReceiver)far.Receiver;
+        var sw = Stopwatch.StartNew();
+        while (receiver.ReceivedPacketCount < transmitter.SentPacketCount)
+        {
+            Assert(sw.Elapsed < timeout, "packets lost: sent " + transmitter.SentPacketCount + ", received " + receiver.ReceivedPacketCount);
+            Thread.Sleep(20);
+        }
+        long played = receiver.LastPacketTimeTicks;
+        var still = Stopwatch.StartNew();
+        while (still.ElapsedMilliseconds < 250)
+        {
+            Assert(sw.Elapsed < timeout, "jitter buffer not drained");
+            Thread.Sleep(20);
+            if (receiver.LastPacketTimeTicks != played)
+            {
+                played = receiver.LastPacketTimeTicks;
+                still.Restart();
+            }
+        }
+    }
+
+    static void Assert(bool condition, string message)
+    {
+        if (!condition) throw new TimeoutException(message);
+    }
+
+    /// <summary>
+    /// The text spoken by espeak-ng (through the System.Speech stand-in) as 8000 Hz 16-bit mono.
+    /// </summary>
+    public static short[] Speak(string text)
+    {
+        using (var synthesizer = new SpeechSynthesizer())
+        using (var ms = new MemoryStream())
+        {
+            synthesizer.SetOutputToAudioStream(ms, new SpeechAudioFormatInfo(8000, AudioBitsPerSample.Sixteen, AudioChannel.Mono));
+            synthesizer.Speak(text);
+            var samples = new short[ms.Length / 2];
+            Buffer.BlockCopy(ms.ToArray(), 0, samples, 0, samples.Length * 2);
+            return samples;
+        }
+    }
+
+    /// <summary>
+    /// Index of the first and one past the last sample above the level (0, 0 for silence).
+    /// </summary>
+    public static Tuple<int, int> Span(short[] samples, int level = 500)
+    {
+        int first = Array.FindIndex(samples, s => Math.Abs((int)s) > level);
+        int last = Array.FindLastIndex(samples, s => Math.Abs((int)s) > level);
+        return first < 0 ? Tuple.Create(0, 0) : Tuple.Create(first, last + 1);
     }
 
     public void Dispose()

@@ -9,6 +9,7 @@ using RtpStack;
 using RtpStack.Audio;
 using RtpStack.Audio.MediaSinks;
 using RtpStack.Audio.MediaSource;
+using RtpStack.Audio.RTPAudio;
 using Xunit;
 
 /// <summary>
@@ -23,36 +24,40 @@ public class TalkMediaTests
     static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
 
     /// <summary>
-    /// The spoken part of the text as an 8 kHz WAV file in the folder.
+    /// The spoken part of the text.
     /// </summary>
-    static string Prompt(string dir, string name, string text)
+    static short[] Prompt(string text)
     {
-        short[] speech = Audio.Speak(text);
-        var span = Audio.Span(speech);
-        return Audio.Write(dir, name, speech.Skip(span.Item1).Take(span.Item2 - span.Item1).ToArray());
+        short[] speech = MediaRig.Speak(text);
+        var span = MediaRig.Span(speech);
+        return speech.Skip(span.Item1).Take(span.Item2 - span.Item1).ToArray();
+    }
+
+    static short[] Padded(int before, short[] samples, int after)
+    {
+        return new short[before].Concat(samples).Concat(new short[after]).ToArray();
     }
 
     [Fact]
     public void PromptSinksDetectWhichOfTwoPromptsIsSent()
     {
-        string dir = Audio.NewDir();
-        string a = Prompt(dir, "a.wav", PromptA), b = Prompt(dir, "b.wav", PromptB);
-        // B is sent over and over, so a repetition that a late packet disturbed is followed by another.
-        string sent = Audio.Write(dir, "sent.wav", Audio.Concat(new short[2000], Audio.Read(b), new short[4000]));
-        using (var loop = new Loopback())
+        using (var rig = new MediaRig())
         {
+            short[] b_samples = Prompt(PromptB);
+            string a = rig.WriteWav("a.wav", Prompt(PromptA)), b = rig.WriteWav("b.wav", b_samples);
+            // B is sent over and over, so a repetition that a late packet disturbed is followed by another.
+            string sent = rig.WriteWav("sent.wav", Padded(2000, b_samples, 4000));
             var detected = new CountdownEvent(2);
-            loop.AddSource(new FirstPassEncodingFileSenderSourceSpecification(loop.Dispatcher, sent, true));
             // WaitForPrompt2 sinks for A and for B (a 250 ms fingerprint of 10 ms hashes), and a
             // WaitForPrompts sink for both with the default fingerprint.
-            loop.AddSink(new PatternDetectorSinkSpecification(a, 250, 10, 16, 0.75, loop.Dispatcher));
-            loop.AddSink(new PatternDetectorSinkSpecification(b, 250, 10, 16, 0.75, loop.Dispatcher));
-            loop.AddSink(new PatternsDetectorSinkSpecification(new List<string> { a, b }, 0, 0, 16, 0.75, loop.Dispatcher));
-            loop.Build();
-            var sinks = loop.Receiver.MediaSinkTree.Single(k => k.Key is NullSink).Value.SubSinks.Cast<PatternsDetectorSink>().ToArray();
+            var streams = rig.Talk(new FirstPassEncodingFileSenderSourceSpecification(rig.Dispatcher, sent, true),
+                new PatternDetectorSinkSpecification(a, 250, 10, 16, 0.75, rig.Dispatcher),
+                new PatternDetectorSinkSpecification(b, 250, 10, 16, 0.75, rig.Dispatcher),
+                new PatternsDetectorSinkSpecification(new List<string> { a, b }, 0, 0, 16, 0.75, rig.Dispatcher));
+            var sinks = ((AudioRtpReceiver)streams[1].Receiver).MediaSinkTree.Single(k => k.Key is NullSink).Value.SubSinks.Cast<PatternsDetectorSink>().ToArray();
             sinks[1].PatternDetected += (s, e) => detected.Signal();
             sinks[2].PatternDetected += (s, e) => detected.Signal();
-            loop.Start();
+            MediaRig.Connect(streams[0], streams[1], AudioCodec.G711u);
             foreach (var sink in sinks)
             {
                 sink.StartDetecting();
@@ -68,29 +73,29 @@ public class TalkMediaTests
     }
 
     /// <summary>
-    /// PESQ MOS of the etalon against the file sent once, scored by the sink of a PESQ mark step
+    /// PESQ MOS of the etalon against the signal sent once, scored by the sink of a PESQ mark step
     /// that searches the etalon in the received signal.
     /// </summary>
-    static double Mos(string etalon, string sent)
+    static double Mos(short[] etalon, short[] sent)
     {
-        using (var loop = new Loopback())
+        using (var rig = new MediaRig())
         {
             var sentAll = new ManualResetEventSlim();
             var calculated = new ManualResetEventSlim();
             double mos = 0;
-            loop.AddSource(new FirstPassEncodingFileSenderSourceSpecification(loop.Dispatcher, sent, false));
-            loop.AddSink(new PESQSinkSpecification(loop.Dispatcher, etalon, true));
-            loop.Build();
-            var sink = loop.Receiver.GetMediaSink<PESQSinkBase>();
+            var streams = rig.Talk(new FirstPassEncodingFileSenderSourceSpecification(rig.Dispatcher, rig.WriteWav("sent.wav", sent), false),
+                new PESQSinkSpecification(rig.Dispatcher, rig.WriteWav("etalon.wav", etalon), true));
+            var receiver = (AudioRtpReceiver)streams[1].Receiver;
+            var sink = receiver.GetMediaSink<PESQSinkBase>();
             sink.PesqMosCalculated += (s, e) => { mos = e.Value; calculated.Set(); };
-            loop.Transmitter.GetMediaSource<FirstPassEncodingFileSenderSource>().SourceStopped += (s, e) => sentAll.Set();
-            loop.Start();
+            ((AudioRtpTransmitter)streams[0].Transmitter).GetMediaSource<FirstPassEncodingFileSenderSource>().SourceStopped += (s, e) => sentAll.Set();
+            MediaRig.Connect(streams[0], streams[1], AudioCodec.G711u);
             sink.StartDetecting();
 
             Assert.True(sentAll.Wait(Timeout), "file not sent");
-            loop.WaitAllReceived(Timeout);
+            MediaRig.WaitAllReceived(streams[0], streams[1], Timeout);
             // The linear-buffer sink scores when it is closed.
-            loop.Receiver.Close();
+            receiver.Close();
             Assert.True(calculated.Wait(Timeout), "no MOS");
             return mos;
         }
@@ -99,17 +104,14 @@ public class TalkMediaTests
     [Fact]
     public void PesqOfACleanPathIsHigherThanWithNoiseAdded()
     {
-        string dir = Audio.NewDir();
-        string etalon = Prompt(dir, "a.wav", PromptA);
-        short[] a = Audio.Read(etalon);
+        short[] a = Prompt(PromptA);
         var random = new Random(1);
         short[] noisy = Array.ConvertAll(a, s => (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, s + random.Next(-1000, 1000))));
-        string clean = Audio.Write(dir, "clean.wav", Audio.Concat(new short[4000], a, new short[4000]));
-        string withNoise = Audio.Write(dir, "noisy.wav", Audio.Concat(new short[4000], noisy, new short[4000]));
+        short[] clean = Padded(4000, a, 4000), withNoise = Padded(4000, noisy, 4000);
 
         // The best of three runs each, as a busy machine's late RTP threads drop or insert frames.
-        double cleanMos = Enumerable.Range(0, 3).Max(i => Mos(etalon, clean));
-        double noisyMos = Enumerable.Range(0, 3).Max(i => Mos(etalon, withNoise));
+        double cleanMos = Enumerable.Range(0, 3).Max(i => Mos(a, clean));
+        double noisyMos = Enumerable.Range(0, 3).Max(i => Mos(a, withNoise));
 
         Assert.True(cleanMos <= 4.5 && cleanMos > noisyMos + 1.0 && noisyMos > 1.0, "clean " + cleanMos + ", with noise " + noisyMos);
     }
@@ -140,29 +142,28 @@ public class TalkMediaTests
     [Fact]
     public void TextToSpeechIsRecordedFarSideAsLongAsEspeakSpeaksIt()
     {
-        string dir = Audio.NewDir();
-        using (var loop = new Loopback())
+        using (var rig = new MediaRig())
         {
             var spoken = new ManualResetEventSlim();
-            loop.AddSource(new TextToSpeechSourceSpecification(loop.Dispatcher, Text, "English_(America)", 0, 100, true));
-            loop.AddSink(new FileRecorderSinkSpecification(Path.Combine(dir, "rec"), loop.Dispatcher, false, false));
-            loop.Build();
-            loop.Transmitter.GetMediaSource<TextToSpeechSource>().SpeechSent += (s, e) => spoken.Set();
-            loop.Start();
+            var streams = rig.Talk(new TextToSpeechSourceSpecification(rig.Dispatcher, Text, "English_(America)", 0, 100, true),
+                new FileRecorderSinkSpecification(Path.Combine(rig.Dir, "rec"), rig.Dispatcher, false, false));
+            var receiver = (AudioRtpReceiver)streams[1].Receiver;
+            ((AudioRtpTransmitter)streams[0].Transmitter).GetMediaSource<TextToSpeechSource>().SpeechSent += (s, e) => spoken.Set();
+            MediaRig.Connect(streams[0], streams[1], AudioCodec.G711u);
 
             Assert.True(spoken.Wait(Timeout), "speech not sent");
-            loop.WaitAllReceived(Timeout);
-            string recorded = loop.Receiver.GetMediaSink<FileRecorderSink>().RecordedFileName;
-            loop.Receiver.Close();
+            MediaRig.WaitAllReceived(streams[0], streams[1], Timeout);
+            string recorded = receiver.GetMediaSink<FileRecorderSink>().RecordedFileName;
+            receiver.Close();
 
             // espeak-ng's own output (22050 Hz) of the same text and voice.
-            string espeakWav = Path.Combine(dir, "espeak.wav");
+            string espeakWav = Path.Combine(rig.Dir, "espeak.wav");
             var psi = new ProcessStartInfo("espeak-ng", "-v en-us -w \"" + espeakWav + "\" \"" + Text + "\"") { UseShellExecute = false };
             using (var p = Process.Start(psi)) { p.WaitForExit(); }
-            var e1 = Audio.Span(Audio.Read(espeakWav));
+            var e1 = MediaRig.Span(MediaRig.ReadWav(espeakWav));
             double espeakSec = (e1.Item2 - e1.Item1) / 22050.0;
 
-            var r = Audio.Span(Audio.Read(recorded));
+            var r = MediaRig.Span(MediaRig.ReadWav(recorded));
             double recordedSec = (r.Item2 - r.Item1) / 8000.0;
             Assert.True(espeakSec > 2.0, "espeak-ng spoke " + espeakSec + " s");
             // Some slack for frames a busy machine's late RTP threads drop or insert.
