@@ -69,6 +69,8 @@ namespace SkinnyCore.PacketLayer
                     SkinnyPacketBase packet;
                     byte[] packet_data = new byte[_packetSize];
                     _innerBuffer.CopyTo(0,packet_data, 0,_packetSize);
+                    // The frame leaves the buffer whether or not it parses.
+                    _innerBuffer.RemoveRange(0, _packetSize);
 
                     switch (packet_type)
                     {
@@ -85,8 +87,6 @@ namespace SkinnyCore.PacketLayer
                         default:
                             packet = new UnknownMessage(packet_data); break;
                     }                                       
-
-                    _innerBuffer.RemoveRange(0, _packetSize);
 
                     if (PacketReceived != null)
                         PacketReceived(packet);

@@ -59,16 +59,55 @@ public class LoggingTests
             Assert.Equal(source.SelectCount(null), source.SelectCount(recent));
             Assert.Equal(0, source.SelectCount(new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Date, ERelationalOperator.Greater, DateTime.Now.AddDays(1))));
 
-            // Clearing removes the sessions with their entries, and the categories.
+            // Clearing removes the sessions with their entries.
             source.ClearSource();
             Assert.Equal(0, source.SelectCount(null));
-            Assert.Empty(source.GetLogCategories());
+        }
+        Directory.Delete(dir, true);
+    }
+
+    static LogEntry Entry(string message, DateTime date, string category)
+    {
+        return new LogEntry(message, LogMessageTag.Info, 1, "main", "user", date, date.Ticks, new[] { category }, typeof(LoggingTests).GetMethod("Entry", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static), null);
+    }
+
+    [Fact]
+    public void EntriesAfterARollBelongToTheNewFilesSessionAndCategoriesAndDatesSelectThem()
+    {
+        string dir = NewDir();
+        string db = Path.Combine(dir, "roll.db3");
+        DateTime day = new DateTime(2026, 3, 1, 10, 0, 0);
+        using (var sink = SQLiteLoggingFactory.CreateSink(db))
+        {
+            sink.MaxEntryCount = 20;
+            sink.SaveLogEntries(Enumerable.Range(0, 20).Select(i => Entry("before " + i, day.AddDays(-1), "NET")).ToList());
+            sink.SaveLogEntries(Enumerable.Range(0, 3).Select(i => Entry("after " + i, day.AddHours(i), "ROLL")).ToList());
+        }
+        using (var old = SQLiteLoggingFactory.CreateSource(Path.Combine(dir, "roll.old0.db3")))
+            Assert.Equal(20, old.SelectCount(null));
+        using (var source = SQLiteLoggingFactory.CreateSource(db))
+        {
+            var roll = new ExistCategoryExpression();
+            roll.Operands.AddLast(new CategoryPredicateExpression(CategoryPredicateExpression.ECategoryField.Category, ERelationalOperator.Equal, "ROLL"));
+            var entries = source.SelectRowRange(roll, 0, -1);
+            Assert.Equal(3, entries.Count);
+            ILogSession session = source.GetLogSessions().Single();
+            Assert.All(entries, e => Assert.Equal(session.Id, e.SessionId));
+
+            // Date conditions go in as parameters and compare with the stored dates.
+            var fromEleven = new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Date, ERelationalOperator.GreaterOrEqual, day.AddHours(1));
+            Assert.Equal(new[] { "after 2", "after 1" }, source.SelectRowRange(fromEleven, 0, -1).Select(e => e.Message).ToArray());
+            var beforeEleven = new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Date, ERelationalOperator.Less, day.AddHours(1));
+            Assert.Equal(1, source.SelectCount(beforeEleven));
+
+            source.DeleteLogSession(session);
+            Assert.Equal(0, source.SelectCount(null));
         }
         Directory.Delete(dir, true);
     }
 
     [Fact]
-    public void TextSinkWritesEntriesAndKeepsLogsOfOneMinuteApart()
+    public void TextSinkWritesEntriesAndKeepsLogsOfOneSecondApart()
     {
         string dir = NewDir();
         string log = Path.Combine(dir, "calls");

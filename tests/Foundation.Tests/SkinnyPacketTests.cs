@@ -27,7 +27,9 @@ public class SkinnyPacketTests
         var received = new List<SkinnyPacketBase>();
         factory.PacketReceived += received.Add;
 
-        byte[] stream = sent.SelectMany(Frame).ToArray();
+        // A CallState frame too short to parse, after the first message, leaves the stream whole.
+        byte[] bad = BitConverter.GetBytes(8).Concat(BitConverter.GetBytes(0)).Concat(BitConverter.GetBytes((int)SkinnyPacketType.CallStateMessage)).Concat(BitConverter.GetBytes(1)).ToArray();
+        byte[] stream = Frame(sent[0]).Concat(bad).Concat(sent.Skip(1).SelectMany(Frame)).ToArray();
         // Delivered in pieces that cut through headers and bodies.
         for (int i = 0; i < stream.Length; i += 7)
             factory.AggregateBytes(stream.Skip(i).Take(7).ToArray());

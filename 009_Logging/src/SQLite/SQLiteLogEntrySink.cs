@@ -569,8 +569,10 @@ namespace Logging.SQLite
       }
       // A new connection is needed because the old one was closed before the rename.
       _openConnection();
-      // Reset so counting restarts for the new file.
+      // Reset so counting restarts for the new file, which gets its own session and categories.
       _writtenEntryCounter = 0;
+      _session = null;
+      _isCategoryFilled = false;
     }
     #endregion
 

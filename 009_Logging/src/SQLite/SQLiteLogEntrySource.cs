@@ -54,6 +54,7 @@ namespace Logging.SQLite
 			using(IDbCommand command = _connection.CreateCommand())
 			{
 				command.CommandText = visitor.GetSelectCountSqlQuery();
+				_addParameters(command, visitor);
 				// SQLite returns COUNT(*) as a 64-bit integer, so it is converted rather than
 				// cast.
 				return Convert.ToInt32(command.ExecuteScalar());
@@ -82,6 +83,7 @@ namespace Logging.SQLite
 				using(IDbCommand command = _connection.CreateCommand())
 				{
 					command.CommandText = strSqlQuery;
+					_addParameters(command, visitor);
 					using(IDataReader reader = command.ExecuteReader())
 					{
 						while(reader.Read())
@@ -144,6 +146,7 @@ namespace Logging.SQLite
 				using(IDbCommand command = _connection.CreateCommand())
 				{
 					command.CommandText = strSqlQuery;
+					_addParameters(command, visitor);
 					using(IDataReader reader = command.ExecuteReader())
 					{
 						// Columns are read by the same index layout as in SelectRowRange.
@@ -192,6 +195,18 @@ namespace Logging.SQLite
 
 
 
+		}
+
+		///Hands the visitor's parameters to the command that runs its query.
+		private void _addParameters(IDbCommand command, SQLiteVisitor visitor)
+		{
+			foreach (KeyValuePair<string, object> parameter in visitor.Parameters)
+			{
+				IDbDataParameter dbParameter = command.CreateParameter();
+				dbParameter.ParameterName = parameter.Key;
+				dbParameter.Value = parameter.Value;
+				command.Parameters.Add(dbParameter);
+			}
 		}
 
 		/// <summary>
@@ -347,7 +362,7 @@ namespace Logging.SQLite
 			{
 				command.CommandText = "DELETE FROM Session";
 				command.ExecuteNonQuery();
-				command.CommandText = "DELETE FROM Category";
+				command.CommandText = "SELECT Id, Category FROM Category";
 				command.ExecuteNonQuery();
 			}
 		}

@@ -149,6 +149,10 @@ namespace Logging.SQLite
 		///Caches the accumulated category expressions appended as a single string.
 		private StringBuilder _sbldCategoryCondition;
 
+		///The values of the Int64 and DateTime constants, by the parameter names that stand for them
+		///in the query; the commands that run the query take them.
+		public Dictionary<string, object> Parameters { get; } = new Dictionary<string, object>();
+
 		///Caches the state whether category expression has already been encountered while visiting the expression.
 		private bool _bHasStartedCategoryExpr;
 
@@ -215,9 +219,12 @@ namespace Logging.SQLite
 				int num = (int)constant;
 				strConstant = num.ToString();
 			}
-			else if (constant is Int64) strConstant = ((long)constant).ToString(System.Globalization.CultureInfo.InvariantCulture);
-			// Dates are stored as ISO-8601 text, so the constant is written in that form.
-			else if (constant is DateTime) strConstant = @"'" + ((DateTime)constant).ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", System.Globalization.CultureInfo.InvariantCulture) + @"'";
+			else if (constant is Int64 || constant is DateTime)
+			{
+				// Timestamps and dates go in as command parameters, written as the sink stores them.
+				strConstant = "@p" + Parameters.Count;
+				Parameters.Add(strConstant, constant);
+			}
 			else if (constant is LogMessageTag) 
 			{
 				// The tag is compared as its integer value, matching how it is stored.
