@@ -509,7 +509,7 @@ namespace CallFlowFramework
 				case TelephonyConfigurations.TelephonyType.SipProvisioning:
 
 					this.TelephonyConfiguration = new SipProvisioningConfiguration(_graphConfig.ProvisioningId, _graphConfig.ProvisioningLineId,
-						"http://provisioning.example:88/");
+						System.Configuration.ConfigurationManager.AppSettings["SipProvisioningServerUrl"] ?? "http://provisioning.example:88/");
 					break;
 
 			}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using Email.Model;
 using Newtonsoft.Json;
 
@@ -48,14 +49,16 @@ namespace Email
                 };
 
 
+                // The host program's appSettings name the SMTP server; the values here are the defaults.
+                var settings = ConfigurationManager.AppSettings;
                 var email_settings = new EmailSettings
                 {
-                    FromEmail = "sms.sender@mail.example",
-                    Host = "smtp.gmail.com",
-                    Port = 587,
-                    User = "sms.sender@mail.example",
-                    Password = "<SMTP_PASSWORD>",
-                    EnableSsl = true,
+                    FromEmail = settings["SmsFromEmail"] ?? "sms.sender@mail.example",
+                    Host = settings["SmsSmtpHost"] ?? "smtp.gmail.com",
+                    Port = int.Parse(settings["SmsSmtpPort"] ?? "587"),
+                    User = settings["SmsSmtpUser"] ?? "sms.sender@mail.example",
+                    Password = settings["SmsSmtpPassword"] ?? "<SMTP_PASSWORD>",
+                    EnableSsl = bool.Parse(settings["SmsSmtpEnableSsl"] ?? "true"),
                     UsewindowsCredentials = false,
                     BodyPostfix = "",
                     BodyPrefix = "",

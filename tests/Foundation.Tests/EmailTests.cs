@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Email;
 using Email.Model;
-using Newtonsoft.Json;
 using Xunit;
 
 public class EmailTests
@@ -42,10 +42,43 @@ public class EmailTests
         return false;
     }
 
+    // SendSMS in a domain whose .config holds the SMS settings, as a host program's does.
+    static bool SendSmsWithSettings(int port, string number, string text)
+    {
+        string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".config");
+        File.WriteAllText(config, "<configuration><appSettings>" +
+            "<add key='SmsSmtpHost' value='127.0.0.1'/><add key='SmsSmtpPort' value='" + port + "'/>" +
+            "<add key='SmsSmtpEnableSsl' value='false'/><add key='SmsSmtpUser' value='tester'/>" +
+            "<add key='SmsSmtpPassword' value='secret'/><add key='SmsFromEmail' value='tester@example.test'/>" +
+            "</appSettings></configuration>");
+        var domain = AppDomain.CreateDomain("sms host", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+        try
+        {
+            domain.SetData("number", number);
+            domain.SetData("text", text);
+            domain.DoCallBack(SendSmsFromDomainData);
+            return (bool)domain.GetData("sent");
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+            File.Delete(config);
+        }
+    }
+
+    static void SendSmsFromDomainData()
+    {
+        AppDomain domain = AppDomain.CurrentDomain;
+        domain.SetData("sent", SendSms.SendSMS((string)domain.GetData("number"), (string)domain.GetData("text")));
+    }
+
     [Fact]
-    public void SendMailDeliversToLocalSmtpServer()
+    public void SendSmsMailsTheTextToTheNumbersGatewayThroughTheConfiguredServer()
     {
         int port = FreePort();
+        // Nothing listens on the port yet.
+        Assert.False(SendSmsWithSettings(port, " 0412 345 678", "Call flow finished"));
+
         var output = new StringBuilder();
         var received = new ManualResetEventSlim();
         var psi = new ProcessStartInfo("/usr/bin/python3", "-u -m aiosmtpd -n -l 127.0.0.1:" + port)
@@ -73,21 +106,12 @@ public class EmailTests
             try
             {
                 Assert.True(WaitForPort(port, TimeSpan.FromSeconds(20)), "aiosmtpd did not start");
-                var settings = new EmailSettings
-                {
-                    FromEmail = "tester@example.test",
-                    Host = "127.0.0.1",
-                    Port = port,
-                    User = "tester",
-                    Password = "secret",
-                    EnableSsl = false,
-                };
 
-                Assert.True(SendEmail.SendMail(settings, "0412345678@email.smsglobal.com", "Info", "Call flow finished"));
+                Assert.True(SendSmsWithSettings(port, " 0412 345 678", "Call flow finished"));
                 Assert.True(received.Wait(TimeSpan.FromSeconds(20)));
                 string log = output.ToString();
-                Assert.Contains("0412345678@email.smsglobal.com", log);
-                Assert.Contains("Subject: Info", log);
+                Assert.Contains("To: 0412345678@email.smsglobal.com", log);
+                Assert.Contains("From: tester@example.test", log);
             }
             finally
             {
@@ -101,21 +125,5 @@ public class EmailTests
     public void NonAsciiSmtpPasswordSurvivesItsProtectedStorage()
     {
         Assert.Equal("pässwörd€", new EmailSettings { Password = "pässwörd€" }.Password);
-    }
-
-    [Fact]
-    public void SmsBuilderMakesRecipientAndBodyFromTheSmsRows()
-    {
-        // The rows SendSms.SendSMS stores, read back as settings are.
-        var rows = new List<SMSSettingsRow>
-        {
-            new SMSSettingsRow { HeaderType = HeaderType.To.ToString(), Key = "{contact_number}@email.smsglobal.com", Value = "", ValueDelimiter = "", StringDelimiter = "" },
-            new SMSSettingsRow { HeaderType = HeaderType.Body.ToString(), Key = "{message_text}", Value = "", ValueDelimiter = "", StringDelimiter = "" },
-        };
-        var builder = new EmailSMSBuilder(new SMSSettings { SerializedRows = JsonConvert.SerializeObject(rows) }.GetRows());
-
-        Assert.Equal("0412345678@email.smsglobal.com", builder.GenerateStringFor(HeaderType.To, " 0412 345 678", "Hello"));
-        Assert.Equal("Hello", builder.GenerateStringFor(HeaderType.Body, " 0412 345 678", "Hello"));
-        Assert.Equal("", builder.GenerateStringFor(HeaderType.Subject, " 0412 345 678", "Hello"));
     }
 }
