@@ -66,12 +66,13 @@ namespace CodeGenerators
         }
 
         /// <summary>
-        /// Escapes backslashes and quotes so a text, file name or path (a Windows path keeps its
-        /// backslashes) can stand inside a quoted C# or Java string literal of the script.
+        /// Escapes backslashes, quotes, line breaks and tabs so a text, file name or path (a
+        /// Windows path keeps its backslashes) can stand inside a quoted C# or Java string literal
+        /// of the script.
         /// </summary>
         protected static String EscapeString( String text )
         {
-            return ( text ?? String.Empty ).Replace( "\\", "\\\\" ).Replace( "\"", "\\\"" );
+            return ( text ?? String.Empty ).Replace( "\\", "\\\\" ).Replace( "\"", "\\\"" ).Replace( "\r", "\\r" ).Replace( "\n", "\\n" ).Replace( "\t", "\\t" );
         }
 
         /// <summary>

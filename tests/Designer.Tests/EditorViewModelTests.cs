@@ -134,7 +134,8 @@ public class EditorViewModelTests
         skinny.UccmAddress = "127.0.0.1";
         skinny.PortEditorViewModel.ValueUi = "2443";
         skinny.PortEditorViewModel.CommitEditing();
-        Assert.Equal(13, modified);
+        // Every edit and each of the two telephony type changes.
+        Assert.Equal(15, modified);
 
         var saved = vm.GetGraph();
         Assert.Equal(TelephonyType.Skinny, saved.TelephonyType);

@@ -32,13 +32,14 @@ namespace Generators.Tests
             graph.Add(new WaitForAnswerFactory { CallName = "out" });
             graph.Add(new WaitForCallFactory { CallName = "in", WholeCallRecordFileNamePrefix = @"C:\rec\in" });
             graph.Add(new AnswerFactory { CallName = "in" });
-            foreach (TalkType talk_type in Enum.GetValues(typeof(TalkType)))
+            // Every talk type, then a second WaitForPrompts step.
+            foreach (TalkType talk_type in Enum.GetValues(typeof(TalkType)).Cast<TalkType>().Concat(new[] { TalkType.WaitForPrompts }))
             {
                 // Built from an XML image, as a loaded graph is, so no speech engine is asked for
                 // its voices.
                 var talk = new TalkFactory(new XElement("CallFlowNodeFactory", new XAttribute("CallName", "out"),
                     new XAttribute("TimeoutSec", 15), new XAttribute("TalkType", talk_type)));
-                talk.TextToSpeechText = "Say \"hi\" \\ bye";
+                talk.TextToSpeechText = "Say \"hi\" \\ bye\r\n\tthen more";
                 talk.TextToSpeechVoiceName = "voice";
                 talk.FileNameToRecord = @"C:\rec\talk.wav";
                 talk.FileNameToSend = @"C:\snd\send.wav";
@@ -146,7 +147,9 @@ namespace Generators.Tests
         [Fact]
         public void ProxyScript_CompilesAgainstCallFlowFramework()
         {
-            AssertCompiles(Wrap(new VisualStudioTest_CSharpProxyScriptGenerator(BuildGraph())));
+            string source = Wrap(new VisualStudioTest_CSharpProxyScriptGenerator(BuildGraph()));
+            Assert.Contains("TalkProxy.CreateWaitForSound( \"out\", context, TimeSpan.FromSeconds( 15 ), \"C:\\\\rec\\\\talk.wav\", TimeSpan.FromSeconds( 5 ) );", source);
+            AssertCompiles(source);
         }
 
         /// <summary>
@@ -172,6 +175,9 @@ namespace Generators.Tests
                          lr_lines.Where(l => !l.Contains("lr.")));
         }
 
+        /// <summary>
+        /// One declaration and one Invoke line per step, each in Java.
+        /// </summary>
         [Fact]
         public void JavaScript_HasOneLinePerStep()
         {
@@ -194,7 +200,9 @@ namespace Generators.Tests
                 "WaitForAnswer wait_for_answer_1 = new WaitForAnswer( \"out\", context, 15 );",
                 "WaitForCall wait_for_call_1 = new WaitForCall( \"in\", context, 15, \"C:\\\\rec\\\\in\" );",
                 "Answer answer_1 = new Answer( \"in\", context, 15 );",
-                "Talk " + talk(TalkType.TextToSpeech) + " = Talk.CreateTextToSpeech( \"out\", context, 15, \"Say \\\"hi\\\" \\\\ bye\", \"voice\", 0, 100 );",
+                "Talk " + talk(TalkType.TextToSpeech) + " = Talk.CreateTextToSpeech( \"out\", context, 15, \"Say \\\"hi\\\" \\\\ bye\\r\\n\\tthen more\", \"voice\", 0, 100 );",
+                "Talk talk_17 = Talk.CreateWaitForPrompts( \"out\", context, 15, \"C:\\\\rec\\\\talk.wav\", java.util.Arrays.asList( \"C:\\\\pat\\\\a.wav\", \"C:\\\\pat\\\\b.wav\" ), 75 );",
+                "WaitForPromptsInvokeResult talk_17_result = ( WaitForPromptsInvokeResult )talk_17.Invoke();",
                 "Talk " + talk(TalkType.WaitForSound) + " = Talk.CreateWaitForSound( \"out\", context, 15, \"C:\\\\rec\\\\talk.wav\", 5 );",
                 "Talk " + talk(TalkType.DTMFSender) + " = Talk.CreateDTMFSender( \"out\", context, 15, false, \"123\", 250, 50 );",
                 "Talk " + talk(TalkType.AudioPlayer) + " = null; // not implemented yet",
@@ -211,6 +219,8 @@ namespace Generators.Tests
             {
                 Assert.Contains(line, lines);
             }
+            Assert.Equal(generator.Graph.Count(), lines.Count(l => l.EndsWith(".Invoke();")));
+            Assert.All(generator.Graph, f => Assert.Single(lines, l => l == generator.GetVariableName(f) + ".Invoke();" || l.EndsWith(" )" + generator.GetVariableName(f) + ".Invoke();")));
         }
     }
 }

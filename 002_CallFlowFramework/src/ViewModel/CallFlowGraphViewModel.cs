@@ -390,6 +390,7 @@ namespace CallFlowFramework.ViewModel
                 }
 
                 this.RaisePropertyChanged("ActiveSettingsArea");
+                this.Modified.Raise(this);
             }
         }
 

@@ -73,6 +73,9 @@ namespace CodeGenerators.LoadRunner
                     // Silence duration is cast to whole seconds; 1.5 s becomes 1.
                     constructor = String.Format( "TalkProxy.CreateWaitForSilence( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", TimeSpan.FromSeconds( {4} ) );", factory.CallName, ContextVariableName, ( Int32 )( factory as CallFlowNodeFactory ).Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), ( Int32 )factory.SilenceDuration.TotalSeconds );
                     break;
+                case TalkType.WaitForSound:
+                    constructor = String.Format( "TalkProxy.CreateWaitForSound( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", TimeSpan.FromSeconds( {4} ) );", factory.CallName, ContextVariableName, ( Int32 )( factory as CallFlowNodeFactory ).Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), ( Int32 )factory.SilenceDuration.TotalSeconds );
+                    break;
                 case TalkType.WaitForPrompt:
                     constructor = String.Format( "TalkProxy.CreateWaitForPrompt( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5} );", factory.CallName, ContextVariableName, ( Int32 )( factory as CallFlowNodeFactory ).Timeout.TotalSeconds, EscapeString( factory.FileNameToRecord ), EscapeString( factory.PatternFileName ), factory.FidelityThreshold );
                     break;
@@ -136,7 +139,7 @@ namespace CodeGenerators.LoadRunner
         {
             String variable_name = GetVariableName( factory );
             // Remote number and message come before the context, as in the Sms node.
-            String line = String.Format( "SmsProxy {0} = new SmsProxy( \"{1}\", \"{2}\", {3}, TimeSpan.FromSeconds( {4} ) );", variable_name, factory.RemoteNo, factory.Message, ContextVariableName, ( Int32 )( factory as CallFlowNodeFactory ).Timeout.TotalSeconds );
+            String line = String.Format( "SmsProxy {0} = new SmsProxy( \"{1}\", \"{2}\", {3}, TimeSpan.FromSeconds( {4} ) );", variable_name, factory.RemoteNo, EscapeString( factory.Message ), ContextVariableName, ( Int32 )( factory as CallFlowNodeFactory ).Timeout.TotalSeconds );
             this.AppendLine( indent_level, line, sb );
         }
 
@@ -220,10 +223,8 @@ namespace CodeGenerators.LoadRunner
                 variable_name = GetVariableName( factory );
                 if( factory is TalkFactory && (factory as TalkFactory).TalkType == TalkType.WaitForPrompts)
                 {
-                    // Every WaitForPrompts node declares the same local wait_for_promts_result.
-                    // Two such nodes at one indent scope make the generated script fail to compile
-                    // with a duplicate variable.
-                    invoke_line = String.Format( "var wait_for_promts_result = {0}.Invoke() as WaitForPromptsInvokeResult;", variable_name );
+                    // Each WaitForPrompts node keeps its result in a variable named after its own.
+                    invoke_line = String.Format( "var {0}_result = {0}.Invoke() as WaitForPromptsInvokeResult;", variable_name );
                 }
                 else
                 {

@@ -85,8 +85,7 @@ namespace CodeGenerators.LoadRunner
 
                 case CallFlowFramework.Factories.TalkType.TextToSpeech:
                 {
-                    // we need to escape quotes with backslash because they are within quotes string literals
-                    var escaped_text = factory.TextToSpeechText.Replace( "\\", "\\\\" ).Replace( "\"", "\\\"" );
+                    var escaped_text = EscapeString( factory.TextToSpeechText );
                     talk_variable_instance = string.Format( "Talk.CreateTextToSpeech( \"{0}\", {1}, TimeSpan.FromSeconds( {2} ), \"{3}\", \"{4}\", {5}, {6} );", factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds, escaped_text, factory.TextToSpeechVoiceName, factory.TextToSpeechRate, factory.TextToSpeechVolume );
                     break;
                 }
@@ -212,9 +211,9 @@ namespace CodeGenerators.LoadRunner
         {
             var variable_name    = GetVariableName( factory );
 
-            // RemoteNo and Message are placed inside quotes without escaping.
+            // RemoteNo is placed inside quotes without escaping.
             var sms_call        = string.Format( "Sms {0} = new Sms( \"{1}\", \"{2}\", {3}, TimeSpan.FromSeconds( {4} ) );",
-                variable_name, factory.RemoteNo, factory.Message, ContextVariableName, (int)factory.Timeout.TotalSeconds );
+                variable_name, factory.RemoteNo, EscapeString( factory.Message ), ContextVariableName, (int)factory.Timeout.TotalSeconds );
             AppendLine( indent_level, sms_call, sb );
         }
 
@@ -300,11 +299,10 @@ namespace CodeGenerators.LoadRunner
             {
                 var variable_name = GetVariableName( node );
                 var invoke_node_call = string.Empty;
-                // A WaitForPrompts step stores its result in a fixed variable name, so two such
-                // steps in one graph would declare that variable twice in the same scope.
+                // A WaitForPrompts step stores its result in a variable named after the step's own.
                 if ( node is CallFlowFramework.Factories.TalkFactory && ( node as CallFlowFramework.Factories.TalkFactory ).TalkType == CallFlowFramework.Factories.TalkType.WaitForPrompts )
                 {
-                    invoke_node_call = string.Format( "var wait_for_promts_result = {0}.Invoke() as WaitForPromptsInvokeResult;", variable_name );
+                    invoke_node_call = string.Format( "var {0}_result = {0}.Invoke() as WaitForPromptsInvokeResult;", variable_name );
                 }
                 else
                 {

@@ -64,12 +64,12 @@ namespace CodeGenerators.LoadRunner
                 variable_name = GetVariableName( factory );
 
                 // Only a WaitForPrompts talk step keeps its result, cast to
-                // WaitForPromptsInvokeResult; every other step is invoked and its result
-                // discarded.
+                // WaitForPromptsInvokeResult in a variable named after the step's own; every other
+                // step is invoked and its result discarded.
                 if ( factory is CallFlowFramework.Factories.TalkFactory &&
                      ( factory as CallFlowFramework.Factories.TalkFactory ).TalkType == CallFlowFramework.Factories.TalkType.WaitForPrompts )
                 {
-                    invoke_line = String.Format( "WaitForPromptsInvokeResult wait_for_promts_result = {0}.Invoke() as WaitForPromptsInvokeResult;",
+                    invoke_line = String.Format( "WaitForPromptsInvokeResult {0}_result = ( WaitForPromptsInvokeResult ){0}.Invoke();",
                                                  variable_name );
                 }
                 else
@@ -225,10 +225,10 @@ namespace CodeGenerators.LoadRunner
                                                            factory.FidelityThreshold ); // 5
                     break;
                 case CallFlowFramework.Factories.TalkType.WaitForPrompts:
-                    // The doubled braces are String.Format escapes for literal braces. Joining
-                    // with a quote-comma-quote separator lets the surrounding quotes close the
-                    // list, so ["a","b"] becomes { "a", "b" }, and an empty list becomes { "" }.
-                    generator_method_call = String.Format( "Talk.CreateWaitForPrompts( \"{0}\", {1}, {2}, \"{3}\", new List<string>() {{ \"{4}\" }}, {5} );",
+                    // Joining with a quote-comma-quote separator lets the surrounding quotes close
+                    // the list, so ["a","b"] becomes asList( "a", "b" ), and an empty list becomes
+                    // asList( "" ).
+                    generator_method_call = String.Format( "Talk.CreateWaitForPrompts( \"{0}\", {1}, {2}, \"{3}\", java.util.Arrays.asList( \"{4}\" ), {5} );",
                                                            factory.CallName, // 0
                                                            ContextVariableName, // 1
                                                            ( int )factory.Timeout.TotalSeconds, // 2
@@ -333,12 +333,12 @@ namespace CodeGenerators.LoadRunner
                                                         StringBuilder sb )
         {
             string variable_name = GetVariableName( factory );
-            // The phone number and message are quoted without escaping.
+            // The phone number is quoted without escaping.
             string generator_method_call = "Sms {0} = new Sms( \"{1}\", \"{2}\", {3}, {4} );";
             string content = String.Format( generator_method_call,
                                             variable_name, // 0
                                             factory.RemoteNo,
-                                            factory.Message,
+                                            EscapeString( factory.Message ),
                                             ContextVariableName, // 3
                                             ( int )factory.Timeout.TotalSeconds ); // 4
 

@@ -10,6 +10,7 @@ using Microsoft.VisualStudio.Shell;
 using System.Collections.Generic;
 using Microsoft.VisualBasic;
 using System.Windows;
+using System.Threading;
 
 namespace MideZa.VelteRel
 {
@@ -21,8 +22,8 @@ namespace MideZa.VelteRel
     /// The minimum requirement for a class to be considered a valid package for Visual Studio
     /// is to implement the IVsPackage interface and register itself with the shell.
     /// This package uses the helper classes defined inside the Managed Package Framework (MPF)
-    /// to do it: it derives from the Package class that provides the implementation of the 
-    /// IVsPackage interface and uses the registration attributes defined in the framework to
+    /// to do it: it derives from the AsyncPackage class that provides the implementation of the 
+    /// IVsPackage interface, loads in the background and uses the registration attributes defined in the framework to
     /// register itself and its components with the shell. These attributes tell the pkgdef creation
     /// utility what data to put into .pkgdef file.
     /// </para>
@@ -30,7 +31,7 @@ namespace MideZa.VelteRel
     /// To get loaded into VS, the package must be referred by &lt;Asset Type="Microsoft.VisualStudio.VsPackage" ...&gt; in .vsixmanifest file.
     /// </para>
     /// </remarks>
-    [PackageRegistration(UseManagedResourcesOnly = true)]
+    [PackageRegistration(UseManagedResourcesOnly = true, AllowsBackgroundLoading = true)]
     // This attribute is needed to let the shell know that this package exposes some menus.
     [ProvideMenuResource("Menus.ctmenu", 1)]
     // This attribute is used to register the informations needed to show the this package
@@ -45,8 +46,8 @@ namespace MideZa.VelteRel
     //Designer view
     [Guid("5869f0e1-1f49-47a3-a71e-00751b352f8e")]
     [ProvideBindingPath]
-    [ProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}")]
-    public sealed class VelteRelPackage : Package
+    [ProvideAutoLoad("{F1536EF8-92EC-443C-9ED7-FDADF150DA82}", PackageAutoLoadFlags.BackgroundLoad)]
+    public sealed class VelteRelPackage : AsyncPackage
     {
         public VelteRelPackage()
         {
@@ -128,17 +129,18 @@ namespace MideZa.VelteRel
         #region Package Members
 
         /// <summary>
-        /// Called by the shell once the package is sited: registers the .brivevio editor factory,
-        /// adds the menu command declared in VelteRel.vsct and checks the projects of every
-        /// solution that opens.
+        /// Called by the shell once the package is sited, in the background: on the main thread it
+        /// registers the .brivevio editor factory, adds the menu command declared in VelteRel.vsct
+        /// and checks the projects of every solution that opens.
         /// </summary>
-        protected override void Initialize()
+        protected override async System.Threading.Tasks.Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
-            base.Initialize();
+            await base.InitializeAsync(cancellationToken, progress);
+            await JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 
             RegisterEditorFactory(new EditorFactory(this));
 
-            OleMenuCommandService mcs = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
+            OleMenuCommandService mcs = await GetServiceAsync(typeof(IMenuCommandService)) as OleMenuCommandService;
             if (null != mcs)
             {
                 CommandID menuCommandID = new CommandID(GuidList.guidVelteRelCmdSet, (int)PkgCmdIDList.cmdidAddCallFlowGraph);
@@ -147,7 +149,7 @@ namespace MideZa.VelteRel
             }
 
             // Kept in a field: the handler is dropped once the events object is collected.
-            _solutionEvents = ((EnvDTE.DTE)GetService(typeof(EnvDTE.DTE))).Events.SolutionEvents;
+            _solutionEvents = ((EnvDTE.DTE)await GetServiceAsync(typeof(EnvDTE.DTE))).Events.SolutionEvents;
             _solutionEvents.Opened += _solutionOpened;
 
             // The package auto-loads when a solution exists, so that solution is already open.
