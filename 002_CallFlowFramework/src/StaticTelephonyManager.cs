@@ -36,23 +36,39 @@ namespace CallFlowFramework
             lock (_lock)
             {
                 ICall result = null;
+                Exception error = null;
+                bool done = false;
 
                 // MakeCall must run on the telephony dispatcher thread. This thread only waits for
-                // the result.
+                // the result, or for the failure that it hands on to the caller.
                 TelephonyDispatcher.BeginInvoke(() =>
                     {
-                        result = _telephony.MakeCall(telephony_line_configuration, remote_number);
+                        try
+                        {
+                            result = _telephony.MakeCall(telephony_line_configuration, remote_number);
+                        }
+                        catch (Exception ex)
+                        {
+                            error = ex;
+                        }
                         lock (_lock)
                         {
+                            done = true;
                             Monitor.PulseAll(_lock);
                         }
                     });
 
                 // The loop guards against spurious wakeups and against pulses from unrelated
-                // waiters on _lock. If MakeCall returns null, this loop never exits.
-                while (result == null)
+                // waiters on _lock.
+                while (!done)
                 {
                     Monitor.Wait(_lock);
+                }
+
+                if (result == null)
+                {
+                    throw new CallFlowError(string.Format("Could not make the call to '{0}': {1}", remote_number,
+                        error != null ? error.Message : "the telephony layer made no call"), ErrorSource.CurrentCallFlowNode);
                 }
 
                 // The handler is attached before the call joins _calls, so reaching Completed

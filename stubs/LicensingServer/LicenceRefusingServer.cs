@@ -25,11 +25,6 @@ namespace LicensingServer
 
         public int Port { get; private set; }
 
-        /// <summary>
-        /// Number of licence requests answered so far (removal notices included).
-        /// </summary>
-        public int RequestCount { get; private set; }
-
         public LicenceRefusingServer(int port)
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
@@ -91,7 +86,6 @@ namespace LicensingServer
                         break;
 
                     var request = new BRIVEVIOLicenceRequestMessage(packet, _key);
-                    RequestCount++;
                     Console.WriteLine("licence request for context {0} (removed: {1}): refused", request.ContextId, request.IsRemoved);
 
                     var response = new BRIVEVIOLicenceResponseMessage(request.ContextId, false, RefusalMessage);

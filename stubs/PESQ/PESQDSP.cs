@@ -1,8 +1,11 @@
 // Stand-in for PESQ.PESQDSP of the PESQ library. This is NOT ITU-T P.862 (no perceptual model): it
 // is a plain segmental SNR of the degraded signal against the reference, mapped linearly onto the
-// MOS range 1.0 .. 4.5 (0 dB or worse gives 1.0, 30 dB or better 4.5). It follows a delay that
-// changes within the signal (a frame lost or inserted on the way) by up to one frame per frame.
+// MOS range 1.0 .. 4.5 (0 dB or worse gives 1.0, 30 dB or better 4.5). It first finds the delay
+// over the whole signal by cross-correlation (DSP_CLR's IppCorr), taking the degraded signal as a
+// loop (the far side plays the pattern over and over, from any point of it), then follows a delay
+// that changes within the signal (a frame lost or inserted on the way) by up to one frame per frame.
 using System;
+using System.Linq;
 
 namespace PESQ
 {
@@ -26,8 +29,9 @@ namespace PESQ
         /// <summary>
         /// Mean SNR over the frames where the reference is active (within 30 dB of its loudest
         /// frame), each frame's SNR limited to -10 .. 35 dB, mapped onto 1.0 .. 4.5. Each active
-        /// frame is compared with the degraded signal at the delay (starting at 0, moving by at
-        /// most one frame per frame) that gives it the least noise; a silent reference gives 1.0.
+        /// frame is compared with the degraded signal at the delay (starting at the delay of the
+        /// whole signal, moving by at most one frame per frame) that gives it the least noise; a
+        /// silent reference gives 1.0.
         /// </summary>
         public double GetPesqMos(short[] reference, short[] degraded)
         {
@@ -45,7 +49,7 @@ namespace PESQ
 
             double snr_sum = 0;
             int active = 0;
-            int delay = 0;
+            int delay = _wholeSignalDelay(reference, degraded);
             for (int f = 0; f < frames; f++)
             {
                 if (signal[f] > 0 && signal[f] >= max_signal / 1000)
@@ -78,16 +82,29 @@ namespace PESQ
         }
 
         /// <summary>
-        /// Energy of the difference between the reference frame at start and the degraded signal
-        /// delay samples later; degraded samples outside the signal count as silence.
+        /// The delay at which the reference lies in the degraded signal taken as a loop: the
+        /// reference is searched within two rounds of the degraded signal.
+        /// </summary>
+        private int _wholeSignalDelay(short[] reference, short[] degraded)
+        {
+            double coef;
+            int pos;
+            new DSP_CLR.IppCorr().CalcMaxCrossCorrCoefAndPos(reference.Concat(reference).ToArray(), reference.Length, reference.Length,
+                degraded.Concat(degraded).ToArray(), out coef, out pos);
+            return reference.Length - pos;
+        }
+
+        /// <summary>
+        /// Energy of the difference between the reference frame at start and the degraded signal,
+        /// taken as a loop, delay samples later.
         /// </summary>
         private double _noise(short[] reference, short[] degraded, int start, int delay)
         {
             double noise = 0;
             for (int i = start; i < start + _frameLen; i++)
             {
-                int j = i + delay;
-                double diff = reference[i] - (j >= 0 && j < degraded.Length ? degraded[j] : 0);
+                int j = ((i + delay) % degraded.Length + degraded.Length) % degraded.Length;
+                double diff = reference[i] - degraded[j];
                 noise += diff * diff;
             }
             return noise;

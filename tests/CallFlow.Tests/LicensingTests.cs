@@ -87,6 +87,25 @@ namespace CallFlow.Tests
             Assert.Contains(LicenceRefusingServer.RefusalMessage, error.Message);
         }
 
+        // In a domain of its own: a refused context sets up the domain's SIP telephony, which is
+        // then asked for a call the way CreateCall asks it, behind the licence check.
+        static void _makeCallBehindARefusedContext()
+        {
+            AppDomain domain = AppDomain.CurrentDomain;
+            Assert.Throws<CallFlowError>(() => new CallFlowContext((string)domain.GetData("graph"), null));
+            var made = Task.Run(() => Record.Exception(() => StaticTelephonyManager.MakeCall(new SipStack.SipLineConfiguration("1001", "1001", "pw"), "   ")));
+            domain.SetData("error", made.Wait(10000) ? (made.Result == null ? "no error" : made.Result.GetType().Name + ": " + made.Result.Message) : "still waiting");
+        }
+
+        [Fact]
+        public void Call_that_the_telephony_layer_cannot_make_ends_with_an_error()
+        {
+            AppDomain domain = AppDomain.CreateDomain("make call", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("graph", _sipGraph(_server.Port));
+            domain.DoCallBack(_makeCallBehindARefusedContext);
+            Assert.StartsWith("CallFlowError: Could not make the call to '   ': target_number", (string)domain.GetData("error"));
+        }
+
         [Fact]
         public async Task RunGraph_prints_the_refusal_and_exits_non_zero()
         {

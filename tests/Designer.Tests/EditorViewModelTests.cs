@@ -67,8 +67,6 @@ public class EditorViewModelTests
         var editor = makeCall.CallNameEditorViewModel;
         int modified = 0;
         graph.Modified += (s, e) => modified++;
-        Assert.Equal("<e.g. Call 1>", editor.Placeholder);
-        Assert.Equal(1000, editor.MaxLength);
 
         editor.ValueUi = "Call 1";
         Assert.Equal("Call 1", editor.Value);

@@ -73,29 +73,25 @@ public class TalkMediaTests
     }
 
     /// <summary>
-    /// PESQ MOS of the etalon against the signal sent once, scored by the sink of a PESQ mark step
-    /// that searches the etalon in the received signal.
+    /// PESQ MOS of the etalon against what the far side sends over and over, scored by the sink of
+    /// a PESQ mark step (no search for the etalon; it records one etalon's length).
     /// </summary>
     static double Mos(short[] etalon, short[] sent)
     {
         using (var rig = new MediaRig())
         {
-            var sentAll = new ManualResetEventSlim();
             var calculated = new ManualResetEventSlim();
             double mos = 0;
-            var streams = rig.Talk(new FirstPassEncodingFileSenderSourceSpecification(rig.Dispatcher, rig.WriteWav("sent.wav", sent), false),
-                new PESQSinkSpecification(rig.Dispatcher, rig.WriteWav("etalon.wav", etalon), true));
+            var streams = rig.Talk(new FirstPassEncodingFileSenderSourceSpecification(rig.Dispatcher, rig.WriteWav("sent.wav", sent), true),
+                new PESQSinkSpecification(rig.Dispatcher, rig.WriteWav("etalon.wav", etalon), false));
             var receiver = (AudioRtpReceiver)streams[1].Receiver;
             var sink = receiver.GetMediaSink<PESQSinkBase>();
             sink.PesqMosCalculated += (s, e) => { mos = e.Value; calculated.Set(); };
-            ((AudioRtpTransmitter)streams[0].Transmitter).GetMediaSource<FirstPassEncodingFileSenderSource>().SourceStopped += (s, e) => sentAll.Set();
             MediaRig.Connect(streams[0], streams[1], AudioCodec.G711u);
+            // The far side has been playing for a while when the step starts.
+            MediaRig.WaitUntil(() => receiver.ReceivedPacketCount > 25);
             sink.StartDetecting();
 
-            Assert.True(sentAll.Wait(Timeout), "file not sent");
-            MediaRig.WaitAllReceived(streams[0], streams[1], Timeout);
-            // The linear-buffer sink scores when it is closed.
-            receiver.Close();
             Assert.True(calculated.Wait(Timeout), "no MOS");
             return mos;
         }
@@ -104,16 +100,17 @@ public class TalkMediaTests
     [Fact]
     public void PesqOfACleanPathIsHigherThanWithNoiseAdded()
     {
-        short[] a = Prompt(PromptA);
+        short[] a = Padded(0, Prompt(PromptA), 4000);
         var random = new Random(1);
         short[] noisy = Array.ConvertAll(a, s => (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, s + random.Next(-1000, 1000))));
-        short[] clean = Padded(4000, a, 4000), withNoise = Padded(4000, noisy, 4000);
+        // The far side's loop starts 0.73 s into the etalon.
+        Func<short[], short[]> partway = samples => samples.Skip(5840).Concat(samples.Take(5840)).ToArray();
 
         // The best of three runs each, as a busy machine's late RTP threads drop or insert frames.
-        double cleanMos = Enumerable.Range(0, 3).Max(i => Mos(a, clean));
-        double noisyMos = Enumerable.Range(0, 3).Max(i => Mos(a, withNoise));
+        double cleanMos = Enumerable.Range(0, 3).Max(i => Mos(a, partway(a)));
+        double noisyMos = Enumerable.Range(0, 3).Max(i => Mos(a, partway(noisy)));
 
-        Assert.True(cleanMos <= 4.5 && cleanMos > noisyMos + 1.0 && noisyMos > 1.0, "clean " + cleanMos + ", with noise " + noisyMos);
+        Assert.True(cleanMos > 4.0 && cleanMos > noisyMos + 1.0 && noisyMos > 1.0, "clean " + cleanMos + ", with noise " + noisyMos);
     }
 
     [Fact]

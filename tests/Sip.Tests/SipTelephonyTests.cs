@@ -265,12 +265,14 @@ public class SipTelephonyTests : IDisposable
 
 /// <summary>
 /// A REGISTER challenged with 401 by sipp (sip-tester), whose scenario checks the digest of the
-/// retried REGISTER before it accepts it.
+/// retried REGISTER before it accepts it or refuses it with 403.
 /// </summary>
 public class DigestAuthenticationTests
 {
-    [Fact]
-    public void ChallengedRegisterIsRetriedWithTheDigestAndAccepted()
+    [Theory]
+    [InlineData("s3cret", RegistrationState.Registered, "")]
+    [InlineData("wrong", RegistrationState.Failed, "Forbidden")]
+    public void ChallengedRegisterIsRetriedWithTheDigestAndEndsAsTheRegistrarAnswers(string password, RegistrationState end, string reason)
     {
         int port = Servers.FreeUdpPort();
         var output = new List<string>();
@@ -278,14 +280,21 @@ public class DigestAuthenticationTests
         Process sipp = Servers.Start("sipp", string.Format(
             "-sf {0} -i 127.0.0.1 -p {1} -m 1 -nostdin -timeout 30s -timeout_error", scenario, port), output);
         using (var media = new Media())
-        using (var phone = new Phone("127.0.0.1:" + port, "1001", media, "s3cret"))
+        using (var phone = new Phone("127.0.0.1:" + port, "1001", media, password))
         {
             try
             {
                 var registration = phone.Telephony.MakeRegistration(phone.Line);
-                registration.StateChanged += (s, e) => phone.RegistrationStates.Add(e.NewState);
+                string end_reason = null;
+                registration.StateChanged += (s, e) =>
+                {
+                    if (e.NewState == end)
+                        end_reason = e.Reason;
+                    phone.RegistrationStates.Add(e.NewState);
+                };
                 registration.Register();
-                phone.RegistrationStates.WaitFor(RegistrationState.Registered);
+                phone.RegistrationStates.WaitFor(end);
+                Assert.Equal(reason, end_reason);
                 Assert.True(sipp.WaitForExit(20000), "sipp still running");
                 Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
             }

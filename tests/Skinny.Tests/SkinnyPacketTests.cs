@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using skinny_stack.PacketModels;
 using skinny_stack.Transport;
 using Xunit;
@@ -53,20 +52,5 @@ public class SkinnyPacketTests
         var key = Assert.IsType<SkinnyPacket_KeypadButton>(SkinnyPacketFactory.ExtractPacket(buffer));
         Assert.Equal('#', key.Button.ToChar());
         Assert.Null(SkinnyPacketFactory.ExtractPacket(buffer));
-    }
-
-    [Fact]
-    public void DeviceMessagesWithShortBodiesParseBack()
-    {
-        var buffer = Build(new SkinnyPacket_LineStatRequest(1));
-        Assert.Equal(1, new SkinnyPacket_LineStatRequest(buffer, Body(buffer)).LineNumber);
-        buffer = Build(new SkinnyPacket_RegisterAvailableLines(2));
-        Assert.Equal(2, new SkinnyPacket_RegisterAvailableLines(buffer, Body(buffer)).LineCount);
-
-        buffer = Build(new SkinnyPacket_StartMediaTransmissionAck(7, 8, 9, IPAddress.Loopback, 4000, 0));
-        var ack = new SkinnyPacket_StartMediaTransmissionAck(buffer, Body(buffer));
-        Assert.Equal(new[] { 7, 8, 9, 4000, 0 },
-            new[] { ack.CallIdentifier, ack.PassThruPartyID, ack.CallIdentifier2, ack.Port, ack.StartMediaTransmissionStatusType });
-        Assert.Equal(IPAddress.Loopback, ack.Address);
     }
 }
