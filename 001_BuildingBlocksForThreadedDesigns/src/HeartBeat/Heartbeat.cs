@@ -120,7 +120,8 @@ namespace HeartBeat
 		{
 			// A target already in the past gives a negative remaining time, so the loop is skipped
 			// and the call returns at once.
-			TimeSpan time_remaining = date_time - DateTime.Now, zero_time = TimeSpan.FromTicks(0);
+			DateTime date_time_utc = date_time.ToUniversalTime();
+			TimeSpan time_remaining = date_time_utc - DateTime.UtcNow, zero_time = TimeSpan.FromTicks(0);
 			_totalTimeSpan += time_remaining;//for performance count only
 			while (time_remaining > zero_time)
 			{
@@ -133,7 +134,7 @@ namespace HeartBeat
 				{
 					Thread.Sleep(time_remaining);
 				}
-				time_remaining = date_time - DateTime.Now;
+				time_remaining = date_time_utc - DateTime.UtcNow;
 			}
 		}
 

@@ -60,7 +60,7 @@ namespace HeartBeat
 			// Targets are advanced from the previous marker, not from the current time, so
 			// lateness on one pulse does not accumulate. With a 1 s resolution and factor 2,
 			// markers fall every 500 ms.
-			_timeMarker = DateTime.Now;
+			_timeMarker = DateTime.UtcNow;
 			while (_isRunning)
 			{
 				lock (_timerResolutionCriticalSection)
