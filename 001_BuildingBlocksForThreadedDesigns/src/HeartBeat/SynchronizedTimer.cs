@@ -38,6 +38,7 @@ namespace HeartBeat
 					{
 						// A snapshot of the keys is taken because timeouts may unschedule or
 						// schedule entries while the counters are being iterated.
+						var resolution = _timeSource.Resolution;
 						List<TimeoutCounter> list = new List<TimeoutCounter>();
 						foreach (TimeoutCounter o in _timeoutableMap.Keys)
 						{
@@ -45,15 +46,15 @@ namespace HeartBeat
 						}
 						foreach (TimeoutCounter o in list)
 						{
-							o.HandlePusle(_timeSource.Resolution);
+							o.HandlePusle(resolution);
 						}
-						// Feedback iterates the live collection, so it runs after all timeouts of
+						// Feedback iterates a snapshot of the values, and runs after all timeouts of
 						// this pulse have been applied.
-						foreach (ITimeoutable k in _timeoutableMap.Values)
+						foreach (ITimeoutable k in new List<ITimeoutable>(_timeoutableMap.Values))
 						{
 							try
 							{
-								k.Feedback(_timeSource.Resolution);
+								k.Feedback(resolution);
 							}
 							catch (Exception ex)
 							{
