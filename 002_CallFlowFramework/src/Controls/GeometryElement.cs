@@ -27,8 +27,8 @@ namespace CallFlowFramework.Controls
 	public class GeometryElement : FrameworkElement
     {
 		/// <summary>
-		/// Padding is registered as an attached property but is read from the Geometry object, not
-		/// from this element, so it must be set with SetPadding on the geometry to have any effect.
+		/// Padding is registered as an attached property; a value set on this element is used,
+		/// otherwise it is read from the Geometry object as set with SetPadding.
 		/// </summary>
 		public static readonly DependencyProperty PaddingProperty =
 		   DependencyProperty.RegisterAttached(
@@ -163,9 +163,10 @@ namespace CallFlowFramework.Controls
 			drawingVisual = new DrawingVisual();
 			using (DrawingContext dc = drawingVisual.RenderOpen())
 			{
-				// Padding comes from the geometry, so an element with Padding set on itself is
-				// drawn without padding.
-				Thickness padding = GetPadding(Geometry);
+				// Padding set on the element wins; otherwise it comes from the geometry.
+				Thickness padding = DependencyPropertyHelper.GetValueSource(this, PaddingProperty).BaseValueSource != BaseValueSource.Default
+					? (Thickness)GetValue(PaddingProperty)
+					: GetPadding(Geometry);
 				Rect bounds = Geometry.Bounds;
 				// The transparent rectangle widens the content bounds to include the padding,
 				// since empty space alone would not count. For bounds 20x20 and padding 4 on every
