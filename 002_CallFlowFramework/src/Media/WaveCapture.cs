@@ -82,7 +82,14 @@ namespace CallFlowFramework.Media
         _signalLvlBuffer = new short[sample_count];
       }
 
-      Buffer.BlockCopy(buffer, 0, _signalLvlBuffer, 0, Math.Min(buffer_len, sample_count * sizeof(short)));
+      if (_waveBuffer.WaveFormat.BitsPerSample == 8)
+      {
+        // 8-bit samples are unsigned; they are widened to signed 16-bit, first channel of each block.
+        for (int i = 0; i < sample_count; i++)
+          _signalLvlBuffer[i] = (short)((buffer[i * _waveBuffer.WaveFormat.BlockAlign] - 128) << 8);
+      }
+      else
+        Buffer.BlockCopy(buffer, 0, _signalLvlBuffer, 0, Math.Min(buffer_len, sample_count * sizeof(short)));
 
       double sum = 0;
       short min = Int16.MaxValue, max = 0;
