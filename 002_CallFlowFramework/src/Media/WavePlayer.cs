@@ -31,6 +31,8 @@ namespace CallFlowFramework.Media
             _startPlayingSound = true;
             if(_waveOut == null)
             {
+                _playingSound = true;
+                _startPlayingSound = false;
                 _startDevice();
             }
             else
@@ -218,6 +220,7 @@ namespace CallFlowFramework.Media
                 var handler = PlaybackProgress;
                 if (handler != null) _dispatcher.BeginInvoke(delegate()
                 {
+                    if(wave_out != _waveOut) return;
                     // Reports the position in samples: (bytes played + start bytes) / BlockAlign,
                     // e.g. (800 + 400) / 4 = 300.
                     handler(sender, new ValueEventArgs<int>((int)((int)wave_out.GetPosition() + _startPosition) / _waveBuffer.WaveFormat.BlockAlign));
