@@ -323,7 +323,13 @@ namespace MideZa.VelteRel
             }
             else
             {
-                project.ProjectItems.AddFromDirectory(dir_path);
+                try
+                {
+                    project.ProjectItems.AddFromDirectory(dir_path);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
         #endregion
