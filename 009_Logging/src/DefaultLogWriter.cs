@@ -27,7 +27,7 @@ public class DefaultLogWriter : ILogWriter, ILogQueue {
     private ILogEntrySink _sink;
     private Queue<ILogEntry> _innerQueue;
     /// <summary>
-    /// Not locked, so concurrent error calls may miscount duplicates.
+    /// Locked on itself, so concurrent error calls count duplicates safely.
     /// </summary>
     private Dictionary<string, int> _sameErrorsCount = new Dictionary<string, int>();
 
@@ -135,6 +135,14 @@ public class DefaultLogWriter : ILogWriter, ILogQueue {
                 if (shouldStop) break;
             } catch (Exception ex) {
                 Console.Out.WriteLine(ex.ToString());
+                // While stopping or flushing, entries the sink rejects are dropped rather than retried.
+                lock (_innerQueue) {
+                    if (_stop || _isFlushing) {
+                        _innerQueue.Clear();
+                        Monitor.PulseAll(_innerQueue);
+                    }
+                    if (_stop) break;
+                } // lock;
             } // catch;
         } // while;
 
@@ -276,7 +284,7 @@ public class DefaultLogWriter : ILogWriter, ILogQueue {
 
         // Duplicate suppression applies only to this overload; the categorised error overload does
         // not use it.
-        if (IsRemovingSameErrors) {
+        if (IsRemovingSameErrors) lock (_sameErrorsCount) {
             if (_sameErrorsCount.ContainsKey(format)) {
                 int fcount = _sameErrorsCount[format] + 1;
                 _sameErrorsCount[format] = fcount;
