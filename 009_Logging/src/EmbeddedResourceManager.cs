@@ -87,13 +87,14 @@ static class EmbeddedResourceManager {
         if (!Directory.Exists(path))
             Directory.CreateDirectory(path);
 
+        FileStream fs = null;
         try {
             int bytesRead = 0;
             byte[] buf = new byte[4096];
             // An existing file is left untouched, so a stale extraction is reused rather than
             // overwritten.
             if (!File.Exists(outPath)) {
-                FileStream fs = File.Create(outPath, 4096, FileOptions.None);
+                fs = File.Create(outPath, 4096, FileOptions.None);
                 do {
                     bytesRead = rsStream.Read(buf, 0, buf.Length);
                     if (bytesRead > 0) {
@@ -105,9 +106,17 @@ static class EmbeddedResourceManager {
             } // if; 
         }
         catch (Exception ex) {
-            // If the file exists despite the error, for example written by another process at the
-            // same moment, the path is returned anyway.
-            if (!File.Exists(outPath)) {
+            // A file this call created is removed and the error thrown. If the file exists despite
+            // the error, for example written by another process at the same moment, the path is
+            // returned anyway.
+            if (fs != null) {
+                try {
+                    fs.Close();
+                    File.Delete(outPath);
+                } catch (Exception) {
+                }
+            }
+            if (fs != null || !File.Exists(outPath)) {
                 throw new InvalidOperationException(
                     "An error has occurred while saving resource \"" + outPath + "\". Refer to " +
                     "inner exception for more details.",
