@@ -158,6 +158,9 @@ namespace Logging.SQLite
 
 		///Caches the state whether category expression has already been completely visited.
 		private bool _bHasFinishedCategoryExpr;
+
+		///Caches the position of the category expression placeholder in the log entry condition.
+		private int _iCategoryPlaceholderIndex;
 		#endregion
 
 
@@ -172,6 +175,7 @@ namespace Logging.SQLite
 				_bHasStartedCategoryExpr = true;
 
 				// place category expression placeholder
+				_iCategoryPlaceholderIndex = _sbldLogEntryCondition.Length;
 				_sbldLogEntryCondition.Append(@"{0}");
 			}
 
@@ -188,14 +192,14 @@ namespace Logging.SQLite
 		///was inserted.
 		private void _finishCategoryExpression()
 		{
-			if (_bHasStartedCategoryExpr)
+			if (_bHasStartedCategoryExpr && !_bHasFinishedCategoryExpr)
 			{
-				// The placeholder is filled through string.Format, so any braces already in the
-				// log entry condition, such as in a text constant, break this step.
+				// The placeholder is replaced at its recorded position, so braces elsewhere in the
+				// log entry condition, such as in a text constant, are left untouched.
 				_bHasFinishedCategoryExpr = true;
 
 				// place real category expression
-				_sbldLogEntryCondition = new StringBuilder(string.Format(_sbldLogEntryCondition.ToString(), string.Format(s_strSqlExistCategoryLogEntryTemplate, _sbldCategoryCondition)));
+				_sbldLogEntryCondition.Remove(_iCategoryPlaceholderIndex, 3).Insert(_iCategoryPlaceholderIndex, string.Format(s_strSqlExistCategoryLogEntryTemplate, _sbldCategoryCondition));
 			}
 		}
 
