@@ -129,7 +129,7 @@ namespace RtpStack.Audio.MediaSinks
                             break;
                     }
 
-                    if(!_neverStop)
+                    if(!_neverStop && IsStarted)
                     { 
                         //обработка определения DTMF последовательности
                         if (_detectedSymbols.Length >= _dtmfSequence.Length && _dtmfSequence.Length > 0 ||
