@@ -22,8 +22,9 @@ namespace RtpStack.Audio.MediaSinks
 
         public IMediaSink CreateSink()
         {
-            // Retries until a stream opens; an IOException on open bumps the counter and tries the
-            // next name, so a name taken between the check and the open is skipped.
+            // Retries until a stream opens; an IOException on open for a name that now exists bumps
+            // the counter and tries the next name, so a name taken between the check and the open
+            // is skipped. Other IO errors propagate to the caller.
             FileStream fs = null;
             do
             {
@@ -32,11 +33,11 @@ namespace RtpStack.Audio.MediaSinks
                 {
                     Directory.CreateDirectory(directory_name);
                 }
+                // The time part is to the millisecond, e.g. prefix "rec" at 12:03:04.567 with
+                // counter 2 gives "rec_120304567_2.wav".
+                String outputFileName = _outputFileNamePrefix + DateTime.Now.ToString("_HHmmssfff_");
                 try
                 {
-                    // The time part is to the millisecond, e.g. prefix "rec" at 12:03:04.567 with
-                    // counter 2 gives "rec_120304567_2.wav".
-                    String outputFileName = _outputFileNamePrefix + DateTime.Now.ToString("_HHmmssfff_");
                     // The counter is never reset, so later files from the same specification keep
                     // counting up from the last used number.
                     while (File.Exists(outputFileName + _fileNum.ToString() + ".wav"))
@@ -46,6 +47,10 @@ namespace RtpStack.Audio.MediaSinks
                     fs = new FileStream(outputFileName + _fileNum.ToString() + ".wav", FileMode.Create);
                 } catch (IOException)
                 {
+                    if (!File.Exists(outputFileName + _fileNum.ToString() + ".wav"))
+                    {
+                        throw;
+                    }
                     _fileNum++;
                 }
             } while (fs == null);
