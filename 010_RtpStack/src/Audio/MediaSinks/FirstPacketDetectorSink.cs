@@ -30,7 +30,7 @@ namespace RtpStack.Audio.MediaSinks
                 Int32 sum_amp = 0;
                 for (Int32 i = 0; i < int16_samples.Length; i++)
                 {
-                    sum_amp += Math.Abs(int16_samples[i]);
+                    sum_amp += Math.Abs((Int32)int16_samples[i]);
                 }
                 // Compares the sum with threshold times count to avoid a division, e.g. threshold
                 // 16383 and 160 samples needs a sum above 2,621,280.

@@ -57,12 +57,12 @@ namespace RtpStack.Audio.MediaSinks
             double amp = 0;
             for (int i = 0; i < _preliminarySearchFragmentLen; i++)
             {
-                amp += Math.Abs(_etalon[i]);
+                amp += Math.Abs((Int32)_etalon[i]);
             }
             double maxamp = amp;
             for (int i = 0; i < _etalon.Length - 2 * _preliminarySearchFragmentLen; i++)
             {
-                amp += Math.Abs(_etalon[_preliminarySearchFragmentLen + i]) - Math.Abs(_etalon[i]);
+                amp += Math.Abs((Int32)_etalon[_preliminarySearchFragmentLen + i]) - Math.Abs((Int32)_etalon[i]);
                 if (amp > maxamp)
                 {
                     maxamp = amp;

@@ -56,12 +56,12 @@ namespace RtpStack.Audio.MediaSinks
             int ind;
             for (ind = 0; ind < _preliminarySearchFragmentLen; ind++)
             {
-                power += Math.Abs(_pattern[ind]);
+                power += Math.Abs((Int32)_pattern[ind]);
             }
             double maxpower = power;
             for (int i = 0; i < _pattern.Length - 2 * _preliminarySearchFragmentLen; i++)
             {
-                power += Math.Abs(_pattern[_preliminarySearchFragmentLen + i]) - Math.Abs(_pattern[i]);
+                power += Math.Abs((Int32)_pattern[_preliminarySearchFragmentLen + i]) - Math.Abs((Int32)_pattern[i]);
                 if (power > maxpower)
                 {
                     maxpower = power;
