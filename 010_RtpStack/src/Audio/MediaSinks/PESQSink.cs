@@ -92,16 +92,18 @@ namespace RtpStack.Audio.MediaSinks
             // oldest sample sits. Samples past the end of the ring wrap to the start, and anything
             // still short is taken from the current input block.
             int pos = _bufferPos + n;
-            int l = Math.Min(_etalon.Length, _buffer.Length - pos);
-            Array.Copy(_buffer, pos, res, 0, l);
+            int s = Math.Max(0, pos - _buffer.Length);
+            int l = Math.Min(_etalon.Length, Math.Max(0, _buffer.Length - pos));
+            Array.Copy(_buffer, Math.Min(pos, _buffer.Length), res, 0, l);
             if (l < _etalon.Length)
             {
-                int l1 = Math.Min(_etalon.Length - l, _bufferPos);
-                Array.Copy(_buffer, 0, res, l, l1);
+                int l1 = Math.Min(_etalon.Length - l, Math.Max(0, _bufferPos - s));
+                Array.Copy(_buffer, Math.Min(s, _bufferPos), res, l, l1);
                 if (l + l1 < _etalon.Length)
                 {
-                    int l2 = Math.Min(_etalon.Length - l - l1, signal.Length);
-                    Array.Copy(signal, 0, res, l + l1, l2);
+                    int s2 = Math.Max(0, s - _bufferPos);
+                    int l2 = Math.Min(_etalon.Length - l - l1, signal.Length - s2);
+                    Array.Copy(signal, s2, res, l + l1, l2);
                     if (l + l1 + l2 < _etalon.Length)
                     {
                         // This fires if the ring plus the current block cannot supply a full
@@ -117,6 +119,7 @@ namespace RtpStack.Audio.MediaSinks
         {
             double sum = 0;
             double lvl = 0;
+            n += _preliminarySearchFragmentLen;
             for (int i = 0; i < _etalon.Length; i++)
             {
                 // Position n+i counts from the oldest buffered sample. Positions beyond the ring
@@ -367,7 +370,7 @@ namespace RtpStack.Audio.MediaSinks
             }
             else
             {
-                _buffer = new short[_etalon.Length - 1]; //Буфер для записи
+                _buffer = new short[2 * _etalon.Length - 1]; //Буфер для записи
                 // A fragment as long as the etalon means the whole etalon is correlated at each
                 // position instead.
                 _preliminarySearchFragmentLen = _etalon.Length;
