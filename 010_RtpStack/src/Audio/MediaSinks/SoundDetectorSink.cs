@@ -65,9 +65,9 @@ namespace RtpStack.Audio.MediaSinks
                 sound_detected = _floatingSum >= _threshold;
 
                 // The last three packets must each be loud on their own as well, so one short
-                // burst inside the window does not count as sound. This needs _packetSums to hold
-                // at least three entries.
-                for (int i = 1; i < 4; i++)
+                // burst inside the window does not count as sound. When _packetSums holds fewer
+                // than three entries, only the entries it holds are checked.
+                for (int i = 1; i < 4 && i <= _packetSums.Length; i++)
                 {
                     sound_detected =  sound_detected && !(_packetSums[(_packetSumsPos + _packetSums.Length - i) % _packetSums.Length] < _soundThreshold * samples.Length);
                 }
