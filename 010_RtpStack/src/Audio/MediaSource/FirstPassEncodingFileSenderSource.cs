@@ -118,12 +118,14 @@ namespace RtpStack.Audio.MediaSource
         /// <param name="packets_count"></param>
         public override void Skip(int packets_count)
         {
-            for (int i = 0; !_allDataEncoded && i < packets_count; i++)
+            int i = 0;
+            for (; !_allDataEncoded && i < packets_count; i++)
             {
                 _encodeData();
+                _pos += PacketDataLen;
             }
 
-            _pos += packets_count * PacketDataLen;
+            _pos += (packets_count - i) * PacketDataLen;
             // Always wraps, even when not looping.
             _pos %= _encodedData.Length / PacketDataLen * PacketDataLen;
         }
