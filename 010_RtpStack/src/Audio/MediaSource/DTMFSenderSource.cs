@@ -100,9 +100,8 @@ namespace RtpStack.Audio.MediaSource
         /// <returns>Next audio packet or null if end of data is reacher</returns>
         public override Array GetSamples()
         {
-            // Always returns a short array. Out of band, the event bytes are copied into it
-            // element by element.
-            Array data = new short[PacketDataLen];
+            // Returns the precoded bytes. Out of band, the event bytes are copied into it.
+            Array data = new byte[PacketDataLen];
 
             if (_outOfBand)
             {

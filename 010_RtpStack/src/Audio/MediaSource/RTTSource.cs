@@ -63,7 +63,7 @@ namespace RtpStack.Audio.MediaSource
 			{
 				_prepareNextDTMFPackage();
 			}
-			short[] samples = new short[PacketDataLen];
+			byte[] samples = new byte[PacketDataLen];
 			Array.Copy(_data, _pos, samples, 0, PacketDataLen);
 			// _data holds a whole number of packets, so a slice never runs past its end.
 			_pos = (_pos + PacketDataLen) % _data.Length;
