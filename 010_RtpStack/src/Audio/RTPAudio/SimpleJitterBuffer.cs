@@ -76,10 +76,16 @@ namespace RtpStack.Audio.RTPAudio
             // Always takes the lowest key; when the queue is empty, FirstOrDefault yields a
             // default pair with null Value.
             KeyValuePair<int, Tuple<byte[], AudioCodec>> pair = _packetsQueue.OrderBy(pr => pr.Key).FirstOrDefault();
+            if (pair.Value == null)
+            {
+                codec = default(AudioCodec);
+                additional_packet_available = false;
+                return null;
+            }
             _packetsQueue.Remove(pair.Key);
 
             // Gap up to the next queued key. Example: keys 10 and 13 give 2 missed packets.
-            missed_packets_count = _packetsQueue.OrderBy(pr => pr.Key).FirstOrDefault().Key - pair.Key - 1;
+            missed_packets_count = _packetsQueue.Count > 0 ? _packetsQueue.OrderBy(pr => pr.Key).FirstOrDefault().Key - pair.Key - 1 : 0;
             codec = pair.Value.Item2;
             additional_packet_available = false;
             return pair.Value.Item1;
