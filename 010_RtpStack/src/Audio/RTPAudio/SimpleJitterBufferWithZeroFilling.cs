@@ -81,6 +81,13 @@ namespace RtpStack.Audio.RTPAudio
                 {
                     sequence_num -= 65536;
                 }
+
+                if (sequence_num <= _lastPacketNum)
+                {
+                    LogServices.Log.EnqueueWarningMessage("Jitter buffer adding packet. sequence_num <= _lastPacketNum. In seq_num = {0}, out = {1}, _lastPacketNum = {2}",
+                        tmpNum, sequence_num, _lastPacketNum);
+                    return false;
+                }
             }
 
             _packetsQueue.Add(sequence_num, new Tuple<byte[], AudioCodec>(data, codec)); 
