@@ -41,13 +41,13 @@ namespace RtpStack.Audio.RTPAudio
             _waveHeader.BlockAlign = binary_reader.ReadInt16();
             _waveHeader.BitsPerSample = binary_reader.ReadInt16();
 
-            formatBuf = new string(binary_reader.ReadChars(len - 16));
+            binary_reader.ReadBytes(len - 16);
 
             formatBuf = new string(binary_reader.ReadChars(4));
             // Skips every chunk that is not data, using each chunk's declared size.
             while (formatBuf.ToLower() != "data")
             {
-                binary_reader.ReadChars(binary_reader.ReadInt32());
+                binary_reader.ReadBytes(binary_reader.ReadInt32());
                 formatBuf = new string(binary_reader.ReadChars(4));
             }
             len = binary_reader.ReadInt32();
@@ -118,7 +118,7 @@ namespace RtpStack.Audio.RTPAudio
 
         public WaveReader(string file_name, int sampling_rate)//PCM
         {
-            using (FileStream fs = new FileStream(file_name, FileMode.Open))
+            using (FileStream fs = new FileStream(file_name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // Files shorter than 28 bytes are rejected before any parsing starts.
                 if (fs.Length < 28)
