@@ -30,10 +30,10 @@ namespace RtpStack
                         res = _socketPool[0];
                         _socketPool.RemoveAt(0);
                     }
-                    if (_socketPool.Count < PoolSize / 2)
+                    if (_socketPool.Count < Math.Max(PoolSize / 2, 1))
                     {
                         Exception ex = null;
-                        for (int i = _socketPool.Count; i < PoolSize; ++i)
+                        for (int i = _socketPool.Count; i < Math.Max(PoolSize, 1); ++i)
                         {
                             int tryCount = 0;
                             Socket tmp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
