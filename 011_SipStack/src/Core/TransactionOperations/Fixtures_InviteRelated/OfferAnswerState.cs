@@ -348,11 +348,13 @@ namespace SipStack.Core.TransactionOperations.Fixtures_InviteRelated
                         // does not have a media-level connection declaration, but *has* a session-level connection declaration
                         if (answer_sdp.Connection != null)
                             // could be either be an IPv4 or IPv6 address. Should be a valid setting.
-                            IPAddress.TryParse(answer_sdp.Connection.ConnectionAddress, out addressFromAnswerSdp);
+                            if (!IPAddress.TryParse(answer_sdp.Connection.ConnectionAddress, out addressFromAnswerSdp))
+                                addressFromAnswerSdp = IPAddress.Any;
                     }
                     else
                         // could be either be an IPv4 or IPv6 address. Should be a valid setting.
-                        IPAddress.TryParse(media.Connection.ConnectionAddress, out addressFromAnswerSdp);
+                        if (!IPAddress.TryParse(media.Connection.ConnectionAddress, out addressFromAnswerSdp))
+                            addressFromAnswerSdp = IPAddress.Any;
 
                     // get the effective SDP Directionality of media stream based on the precedence outlined in RFC-3264, Section 6.1:
                     // Stream Directionality: Media stream directionality is derived by precedence order as follows:
