@@ -55,6 +55,7 @@ namespace SipStack.Core.TransactionOperations
 
             var tx = Context<UacTransaction>();
             bool has_success = false;
+            string last_error = null;
 
             // Loop over DNS results and try to obtain transport for first available DNS result.
             foreach (var res_item in dns_results)
@@ -76,9 +77,9 @@ namespace SipStack.Core.TransactionOperations
                 }
                 catch (Exception xcpt)
                 {
-                    // A throwing candidate raises an error termination but the loop still tries
-                    // the remaining results, so termination can be raised more than once.
-                    RaiseInvocationTerminated(true, xcpt.ToString());
+                    // A throwing candidate is skipped and the remaining results are still tried;
+                    // its error is reported only if no result yields a transport.
+                    last_error = xcpt.ToString();
                 }
             }
 
@@ -89,7 +90,7 @@ namespace SipStack.Core.TransactionOperations
             }
 
             RaiseInvocationTerminated(true, 
-                                        string.Format("Could not obtain transport for '{0}', destination '{1}'. Check log for clues.", _protocol, Destination));
+                                        last_error ?? string.Format("Could not obtain transport for '{0}', destination '{1}'. Check log for clues.", _protocol, Destination));
         }
 
         #region Operations
