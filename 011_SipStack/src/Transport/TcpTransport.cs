@@ -182,7 +182,20 @@ namespace SipStack.Transport
             if (_terminated) return;
             try
             {
-                _socket.SendTo(packet.Serialize(), dst);
+                byte[] data = packet.Serialize();
+                int sent = 0;
+                while (sent < data.Length)
+                {
+                    try
+                    {
+                        sent += _socket.SendTo(data, sent, data.Length - sent, SocketFlags.None, dst);
+                    }
+                    catch (SocketException se)
+                    {
+                        if (se.SocketErrorCode != SocketError.WouldBlock) throw;
+                        _socket.Poll(-1, SelectMode.SelectWrite);
+                    }
+                }
             }
             catch(SocketException e)
             {
