@@ -150,7 +150,18 @@ namespace SipStack.Transport
                 }
                 Array.Clear(buffer, 0, buffer.Length);
                 EndPoint remote_ep = new IPEndPoint(IPAddress.Any, 0);
-                int bytes_received = _socket.ReceiveFrom(buffer, ref remote_ep);
+                int bytes_received;
+                try
+                {
+                    bytes_received = _socket.ReceiveFrom(buffer, ref remote_ep);
+                }
+                catch (SocketException e)
+                {
+                    // Another worker may have taken the datagram, or the peer reported an unreachable port.
+                    if (e.SocketErrorCode == SocketError.WouldBlock || e.SocketErrorCode == SocketError.ConnectionReset)
+                        return;
+                    throw;
+                }
 
                 var actual_buffer = new byte[bytes_received];
                 Array.Copy(buffer, actual_buffer, bytes_received);
