@@ -88,11 +88,11 @@ namespace skinny_stack.PacketModels
 
     protected bool BeginWritePacket(ByteBuffer dst, int max_content_size)
     {
+      _packet_write_started_at = dst.WritePos;
       // Checks room for the whole packet up front, so field writes should not run out of buffer
       // midway.
       if(dst.WritePos + max_content_size + 12 /* 4 bytes len, 4 byts proto, 4 bytes id */ <= dst.Size)
       {
-        _packet_write_started_at = dst.WritePos;
         // Reserves the length field; EndWritePacket fills it once the content size is known.
         dst.WritePos += 4;
         return Write(dst, cProtocolVersion) && Write(dst, (int)PacketType);
@@ -165,9 +165,9 @@ namespace skinny_stack.PacketModels
       {
         return false;
       }
-      // An empty string makes the first Write fail because count < 1, so empty strings cannot be
-      // written.
-      return Write(dst, bytes, 0, bytes.Length) && Zero(dst, max_length - bytes.Length);
+      // An empty string skips the byte write, since that Write refuses count < 1, and is written
+      // as zeros only.
+      return ((bytes.Length == 0) || Write(dst, bytes, 0, bytes.Length)) && Zero(dst, max_length - bytes.Length);
     }
 
     public bool Write(ByteBuffer dst, IPAddress ip)
