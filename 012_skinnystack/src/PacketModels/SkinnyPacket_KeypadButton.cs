@@ -68,8 +68,8 @@ namespace skinny_stack.PacketModels
         {
             get
             {
-                // The value returned is 4.
-                return 4;
+                // The value returned is 12.
+                return 12;
             }
         }
 
