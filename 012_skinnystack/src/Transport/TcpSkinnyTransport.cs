@@ -107,9 +107,24 @@ namespace skinny_stack.Transport
 
                 if (packet.BuildPacket(_send_buffer))
                 {
-                    // Send on a non-blocking socket may send fewer bytes than asked; the count
-                    // returned is not checked.
-                    _socket.Send(_send_buffer.Data, _send_buffer.WritePos, SocketFlags.None);
+                    // Send on a non-blocking socket may send fewer bytes than asked, so it is
+                    // repeated until the whole packet is sent.
+                    int sent = 0;
+                    while (sent < _send_buffer.WritePos)
+                    {
+                        try
+                        {
+                            sent += _socket.Send(_send_buffer.Data, sent, _send_buffer.WritePos - sent, SocketFlags.None);
+                        }
+                        catch (SocketException send_exc)
+                        {
+                            if (send_exc.SocketErrorCode != SocketError.WouldBlock)
+                            {
+                                throw;
+                            }
+                            _socket.Poll(-1, SelectMode.SelectWrite);
+                        }
+                    }
                 }
             }
             catch(SocketException exc)
