@@ -6,7 +6,7 @@ namespace SkinnyCore.PacketLayer
     {
         protected override void ValidatePacketLength()
         {
-            if (Image.Length != 24)
+            if (Image.Length < 24)
                 throw new Exception("Invalid CallState message length: " + Image.Length);
         }
 
