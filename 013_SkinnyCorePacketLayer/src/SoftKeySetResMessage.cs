@@ -129,13 +129,13 @@ namespace SkinnyCore.PacketLayer
             TotalSoftKeySetsCount = parser.GetInt();
 
             // The long cast keeps the expected length from overflowing for a huge count. For
-            // example, a total of 2 needs (2 * 12 + 4) * 4 = 112 bytes.
-            if (TotalSoftKeySetsCount < 0 || Image.Length < ((long)TotalSoftKeySetsCount * 12 + 4) * 4)
-                throw new Exception("Invalid SoftKeyTemplateRes message length. Expected length = " + ((long)TotalSoftKeySetsCount * 12 + 4) * 4 + ", received packet length = " + Image.Length);
+            // example, a count of 2 needs (2 * 12 + 4) * 4 = 112 bytes.
+            if (SoftKeySetsCount < 0 || Image.Length < ((long)SoftKeySetsCount * 12 + 4) * 4)
+                throw new Exception("Invalid SoftKeyTemplateRes message length. Expected length = " + ((long)SoftKeySetsCount * 12 + 4) * 4 + ", received packet length = " + Image.Length);
 
             // One tuple is built per counted set, so a count of zero gives an empty array.
-            SoftKeySets = new Tuple<SoftKeyEvent[], SoftKeyInfo[]>[TotalSoftKeySetsCount];
-            for (int i = 0; i < TotalSoftKeySetsCount; i++)
+            SoftKeySets = new Tuple<SoftKeyEvent[], SoftKeyInfo[]>[SoftKeySetsCount];
+            for (int i = 0; i < SoftKeySetsCount; i++)
             {
                 // Each set is 16 event bytes followed by 16 info shorts, 48 bytes in all, which is
                 // the 12 words per set that the length check counts.

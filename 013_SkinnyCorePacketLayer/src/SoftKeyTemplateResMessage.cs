@@ -97,10 +97,9 @@ namespace SkinnyCore.PacketLayer
             SoftKeysCount = parser.GetInt();
             TotalSoftKeysCount = parser.GetInt();
 
-            // This compares against the total count, not the count in this message, and the
-            // multiplication is done in int.
-            if (Image.Length < (TotalSoftKeysCount * 5 + 4) * 4)
-                throw new Exception("Invalid SoftKeyTemplateRes message length. Expected length = " + (TotalSoftKeysCount * 5 + 4) * 4 + ", received packet length = " + Image.Length);
+            // This compares against the count in this message, and the multiplication is done in long.
+            if (SoftKeysCount < 0 || Image.Length < ((long)SoftKeysCount * 5 + 4) * 4)
+                throw new Exception("Invalid SoftKeyTemplateRes message length. Expected length = " + ((long)SoftKeysCount * 5 + 4) * 4 + ", received packet length = " + Image.Length);
 
             // Definitions are taken from every remaining int, not limited to TotalSoftKeysCount.
             var eventSoftKeys = parser.GetIntArrayTillEnd();
