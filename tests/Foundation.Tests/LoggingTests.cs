@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Logging;
 using Logging.SearchConditionExpression;
 using Logging.SQLite;
@@ -51,6 +53,12 @@ public class LoggingTests
             var page = source.SelectRowRange(netWarnings, 1, 3);
             Assert.Equal(new[] { "net warning 3", "net warning 2", "net warning 1" }, page.Select(e => e.Message).ToArray());
             Assert.All(page, e => Assert.Equal(LogMessageTag.Warning, e.Tag));
+
+            // Braces in a text constant beside a category condition make valid SQL.
+            var braces = new AnyExpression();
+            braces.Operands.AddLast(category);
+            braces.Operands.AddLast(new LogEntryPredicateExpression(LogEntryPredicateExpression.ELogEntryField.Message, ERelationalOperator.Equal, "net {warning} 1"));
+            Assert.Equal(0, source.SelectCount(braces));
 
             // Date and Timestamp constants make valid SQL.
             var recent = new AnyLogEntryExpression();
@@ -130,5 +138,30 @@ public class LoggingTests
         new TxtLogEntrySink(log).Close();
         Assert.Equal(2, Directory.GetFiles(dir, "calls-*.txt").Length);
         Directory.Delete(dir, true);
+    }
+
+    class FailingSink : ILogEntrySink
+    {
+        public void SaveLogEntries(IEnumerable<ILogEntry> entries) { throw new IOException("disk full"); }
+        public void Close() { }
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public void StopReturnsWhileTheSinkKeepsFailing()
+    {
+        var writer = new DefaultLogWriter { Sink = new FailingSink() };
+        writer.EnqueueInfoMessage("never saved");
+        var stop = Task.Run(() => writer.Stop(true));
+        try
+        {
+            Assert.True(stop.Wait(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            // Without a sink the thread leaves, so a failed run does not keep the test host alive.
+            writer.Sink = null;
+            stop.Wait();
+        }
     }
 }

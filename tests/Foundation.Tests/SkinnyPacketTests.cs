@@ -69,6 +69,11 @@ public class SkinnyPacketTests
         Assert.Equal(2, softKeysBack.SoftKeySets.Length);
         Assert.Equal(sets[1].Item1, softKeysBack.SoftKeySets[1].Item1);
         Assert.Equal(sets[1].Item2, softKeysBack.SoftKeySets[1].Item2);
+        // A reply carrying part of the total holds the sets it counts.
+        Assert.Equal(2, new SoftKeySetResMessage(new SoftKeySetResMessage(0, 2, 5, sets).Image).SoftKeySets.Length);
+
+        var state = new CallStateMessage(CallStateMessage.CallStateType.Connected, 1, 42, 0, 1, new[] { 9 });
+        Assert.Equal(new[] { 9 }, new CallStateMessage(state.Image).UnknownPart);
 
         foreach (SkinnyPacketBase packet in new SkinnyPacketBase[] { alarm, reject, softKeys })
             Assert.Equal((int)packet.PacketType, BitConverter.ToInt32(packet.Image, 0));

@@ -20,11 +20,19 @@ public class TimerTests
             var timer = new SynchronizedTimer(LogServices.Log, timeSource, dispatcher);
             var fired = new ManualResetEventSlim();
             Thread firedOn = null;
-            dispatcher.BeginInvoke(() => timer.Schedule(TimeSpan.FromMilliseconds(50),
-                new RelayTimeoutable(() => { firedOn = Thread.CurrentThread; fired.Set(); })));
+            var fed = new ManualResetEventSlim();
+            dispatcher.BeginInvoke(() =>
+            {
+                // A feedback that schedules another timer leaves the feedback of the others running.
+                timer.Schedule(TimeSpan.FromHours(1), new RelayTimeoutable(() => { },
+                    () => timer.Schedule(TimeSpan.FromHours(1), new RelayTimeoutable(() => { }))));
+                timer.Schedule(TimeSpan.FromMilliseconds(50),
+                    new RelayTimeoutable(() => { firedOn = Thread.CurrentThread; fired.Set(); }, fed.Set));
+            });
 
             Assert.True(fired.Wait(Wait));
             Assert.Same(dispatcher.Thread, firedOn);
+            Assert.True(fed.Wait(Wait));
         }
         finally
         {

@@ -37,6 +37,7 @@ public class SkinnyPacketTests
                 new SkinnyPacket_DialedNumberMessage("100200", 1, 7),
                 new SkinnyPacket_DynCallInfoMessage(1, 7, SkinnyPacket_DynCallInfoMessage.CallTypes.InBoundCall, "101", "102", "103", "104"),
                 new SkinnyPacket_KeypadButton(SkinnyKeypadButton.Pound, 1, 7),
+                new SkinnyPacket_DynCallInfoMessage(1, 8, SkinnyPacket_DynCallInfoMessage.CallTypes.InBoundCall, "101", "102", "", ""),
             })
         {
             Assert.True(packet.BuildPacket(buffer));
@@ -51,6 +52,8 @@ public class SkinnyPacketTests
             new[] { info.CallingPartyNumber, info.CalledPartyNumber, info.OriginalCalledPartyNumber, info.LastRedirectingPartyNumber });
         var key = Assert.IsType<SkinnyPacket_KeypadButton>(SkinnyPacketFactory.ExtractPacket(buffer));
         Assert.Equal('#', key.Button.ToChar());
+        // Empty numbers are written as zeros and read back empty.
+        Assert.Equal("", Assert.IsType<SkinnyPacket_DynCallInfoMessage>(SkinnyPacketFactory.ExtractPacket(buffer)).OriginalCalledPartyNumber);
         Assert.Null(SkinnyPacketFactory.ExtractPacket(buffer));
     }
 }
