@@ -13,8 +13,7 @@ namespace CallFlowFramework.Helpers
         {
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.TypeNameHandling = TypeNameHandling.Auto;
-            string strJSON = JsonConvert.SerializeObject((object)oValue, Newtonsoft.Json.Formatting.Indented, settings);
-            return strJSON; 
+            return JsonConvert.SerializeObject(oValue, Newtonsoft.Json.Formatting.Indented, settings);
         }
         /// <summary>
         /// Method for deserialization
@@ -26,8 +25,7 @@ namespace CallFlowFramework.Helpers
         {
             JsonSerializerSettings settings = new JsonSerializerSettings();
             settings.TypeNameHandling = TypeNameHandling.Auto;
-            T ret_obj = JsonConvert.DeserializeObject<T>(str_json, settings);
-            return ret_obj; 
+            return JsonConvert.DeserializeObject<T>(str_json, settings);
 
         }
     }

@@ -231,18 +231,18 @@ namespace CodeGenerators.LoadRunner
         {
             var variable_name    = GetVariableName( factory );
 
-            var hold_call        = string.Format( "Unhold {0} = new Unhold( \"{1}\", {2}, TimeSpan.FromSeconds( {3} ) );",
+            var unhold_call      = string.Format( "Unhold {0} = new Unhold( \"{1}\", {2}, TimeSpan.FromSeconds( {3} ) );",
                 variable_name, factory.CallName, ContextVariableName, (int)factory.Timeout.TotalSeconds );
-            AppendLine( indent_level, hold_call, sb );
+            AppendLine( indent_level, unhold_call, sb );
         }
 
         protected override void GenerateWaitDurationDeclaration( CallFlowFramework.Factories.WaitDurationFactory factory, int indent_level, StringBuilder sb )
         {
             var variable_name = GetVariableName( factory );
 
-            var answer_call = string.Format( "WaitDuration {0} = new WaitDuration( {1}, TimeSpan.FromSeconds( {2} ) );",
+            var wait_duration_call = string.Format( "WaitDuration {0} = new WaitDuration( {1}, TimeSpan.FromSeconds( {2} ) );",
                 variable_name, ContextVariableName, (int)factory.Timeout.TotalSeconds );
-            AppendLine( indent_level, answer_call, sb );
+            AppendLine( indent_level, wait_duration_call, sb );
         }
 
         protected override void GenerateWaitForCallDeclaration( CallFlowFramework.Factories.WaitForCallFactory factory, int indent_level, StringBuilder sb )
