@@ -100,10 +100,9 @@ namespace HeartBeat
 		int _totalBreakCount;
 		
 		/// <summary>
-		/// Despite the name, this returns the average seconds waited per sleep iteration, or 0
-		/// before any sleep.
+		/// The average seconds waited per sleep iteration, or 0 before any sleep.
 		/// </summary>
-		public double PerformanceCounterLoopsPerSecond
+		public double AverageSecondsPerSleep
 		{
 			get
 			{
