@@ -17,12 +17,12 @@ namespace CallFlowFramework.CrossDomainExecution
             return null;
         }
 
-        private CallFlowContext dc = null;        
+        private CallFlowContext _remoteRef = null;        
         // shortcut to remote CallFlowContext
         public CallFlowContext RemoteRef
         {
-            get{return dc;} 
-            private set{dc = value;}
+            get{return _remoteRef;} 
+            private set{_remoteRef = value;}
         }
 
         public void Close()

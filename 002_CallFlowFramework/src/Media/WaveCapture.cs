@@ -129,7 +129,7 @@ namespace CallFlowFramework.Media
       if (sum > 0 && range > minimum && sum > 1)
       {
           // For example, a mean of 1000 and a range of 10000 give 3/4*10000/32767 ≈ 0.229.
-          signalLevel = Math.Log10(sum) / Math.Log10(range) * range/32767;
+          signalLevel = Math.Log10(sum) / Math.Log10(range) * range/Int16.MaxValue;
       }
 
       return signalLevel;
@@ -208,72 +208,72 @@ namespace CallFlowFramework.Media
     /// </summary>
     public static IEnumerable<NAudio.Wave.WaveFormat> GetSupportedWaveInFormats(InputWaveDevice input_device)
     {
-      List<NAudio.Wave.WaveFormat> sup_sampleRate = new List<NAudio.Wave.WaveFormat>();
+      List<NAudio.Wave.WaveFormat> supported_formats = new List<NAudio.Wave.WaveFormat>();
 
       if(NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_1M08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(11025,8,1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(11025,8,1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_1M16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(11025, 16, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(11025, 16, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_1S08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(11025, 8, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(11025, 8, 2));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_1S16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(11025, 16, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(11025, 16, 2));
 
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_2M08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(22050, 8, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(22050, 8, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_2M16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(22050, 16, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(22050, 16, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_2S08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(22050, 8, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(22050, 8, 2));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_2S16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(22050, 16, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(22050, 16, 2));
 
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4M08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(44100, 8, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(44100, 8, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4M16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(44100, 16, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(44100, 16, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4S08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(44100, 8, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(44100, 8, 2));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_4S16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(44100, 16, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(44100, 16, 2));
 
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_48M08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(48000, 8, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(48000, 8, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_48M16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(48000, 16, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(48000, 16, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_48S08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(48000, 8, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(48000, 8, 2));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_48S16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(48000, 16, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(48000, 16, 2));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96M08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(96000, 8, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(96000, 8, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96M16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(96000, 16, 1));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(96000, 16, 1));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96S08))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(96000, 8, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(96000, 8, 2));
 
       if (NAudio.Wave.WaveIn.GetCapabilities(input_device.Num).SupportsWaveFormat(NAudio.Wave.SupportedWaveFormat.WAVE_FORMAT_96S16))
-        sup_sampleRate.Add(new NAudio.Wave.WaveFormat(96000, 16, 2));
+        supported_formats.Add(new NAudio.Wave.WaveFormat(96000, 16, 2));
 
-      return sup_sampleRate;
+      return supported_formats;
     }
 
     /// <summary>

@@ -223,7 +223,7 @@ namespace CallFlowFramework.Media
                     if(wave_out != _waveOut) return;
                     // Reports the position in samples: (bytes played + start bytes) / BlockAlign,
                     // e.g. (800 + 400) / 4 = 300.
-                    handler(sender, new ValueEventArgs<int>((int)((int)wave_out.GetPosition() + _startPosition) / _waveBuffer.WaveFormat.BlockAlign));
+                    handler(sender, new ValueEventArgs<int>(((int)wave_out.GetPosition() + _startPosition) / _waveBuffer.WaveFormat.BlockAlign));
                 });
             }
         }

@@ -1668,11 +1668,11 @@ namespace CallFlowFramework.Nodes
         {
             FileRecorderSinkSpecification fileRecordinSinkSpec = new FileRecorderSinkSpecification(settings.FileNameToRecord, StaticTelephonyManager.TelephonyDispatcher, false, false);
             // ThresholdPercent becomes a fraction, e.g. 80 gives 0.8.
-            PatternCorrelatorSinkSpecification patternCorrelatorSinkSpec = new PatternCorrelatorSinkSpecification(settings.PatternFileName, settings.ThresholdPercent / 100.0, StaticTelephonyManager.TelephonyDispatcher, 4000);
+            PatternCorrelatorSinkSpecification patternDetectorSinkSpec = new PatternCorrelatorSinkSpecification(settings.PatternFileName, settings.ThresholdPercent / 100.0, StaticTelephonyManager.TelephonyDispatcher, 4000);
             SilenceSenderSourceSpecification silenceSenderSourceSpec = new SilenceSenderSourceSpecification(StaticTelephonyManager.TelephonyDispatcher);
 
             _receiverFactory.AddMediaSinkSpecification(fileRecordinSinkSpec, null, false);
-            _receiverFactory.AddMediaSinkSpecification(patternCorrelatorSinkSpec, null, false);
+            _receiverFactory.AddMediaSinkSpecification(patternDetectorSinkSpec, null, false);
             _transmitterFactory.AddMediaSourceSpecification(silenceSenderSourceSpec);
             
             _strategy = new WaitForPromptStrategy(this);
@@ -1702,7 +1702,7 @@ namespace CallFlowFramework.Nodes
         private void _prepare(WaitForPrompt2Settings settings)
         {
             FileRecorderSinkSpecification fileRecordinSinkSpec = new FileRecorderSinkSpecification(settings.FileNameToRecord, StaticTelephonyManager.TelephonyDispatcher, false, false);
-            PatternDetectorSinkSpecification patternCorrelatorSinkSpec = 
+            PatternDetectorSinkSpecification patternDetectorSinkSpec = 
                 new PatternDetectorSinkSpecification(
                     settings.PatternFileName,
                     settings.SignalFingerprintLenMs,
@@ -1713,7 +1713,7 @@ namespace CallFlowFramework.Nodes
             SilenceSenderSourceSpecification silenceSenderSourceSpec = new SilenceSenderSourceSpecification(StaticTelephonyManager.TelephonyDispatcher);
 
             _receiverFactory.AddMediaSinkSpecification(fileRecordinSinkSpec, null, false);
-            _receiverFactory.AddMediaSinkSpecification(patternCorrelatorSinkSpec, null, false);
+            _receiverFactory.AddMediaSinkSpecification(patternDetectorSinkSpec, null, false);
             _transmitterFactory.AddMediaSourceSpecification(silenceSenderSourceSpec);
             
             _strategy = new WaitForPrompt2Strategy(this);
