@@ -32,7 +32,7 @@ namespace CodeGenerators
         /// Set when any talk node is of type WaitForPrompts, whose generated code builds a
         /// List&lt;string&gt; and needs an extra using line.
         /// </summary>
-        protected Boolean _containsDictionaries = false;
+        protected Boolean _containsLists = false;
 
         static CallFlowScriptGeneratorBase()
         {
@@ -230,7 +230,7 @@ namespace CodeGenerators
 
                 if (node is TalkFactory && (node as TalkFactory).TalkType == TalkType.WaitForPrompts)
                 {
-                    _containsDictionaries = true;
+                    _containsLists = true;
                 }
             }
 

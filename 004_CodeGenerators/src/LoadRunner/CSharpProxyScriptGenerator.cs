@@ -205,7 +205,7 @@ namespace CodeGenerators.LoadRunner
 
             // Added only when a WaitForPrompts talk node exists, matching the List<string> in its
             // constructor call.
-            if( _containsDictionaries )
+            if( _containsLists )
             {
                 this.AppendLine( indent_level, "using System.Collections.Generic;", sb );
             }

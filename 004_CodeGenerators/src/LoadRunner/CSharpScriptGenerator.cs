@@ -284,8 +284,8 @@ namespace CodeGenerators.LoadRunner
             AppendLine( indent_level, "using CallFlowFramework;", sb );
             AppendLine( indent_level, "using CallFlowFramework.Nodes;", sb );
             AppendLine( indent_level, "using CallFlowFramework.TelephonyConfigurations;", sb );
-            // The generic collections import is added only when _containsDictionaries is set.
-            if ( _containsDictionaries )
+            // The generic collections import is added only when _containsLists is set.
+            if ( _containsLists )
                 AppendLine( indent_level, "using System.Collections.Generic;", sb );
         }
 

@@ -281,18 +281,18 @@ namespace MideZa.VelteRel
                                "copy \"" + plugin_path + "\\libfftw3*.dll\" .\\\r\n" +
                                "start xcopy /Y \"$(ProjectDir)\\CallFlowReferences\\*.*\" .\\";
                 // add framework references
-                var sln_projects = project.Object as VSLangProj.VSProject;
+                var vs_project = project.Object as VSLangProj.VSProject;
                 // Reference failures, such as one already present, are ignored so the project is
                 // still saved.
                 try
                 {
-                    sln_projects.References.Add(System.IO.Path.Combine(plugin_path, @"CallFlowFramework.dll"));
-                    sln_projects.References.Add(System.IO.Path.Combine(plugin_path, @"NAudio.dll"));
+                    vs_project.References.Add(System.IO.Path.Combine(plugin_path, @"CallFlowFramework.dll"));
+                    vs_project.References.Add(System.IO.Path.Combine(plugin_path, @"NAudio.dll"));
                 }
                 catch (Exception)
                 {
                 }
-                sln_projects.Project.Save("");
+                vs_project.Project.Save("");
 
             }
             catch (Exception ex)
