@@ -177,8 +177,7 @@ static class EmbeddedResourceManager {
         try {
             // LoadFrom locks the file while the assembly is loaded, which is another reason
             // existing files are not rewritten.
-            Assembly asm = Assembly.LoadFrom(resultingFileName);
-            return asm;
+            return Assembly.LoadFrom(resultingFileName);
         } catch (Exception loadingError) {
             string msg =
                 String.Format(

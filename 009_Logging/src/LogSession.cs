@@ -71,9 +71,7 @@ class LogSession:ILogSession{
 		sb.Append(Environment.NewLine);
 
 		// Id is not set here, so it remains 0 until assigned elsewhere.
-		LogSession session = new LogSession {AdditionalInfo = sb.ToString(), StartDate = DateTime.Now};
-
-		return session;
+		return new LogSession {AdditionalInfo = sb.ToString(), StartDate = DateTime.Now};
 	}
 } // LogSession;
 
