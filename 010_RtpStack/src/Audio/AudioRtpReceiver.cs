@@ -42,9 +42,7 @@ namespace RtpStack.Audio
         #region /* HandleRtp */
         protected override void HandleRtpPayload(Byte[] data, AudioCodec codec)
         {
-            // The flag name reads opposite to its use: it ends false when there is a real sink to
-            // feed, and decoding runs only then.
-            var isThereAnyMediaSink = true;
+            var noSinkToFeed = true;
             lock(_lock)
             {
                 MediaSinkReferences value;
@@ -52,12 +50,12 @@ namespace RtpStack.Audio
                 {
                     if (!(_rootSink is NullSink) || value.SubSinks.Count > 0)
                     {
-                        isThereAnyMediaSink = false;
+                        noSinkToFeed = false;
                     }
                 }
             }
 
-            if (!isThereAnyMediaSink)
+            if (!noSinkToFeed)
             {
                 Int16[] decoded = null;
 

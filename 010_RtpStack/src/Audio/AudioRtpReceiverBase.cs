@@ -101,7 +101,7 @@ namespace RtpStack.Audio
 
         private void _processRtpPacket(Byte[] data, AudioCodec codec)
         {
-            var rtpPayload = data.Length - _rtpHeader.Size;
+            var payloadLength = data.Length - _rtpHeader.Size;
 
             ReceivedBytesCount += data.Length;
             ReceivedPacketCount++;
@@ -110,8 +110,8 @@ namespace RtpStack.Audio
             // takes its place under the same sequence number.
             if (_curDTMFSymbol == 0)
             {
-                var payload = new Byte[rtpPayload];
-                Array.Copy(data, _rtpHeader.Size, payload, 0, rtpPayload);
+                var payload = new Byte[payloadLength];
+                Array.Copy(data, _rtpHeader.Size, payload, 0, payloadLength);
 
                 _jitter.AddPacketData(
                     _rtpHeader.SequenceNumber, payload, codec,

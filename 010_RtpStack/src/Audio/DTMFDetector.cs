@@ -229,8 +229,7 @@ namespace RtpStack.Audio
 
         public static RTPEvent ParseOutbandDtmf(byte[] data)
         {
-            RTPEvent rtpEvent = new RTPEvent(data);
-            return rtpEvent;
+            return new RTPEvent(data);
         }
 
         #endregion

@@ -109,7 +109,7 @@ namespace RtpStack.Audio.MediaSinks
             _minSilenceLenMs = min_silence_len_ms;
             // Scales the 0.0 to 1.0 coefficient to the 16-bit amplitude range. Example: 0.01 gives
             // 327.
-            _silenceThreshold = (short)(silence_threshold_coef * 0x7FFF);
+            _silenceThreshold = (short)(silence_threshold_coef * short.MaxValue);
 
             _curSilenceLen = 0;
             _neverStop = never_stop;

@@ -119,7 +119,7 @@ namespace RtpStack.Audio.MediaSinks
         public SoundDetectorSink(int min_sound_len_ms, double sound_threshold_coef, IDispatcher dispatcher, bool never_stop) : base(dispatcher)
         {
             _minSoundLenMs = min_sound_len_ms;
-            _soundThreshold = (short)(sound_threshold_coef * 0x7FFF);
+            _soundThreshold = (short)(sound_threshold_coef * short.MaxValue);
 
             _curSoundLen = 0;
             _neverStop = never_stop;

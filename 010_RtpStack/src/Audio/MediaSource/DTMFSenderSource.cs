@@ -63,9 +63,9 @@ namespace RtpStack.Audio.MediaSource
                 // The duration grows by one frame of samples per packet and stays fixed over the
                 // final three packets. Example: 160 samples per frame with 25 symbol packets gives
                 // a final duration of 23 * 160 = 3680.
-                int gl = (Math.Min(symbol_pos, _symbolPacketsCount - 3) + 1) * _sourceDataLen;
-                data[2] = (byte)(gl >> 8);
-                data[3] = (byte)(gl & 0xff);
+                int event_duration = (Math.Min(symbol_pos, _symbolPacketsCount - 3) + 1) * _sourceDataLen;
+                data[2] = (byte)(event_duration >> 8);
+                data[3] = (byte)(event_duration & 0xff);
 
                 PacketAudioCodec = AudioCodec.RTPEvent;
             }

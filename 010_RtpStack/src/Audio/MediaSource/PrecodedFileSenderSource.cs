@@ -89,7 +89,7 @@ namespace RtpStack.Audio.MediaSource
                         byte[] buf = new byte[reader.Length];
                         reader.Read(buf, 0, (int)reader.Length);
                         // Two bytes per 16-bit sample.
-                        short[] shortbuf = new short[(long)(reader.Length / 2)];
+                        short[] shortbuf = new short[reader.Length / 2];
                         System.Buffer.BlockCopy(buf, 0, shortbuf, 0, (int)reader.Length);
                         _data = Encode(shortbuf);
                     }

@@ -38,7 +38,7 @@ namespace RtpStack.Audio.RTPAudio
 
         public bool AddPacketData(int sequence_num, byte[] data, AudioCodec codec, uint timestamp)
         {
-            int tmpNum = sequence_num;
+            int received_sequence_num = sequence_num;
             if (_packetsQueue.Count > 0)
             {
                 int maxSeqNum = _packetsQueue.Max(pair => pair.Key);
@@ -58,7 +58,7 @@ namespace RtpStack.Audio.RTPAudio
                 if (_packetsQueue.ContainsKey(sequence_num))
                 {
                     LogServices.Log.EnqueueWarningMessage("Jitter buffer adding packet. ContainsKey. In seq_num = {0}, out = {1}, _lastPacketNum = {2}, packet nums = {3}",
-                        tmpNum, sequence_num, _lastPacketNum, _packetsQueue.Keys.Select((val) => val.ToString()).Aggregate((res, str) => res + " " + str));
+                        received_sequence_num, sequence_num, _lastPacketNum, _packetsQueue.Keys.Select((val) => val.ToString()).Aggregate((res, str) => res + " " + str));
                     return false;
                 }
 
@@ -66,7 +66,7 @@ namespace RtpStack.Audio.RTPAudio
                 if (sequence_num <= _lastPacketNum)
                 {
                     LogServices.Log.EnqueueWarningMessage("Jitter buffer adding packet. sequence_num <= _lastPacketNum. In seq_num = {0}, out = {1}, _lastPacketNum = {2}, packet nums = {3}",
-                        tmpNum, sequence_num, _lastPacketNum, _packetsQueue.Keys.Select((val) => val.ToString()).Aggregate((res, str) => res + " " + str));
+                        received_sequence_num, sequence_num, _lastPacketNum, _packetsQueue.Keys.Select((val) => val.ToString()).Aggregate((res, str) => res + " " + str));
                     return false;
                 }
             }
@@ -85,7 +85,7 @@ namespace RtpStack.Audio.RTPAudio
                 if (sequence_num <= _lastPacketNum)
                 {
                     LogServices.Log.EnqueueWarningMessage("Jitter buffer adding packet. sequence_num <= _lastPacketNum. In seq_num = {0}, out = {1}, _lastPacketNum = {2}",
-                        tmpNum, sequence_num, _lastPacketNum);
+                        received_sequence_num, sequence_num, _lastPacketNum);
                     return false;
                 }
             }
