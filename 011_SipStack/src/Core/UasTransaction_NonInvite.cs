@@ -47,8 +47,8 @@ namespace SipStack.Core
             var seq = new AsyncInvokerSequence(string.Format("UAS non-INVITE '{0}' Sequence",
                                                         ctx.RemoteTarget), TimeSpan.MaxValue);
 
-            var evt_1 = new UasTransactionOperation_NonInvite(this);
-            seq.Add(new AsyncInvoker(ctx.DialogContext.Timer, evt_1));
+            var non_invite_op = new UasTransactionOperation_NonInvite(this);
+            seq.Add(new AsyncInvoker(ctx.DialogContext.Timer, non_invite_op));
 
             return seq;
         }

@@ -144,10 +144,10 @@ namespace SipStack.Transport
                 // Get only used ports
                 IEnumerable<int> tcpUsedPorts = tcpEndPoints.Select(p => p.Port);
                 // Get only ports of given range
-                Func<int, bool> func1 = (port) => port >= local_port_range_low_bound && port <= local_port_range_high_bound;
+                Func<int, bool> isInPortRange = (port) => port >= local_port_range_low_bound && port <= local_port_range_high_bound;
                 // Only active listeners are excluded; a port held by a connected socket is still
                 // tried and, if Bind fails, skipped by the loop below.
-                tcpUsedPorts = tcpUsedPorts.Where(func1).Distinct();
+                tcpUsedPorts = tcpUsedPorts.Where(isInPortRange).Distinct();
                 // Take all range
                 // Compute differense of sets
                 List<int> freePorts = Enumerable.Range(local_port_range_low_bound, (local_port_range_high_bound - local_port_range_low_bound + 1)).Except(tcpUsedPorts).ToList();

@@ -22,16 +22,16 @@ namespace SipStack.Workflow
         /// </summary>
         public AsyncInvokerFeedbackEventArgs(TimeSpan duration, TimeSpan timeout)
         {
-            var durs = duration.TotalMilliseconds;
-            if (durs <= Double.Epsilon)
+            var duration_ms = duration.TotalMilliseconds;
+            if (duration_ms <= Double.Epsilon)
             {
-                throw new ArgumentException("duration must match a positive number but was " + durs + " (in seconds)!");
+                throw new ArgumentException("duration must match a positive number but was " + duration_ms + " (in seconds)!");
             }
 
-            var tos = timeout.TotalMilliseconds;
-            if (tos <= Double.Epsilon)
+            var timeout_ms = timeout.TotalMilliseconds;
+            if (timeout_ms <= Double.Epsilon)
             {
-                throw new ArgumentException("timeout must match a positive number but was " + tos + " (in seconds)!");
+                throw new ArgumentException("timeout must match a positive number but was " + timeout_ms + " (in seconds)!");
             }
 
             _invocationDuration = duration;

@@ -9,9 +9,7 @@ namespace SipStack.Core.TransactionOperations
             Transactions.Bye_UacTransaction tx = this.Context<Transactions.Bye_UacTransaction>();
 
             // The transaction builds the whole BYE; no header is copied from another request.
-            SIPRequest bye_request = tx.CreateRequest( SIPMethodsEnum.BYE, -1 );
-
-            return bye_request;
+            return tx.CreateRequest( SIPMethodsEnum.BYE, -1 );
         }
 
         public Bye_UacTransactionOperation( Transactions.Bye_UacTransaction ctx )

@@ -40,22 +40,22 @@ namespace SipStack.Core.TransactionOperations
             {
                 try
                 {
-                    var otpions = ctx.OfferAnswerState.ProcessAnswer(sdp_body);
+                    var oan_result = ctx.OfferAnswerState.ProcessAnswer(sdp_body);
                     //// start the stream as required
-                    if (otpions.AudioStream != null)
+                    if (oan_result.AudioStream != null)
                     {
                         // sendonly or sendrecv starts transmit and anything else stops it;
                         // likewise recvonly or sendrecv starts receive.
-                        if (otpions.AudioStreamMode == MediaStreamMode.sendonly ||
-                                otpions.AudioStreamMode == MediaStreamMode.sendrecv)
-                            otpions.AudioStream.Transmitter.Start(otpions.AudioChannelStartCondition);
+                        if (oan_result.AudioStreamMode == MediaStreamMode.sendonly ||
+                                oan_result.AudioStreamMode == MediaStreamMode.sendrecv)
+                            oan_result.AudioStream.Transmitter.Start(oan_result.AudioChannelStartCondition);
                         else
-                            otpions.AudioStream.Transmitter.Stop();
+                            oan_result.AudioStream.Transmitter.Stop();
 
-                        if (otpions.AudioStreamMode == MediaStreamMode.recvonly || otpions.AudioStreamMode == MediaStreamMode.sendrecv)
-                            otpions.AudioStream.Receiver.Start(otpions.AudioChannelStartCondition);
+                        if (oan_result.AudioStreamMode == MediaStreamMode.recvonly || oan_result.AudioStreamMode == MediaStreamMode.sendrecv)
+                            oan_result.AudioStream.Receiver.Start(oan_result.AudioChannelStartCondition);
                         else
-                            otpions.AudioStream.Receiver.Stop();
+                            oan_result.AudioStream.Receiver.Stop();
                     }
                     _answerReceived = true;
                     // Media-started is raised even when no stream was agreed (AudioStream null).

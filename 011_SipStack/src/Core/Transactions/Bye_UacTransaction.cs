@@ -23,8 +23,8 @@ namespace SipStack.Core.Transactions
             var compute_request_endpoint_wkf = new ComputeRequestDestination_TransactionOperation(this);
             seq.Add(new AsyncInvoker(ctx.DialogContext.Timer, compute_request_endpoint_wkf));
 
-            var busy_wkf                     = new WaitFortTransportStun_TransactionOperation(this);
-            seq.Add(new AsyncInvoker(ctx.DialogContext.Timer, busy_wkf));
+            var wait_for_transport_wkf       = new WaitFortTransportStun_TransactionOperation(this);
+            seq.Add(new AsyncInvoker(ctx.DialogContext.Timer, wait_for_transport_wkf));
 
             var request_wkf                  = new Bye_UacTransactionOperation(this);
             seq.Add(new AsyncInvoker(ctx.DialogContext.Timer,request_wkf));

@@ -27,16 +27,16 @@ namespace SipStack.Core.Transactions
             var seq = new AsyncInvokerSequence(string.Format("REGISTER {0} Sequence",
                                                         tx_ctx.RemoteTarget.ToString()), TimeSpan.MaxValue);
 
-            var evt_1 = new ComputeRequestDestination_TransactionOperation(this);
-            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, evt_1));
+            var compute_destination_op = new ComputeRequestDestination_TransactionOperation(this);
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, compute_destination_op));
 
-            var evt_2 = new WaitFortTransportStun_TransactionOperation(this); 
-            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, evt_2));
+            var wait_for_transport_op = new WaitFortTransportStun_TransactionOperation(this); 
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, wait_for_transport_op));
 
             // ExpiresSec is read when the sequence is built, so later changes to the property do
             // not affect this run.
-            var evt_3 = new Register_UacTransactionOperation(this, ExpiresSec);
-            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, evt_3));
+            var register_op = new Register_UacTransactionOperation(this, ExpiresSec);
+            seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, register_op));
 
             var terminate_tx = new TerminateTransaction_TransactionOperation(this);
             seq.Add(new AsyncInvoker(tx_ctx.DialogContext.Timer, terminate_tx));

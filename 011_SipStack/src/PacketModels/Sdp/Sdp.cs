@@ -36,14 +36,13 @@ namespace SipStack.PacketModels.Sdp
             {
                 // Empty members are still formatted, so an unset Address leaves a trailing space
                 // in the o= line.
-                var owner = string.Format("{0} {1} {2} {3} {4} {5}",
+                return string.Format("{0} {1} {2} {3} {4} {5}",
                     Username,
                     SessionId,
                     AnnouncementVersion,
                     NetworkType,
                     AddressType,
                     Address);
-                return owner;
             }
         }
 
