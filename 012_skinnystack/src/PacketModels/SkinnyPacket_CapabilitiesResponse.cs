@@ -13,7 +13,7 @@ namespace skinny_stack.PacketModels
         {
             // A null array or more than 18 entries is rejected here, so writing never sees them.
             // An empty array is allowed.
-            if(payloads == null || payloads.Length > 18)
+            if(payloads == null || payloads.Length > cDeviceMaxCapabilities)
                 throw new Exception("Invalid payloads");
 
             this.Payloads = payloads;
@@ -46,7 +46,7 @@ namespace skinny_stack.PacketModels
             int payload_count = ReadInt32(data);
             // The count is bounded before it sizes the array, so a negative or huge value cannot
             // allocate.
-            if(payload_count < 0 || payload_count > 18)
+            if(payload_count < 0 || payload_count > cDeviceMaxCapabilities)
                 throw new Exception("Invalid payload count in CapabilitiesResponse: " + payload_count.ToString());
 
             // For example, 3 payloads need 4 + 3 × 16 = 52 bytes.

@@ -59,7 +59,7 @@ namespace skinny_stack.PacketModels
 
             // The string is read at a fixed width of 24 bytes, so LineInstance starts at offset
             // 24.
-            this.CalledPartyNumber = ReadString(data, 24);
+            this.CalledPartyNumber = ReadString(data, cStationMaxDirnumSize);
             this.LineInstance = ReadInt32(data);
             this.CallID = ReadInt32(data);
         }
@@ -68,7 +68,7 @@ namespace skinny_stack.PacketModels
         {
             // The field order must match ParsePacket. The chain returns false at the first failed
             // write.
-            return Write(dst, this.CalledPartyNumber, 24)
+            return Write(dst, this.CalledPartyNumber, cStationMaxDirnumSize)
                 && Write(dst, this.LineInstance)
                 && Write(dst, this.CallID);
         }

@@ -61,18 +61,18 @@ namespace skinny_stack.PacketModels
             this.LineNumber = ReadInt32(data);
             // The widths 24, 40 and 44 must match WritePacketFields exactly, or every later field
             // shifts.
-            this.DirNumber = ReadString(data, 24);
-            this.FullyQualifiedDisplayName = ReadString(data, 40);
-            this.DisplayName = ReadString(data, 44);
+            this.DirNumber = ReadString(data, cStationMaxDirnumSize);
+            this.FullyQualifiedDisplayName = ReadString(data, cStationMaxNameSize);
+            this.DisplayName = ReadString(data, cStationMaxDisplayNameSize);
         }
 
         protected override bool WritePacketFields(ByteBuffer dst)
         {
             // The string widths here mirror ParsePacket.
             bool all_written = Write(dst, this.LineNumber)
-                && Write(dst, this.DirNumber, 24)
-                && Write(dst, this.FullyQualifiedDisplayName, 40)
-                && Write(dst, this.DisplayName, 44);
+                && Write(dst, this.DirNumber, cStationMaxDirnumSize)
+                && Write(dst, this.FullyQualifiedDisplayName, cStationMaxNameSize)
+                && Write(dst, this.DisplayName, cStationMaxDisplayNameSize);
 
             return all_written;
         }

@@ -74,7 +74,7 @@ namespace skinny_stack.PacketModels
         protected override bool WritePacketFields(ByteBuffer dst)
         {
             // The device name takes a fixed 16 bytes, and all later offsets depend on that.
-            return Write(dst, this.DeviceName, 16)
+            return Write(dst, this.DeviceName, cStationMaxDeviceNameSize)
                 && Write(dst, this.StationUserId)
                 && Write(dst, this.StationInstance)
                 && Write(dst, this.IPAddress)

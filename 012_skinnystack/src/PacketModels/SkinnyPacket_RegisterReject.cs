@@ -33,7 +33,7 @@ namespace skinny_stack.PacketModels
 
         
         public override SkinnyPacketType PacketType { get { return SkinnyPacketType.RegisterRejectMessage; } }
-        public override int MaxContentSize { get { return 32; } }
+        public override int MaxContentSize { get { return cStationMaxDisplayTextSize; } }
         public override string Summary { get { return "Register Reject Message"; } }
 
         public string DisplayText { get; private set; }
