@@ -139,13 +139,13 @@ namespace SkinnyCore.PacketLayer
             {
                 // Each set is 16 event bytes followed by 16 info shorts, 48 bytes in all, which is
                 // the 12 words per set that the length check counts.
-                var loopPackets = new SoftKeyEvent[16];
+                var softKeyEvents = new SoftKeyEvent[16];
                 for (int j = 0; j < 16; j++)
-                    loopPackets[j] = (SoftKeyEvent)parser.GetByte();
-                var shorts = new SoftKeyInfo[16];
+                    softKeyEvents[j] = (SoftKeyEvent)parser.GetByte();
+                var softKeyInfos = new SoftKeyInfo[16];
                 for (int j = 0; j < 16; j++)
-                    shorts[j] = (SoftKeyInfo)parser.GetShort();
-                SoftKeySets[i] = new Tuple<SoftKeyEvent[], SoftKeyInfo[]>(loopPackets, shorts);
+                    softKeyInfos[j] = (SoftKeyInfo)parser.GetShort();
+                SoftKeySets[i] = new Tuple<SoftKeyEvent[], SoftKeyInfo[]>(softKeyEvents, softKeyInfos);
             }
         }
 
@@ -164,13 +164,13 @@ namespace SkinnyCore.PacketLayer
             {
                 // Arrays are written at whatever length they have, so anything other than 16
                 // entries shifts every later set for a reader.
-                foreach (var softKeySet in softKeysetPair.Item1)
+                foreach (var softKeyEvent in softKeysetPair.Item1)
                 {
-                    parser.Add((byte) softKeySet);
+                    parser.Add((byte) softKeyEvent);
                 }
-                foreach (var softKeySet in softKeysetPair.Item2)
+                foreach (var softKeyInfo in softKeysetPair.Item2)
                 {
-                    parser.Add((short) softKeySet);
+                    parser.Add((short) softKeyInfo);
                 }
             }
         }
