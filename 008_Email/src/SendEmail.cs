@@ -12,25 +12,25 @@ namespace Email
         /// Returns false on any exception, such as a null settings object or an SMTP error. The
         /// caller gets no error detail.
         /// </summary>
-        public static bool SendMail(EmailSettings sendprms, string to_address, string subject, string body)
+        public static bool SendMail(EmailSettings email_settings, string to_address, string subject, string body)
         {
             bool retcode = false;
             try
             {
-                SmtpClient SmtpServer = new SmtpClient(sendprms.Host, sendprms.Port);
+                SmtpClient smtp_client = new SmtpClient(email_settings.Host, email_settings.Port);
 
                 
                 // Assigning Credentials further down replaces whatever this flag set, so the
                 // explicit user and password are the ones used.
-                SmtpServer.UseDefaultCredentials = sendprms.UsewindowsCredentials;
-                SmtpServer.EnableSsl = sendprms.EnableSsl;
+                smtp_client.UseDefaultCredentials = email_settings.UsewindowsCredentials;
+                smtp_client.EnableSsl = email_settings.EnableSsl;
                 
-                SmtpServer.Credentials = new System.Net.NetworkCredential(sendprms.User, sendprms.Password);
+                smtp_client.Credentials = new System.Net.NetworkCredential(email_settings.User, email_settings.Password);
 
-                MailMessage mail = new MailMessage(sendprms.FromEmail, to_address);
+                MailMessage mail = new MailMessage(email_settings.FromEmail, to_address);
                 mail.Subject = subject;
                 mail.Body = body;
-                SmtpServer.Send(mail);
+                smtp_client.Send(mail);
 
                 retcode = true;
             }

@@ -69,15 +69,15 @@ namespace Email
 
                 var emailSmsBuilder = new EmailSMSBuilder(sms_settings.GetRows());
 
-                var dstObject = emailSmsBuilder.GenerateStringFor(HeaderType.To, dst_number, text);
+                var to_address = emailSmsBuilder.GenerateStringFor(HeaderType.To, dst_number, text);
                 // No Subject rows are defined above, so this produces an empty subject.
                 var subject = emailSmsBuilder.GenerateStringFor(HeaderType.Subject, dst_number, text);
                 var body = emailSmsBuilder.GenerateStringFor(HeaderType.Body, dst_number, text);
 
                 // A blank recipient means nothing is sent and the method returns false.
-                if (!string.IsNullOrWhiteSpace(dstObject))
+                if (!string.IsNullOrWhiteSpace(to_address))
                 {
-                    retcode = SendEmail.SendMail(email_settings, dstObject, subject, body);
+                    retcode = SendEmail.SendMail(email_settings, to_address, subject, body);
                 }
             }
             catch (Exception)
