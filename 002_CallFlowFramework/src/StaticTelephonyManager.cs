@@ -169,6 +169,8 @@ namespace CallFlowFramework
                     {
 
                         Action register_action = null;
+                        bool registration_made = false;
+                        Exception registration_error = null;
 
                         // The licensing reply is polled every 100 ms for at most 60 s. Each Wait
                         // releases _lock, so other threads can make progress meanwhile.
@@ -199,18 +201,33 @@ namespace CallFlowFramework
                                 _contextMap.Add(telephony_line_configuration.Id, context_list);
 
                                 // The registration action is created once and reused. The
-                                // dispatcher runs it, and it pulses waiters on _lock.
+                                // dispatcher runs it, and it pulses waiters on _lock. When no
+                                // registration comes of it, the line is given up so that the
+                                // next context on it makes its own, and the error is thrown.
                                 TelephonyDispatcher.BeginInvoke(register_action ?? (register_action = () =>
                                     {
-                                        result = _telephony.MakeRegistration(telephony_line_configuration);
+                                        try
+                                        {
+                                            result = _telephony.MakeRegistration(telephony_line_configuration);
+                                        }
+                                        catch (Exception e)
+                                        {
+                                            registration_error = e;
+                                        }
                                         lock (_lock)
                                         {
+                                            registration_made = true;
                                             Monitor.PulseAll(_lock);
                                         }
                                     }));
-                                while (result == null)
+                                while (!registration_made)
                                 {
                                     Monitor.Wait(_lock);
+                                }
+                                if (result == null)
+                                {
+                                    _contextMap.Remove(telephony_line_configuration.Id);
+                                    throw registration_error ?? new CallFlowError("Error creating context: no registration was made for the line", ErrorSource.CurrentCallFlowNode);
                                 }
                             }
                             else

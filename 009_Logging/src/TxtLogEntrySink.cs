@@ -130,8 +130,8 @@ namespace Logging
 		///See IDisposable.
 		protected virtual void Dispose(bool called_by_dispose)
 		{
-			// The lock makes Dispose and Close safe to race each other; the second caller gets
-			// ObjectDisposedException.
+			// The lock makes Dispose and Close safe to race each other; a second Close gets
+			// ObjectDisposedException, and a Dispose after Close does nothing.
 			lock(this)
 			{
 				if (! _bDisposed)
@@ -164,7 +164,8 @@ namespace Logging
 		/// See IDisposable.
 		public void Dispose()
 		{
-			Dispose(true);
+			if (!_bDisposed)
+				Dispose(true);
 		}
 
 		/// See finalizer.

@@ -62,8 +62,8 @@ namespace SkinnyCore.PacketLayer
         /// </summary>
         protected override void ValidatePacketLength()
         {
-            // The minimum is 28 bytes, which is larger than a short message built here.
-            if (Image.Length < 7 * 4)
+            // The minimum is 20 bytes: id, severity, one word of message and the two parameters.
+            if (Image.Length < 5 * 4)
                 throw new Exception("Invalid Alarm message length: " + Image.Length);
         }
 

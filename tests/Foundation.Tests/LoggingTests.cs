@@ -90,6 +90,8 @@ public class LoggingTests
             sink.MaxEntryCount = 20;
             sink.SaveLogEntries(Enumerable.Range(0, 20).Select(i => Entry("before " + i, day.AddDays(-1), "NET")).ToList());
             sink.SaveLogEntries(Enumerable.Range(0, 3).Select(i => Entry("after " + i, day.AddHours(i), "ROLL")).ToList());
+            // Closed here and disposed again by the using block.
+            sink.Close();
         }
         using (var old = SQLiteLoggingFactory.CreateSource(Path.Combine(dir, "roll.old0.db3")))
             Assert.Equal(20, old.SelectCount(null));
@@ -135,7 +137,8 @@ public class LoggingTests
         string stamp = DateTime.Now.ToString("yyyy-MMM-dd_HH.mm.ss");
         while (DateTime.Now.ToString("yyyy-MMM-dd_HH.mm.ss") == stamp)
             System.Threading.Thread.Sleep(20);
-        new TxtLogEntrySink(log).Close();
+        using (var sink = new TxtLogEntrySink(log))
+            sink.Close();
         Assert.Equal(2, Directory.GetFiles(dir, "calls-*.txt").Length);
         Directory.Delete(dir, true);
     }

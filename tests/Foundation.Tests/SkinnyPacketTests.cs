@@ -55,6 +55,7 @@ public class SkinnyPacketTests
         var alarmBack = new AlarmMessage(alarm.Image);
         Assert.Equal("Name=SEP001122334455", alarmBack.DisplayMessage);
         Assert.Equal(new[] { 2, 3, 4 }, new[] { alarmBack.AlarmSeverity, alarmBack.AlarmParam1, alarmBack.AlarmParam2 });
+        Assert.Equal("Up", new AlarmMessage(new AlarmMessage(4, "Up", 0, 0).Image).DisplayMessage);
 
         var reject = new RegisterRejectMessage("Device not found", new[] { 5, 6 });
         var rejectBack = new RegisterRejectMessage(reject.Image);

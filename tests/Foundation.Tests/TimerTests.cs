@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using BuildingBlocksForThreadedDesigns;
+using BuildingBlocksForThreadedDesigns.Extensions;
 using HeartBeat;
 using Logging;
 using Xunit;
@@ -40,6 +42,16 @@ public class TimerTests
                 timeSource.Stop();
             dispatcher.Shutdown();
         }
+    }
+
+    [Fact]
+    public void InvokeOnAShutDownDispatcherThrowsInsteadOfWaitingForever()
+    {
+        var dispatcher = new OwnThreadDispatcher("shut-down-test");
+        dispatcher.Shutdown();
+        Assert.True(dispatcher.Thread.Join(Wait));
+        var invoke = Task.Run(() => Assert.Throws<InvalidOperationException>(() => dispatcher.Invoke(() => { })));
+        Assert.True(invoke.Wait(Wait), "Invoke still waiting");
     }
 
     [Fact]

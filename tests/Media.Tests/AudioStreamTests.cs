@@ -157,6 +157,26 @@ public class AudioStreamTests
     }
 
     /// <summary>
+    /// With nothing heard yet, the echo plays one frame of silence: 160 samples at 8 kHz and 20 ms.
+    /// </summary>
+    [Fact]
+    public void EchoWithNothingHeardSendsOneFrameOfSilenceOnG729()
+    {
+        var dispatcher = new BuildingBlocksForThreadedDesigns.OwnThreadDispatcher();
+        try
+        {
+            var echo = new EchoSource(new EchoBuffer(), dispatcher);
+            echo.SetStartCondition(new AudioChannelStartCondition(AudioCodec.G729, 20, 8000, null));
+            echo.GetSamples(out Array data, out int pos);
+            Assert.Equal(160, data.Length);
+        }
+        finally
+        {
+            dispatcher.Shutdown();
+        }
+    }
+
+    /// <summary>
     /// RTT tones sent towards an echo come back; the measured round trip on loopback (mostly the
     /// echo's jitter buffer, about 180 ms) stays well below the tone buffer's second.
     /// </summary>

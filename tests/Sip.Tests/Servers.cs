@@ -39,6 +39,15 @@ static class Servers
     }
 
     /// <summary>
+    /// sipp (sip-tester) on 127.0.0.1:port, playing one call of a scenario from the test folder.
+    /// </summary>
+    public static Process Sipp(string scenario, int port, List<string> output)
+    {
+        return Start("sipp", string.Format("-sf {0} -i 127.0.0.1 -p {1} -m 1 -nostdin -timeout 30s -timeout_error",
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, scenario), port), output);
+    }
+
+    /// <summary>
     /// SIGTERM, so kamailio's main process takes its children down with it.
     /// </summary>
     public static void Stop(Process process)

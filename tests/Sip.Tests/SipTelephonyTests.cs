@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BuildingBlocksForThreadedDesigns;
 using BuildingBlocksForThreadedDesigns.Extensions;
 using DomainModel;
@@ -276,9 +278,7 @@ public class DigestAuthenticationTests
     {
         int port = Servers.FreeUdpPort();
         var output = new List<string>();
-        string scenario = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "register-401.xml");
-        Process sipp = Servers.Start("sipp", string.Format(
-            "-sf {0} -i 127.0.0.1 -p {1} -m 1 -nostdin -timeout 30s -timeout_error", scenario, port), output);
+        Process sipp = Servers.Sipp("register-401.xml", port, output);
         using (var media = new Media())
         using (var phone = new Phone("127.0.0.1:" + port, "1001", media, password))
         {
@@ -303,6 +303,95 @@ public class DigestAuthenticationTests
                 Servers.Stop(sipp);
             }
         }
+    }
+}
+
+/// <summary>
+/// Registrar and callee behaviours kamailio does not show, played by sipp or a bare UDP socket.
+/// </summary>
+public class SipPeerTests
+{
+    [Fact]
+    public void RemovalChallengedAgainAfterItsDigestEndsFailed()
+    {
+        int port = Servers.FreeUdpPort();
+        var output = new List<string>();
+        Process sipp = Servers.Sipp("unregister-401.xml", port, output);
+        using (var media = new Media())
+        using (var phone = new Phone("127.0.0.1:" + port, "1001", media, "s3cret"))
+        {
+            try
+            {
+                phone.Register();
+                phone.Registration.Unregister();
+                phone.RegistrationStates.WaitFor(RegistrationState.Failed);
+                Assert.True(sipp.WaitForExit(20000), "sipp still running");
+                Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
+            }
+            finally
+            {
+                Servers.Stop(sipp);
+            }
+        }
+    }
+
+    [Fact]
+    public void CallAnsweredWithAnUnreadableAnswerAfterRingingIsEndedWithBye()
+    {
+        int port = Servers.FreeUdpPort();
+        var output = new List<string>();
+        Process sipp = Servers.Sipp("invite-bad-answer.xml", port, output);
+        using (var media = new Media())
+        using (var phone = new Phone("127.0.0.1:" + port, "1001", media))
+        {
+            try
+            {
+                var states = new Seen<CallState>();
+                phone.Call("2000", states);
+                states.WaitFor(CallState.Ended);
+                Assert.True(sipp.WaitForExit(20000), "sipp still running");
+                Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
+            }
+            finally
+            {
+                Servers.Stop(sipp);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A REGISTER over UDP is answered with 100 Trying only; the 200 OK goes out when the request
+    /// comes again, so the line registers only if the request is retransmitted after the 100.
+    /// </summary>
+    [Fact]
+    public void RegisterIsRetransmittedAfterAProvisionalResponse()
+    {
+        using (var registrar = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+        using (var media = new Media())
+        using (var phone = new Phone("127.0.0.1:" + ((IPEndPoint)registrar.Client.LocalEndPoint).Port, "1001", media))
+        {
+            registrar.Client.ReceiveTimeout = 20000;
+            var answered = Task.Run(() =>
+            {
+                _answer(registrar, "100 Trying");
+                _answer(registrar, "200 OK\r\nExpires: 60");
+            });
+            var registration = phone.Telephony.MakeRegistration(phone.Line);
+            registration.StateChanged += (s, e) => phone.RegistrationStates.Add(e.NewState);
+            registration.Register();
+            phone.RegistrationStates.WaitFor(RegistrationState.Registered);
+            answered.Wait();
+        }
+    }
+
+    static void _answer(UdpClient registrar, string status)
+    {
+        IPEndPoint from = null;
+        var copied = Encoding.ASCII.GetString(registrar.Receive(ref from)).Split(new[] { "\r\n" }, StringSplitOptions.None)
+            .Where(h => new[] { "Via:", "From:", "To:", "Call-ID:", "CSeq:", "Contact:" }.Any(n => h.StartsWith(n, StringComparison.OrdinalIgnoreCase)))
+            .Select(h => h.StartsWith("To:", StringComparison.OrdinalIgnoreCase) ? h + ";tag=r1" : h);
+        var response = Encoding.ASCII.GetBytes("SIP/2.0 " + status + "\r\n" + string.Join("\r\n", copied) + "\r\nContent-Length: 0\r\n\r\n");
+        registrar.Send(response, response.Length, from);
     }
 }
 

@@ -56,4 +56,11 @@ public class SkinnyPacketTests
         Assert.Equal("", Assert.IsType<SkinnyPacket_DynCallInfoMessage>(SkinnyPacketFactory.ExtractPacket(buffer)).OriginalCalledPartyNumber);
         Assert.Null(SkinnyPacketFactory.ExtractPacket(buffer));
     }
+
+    [Fact]
+    public void IpPortReadsBackTheWrittenPort()
+    {
+        var buffer = Build(new SkinnyPacket_IPPort(5060));
+        Assert.Equal(5060, new SkinnyPacket_IPPort(buffer, Body(buffer)).RtpMediaPort);
+    }
 }

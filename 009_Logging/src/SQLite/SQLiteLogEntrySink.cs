@@ -194,7 +194,7 @@ namespace Logging.SQLite
     /// </summary>
     public void Close()
     {
-      // A second Close or Dispose throws ObjectDisposedException.
+      // A second Close throws ObjectDisposedException; a Dispose after it does nothing.
       Dispose(true);
     }
     #endregion
@@ -297,7 +297,8 @@ namespace Logging.SQLite
     /// </summary>
     public void Dispose()
     {
-      Dispose(true);
+      if (!_bDisposed)
+        Dispose(true);
     }
     #endregion
 

@@ -146,9 +146,12 @@ namespace SipStack.Core
                 this.RaiseInvocationTerminated( false, final_status_desc );
             } else {
                 Handle1xxResponse( response );
-                // A provisional response also stops retransmission. The step stays open until a
-                // final response arrives or the timeout elapses.
-                tx.StopExponentialTimer();
+                // A provisional response stops retransmission of an INVITE; any other request is
+                // still retransmitted, capped at T2 (RFC 3261 17.1.2.2). The step stays open until
+                // a final response arrives or the timeout elapses.
+                if ( _request.Method == SIPMethodsEnum.INVITE ) {
+                    tx.StopExponentialTimer();
+                }
             }
             return true;
         }

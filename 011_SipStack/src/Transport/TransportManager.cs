@@ -161,6 +161,7 @@ namespace SipStack.Transport
 
         private void _handleTcpSocketAccepted(object sender, RefEventArgs<TcpTransport> e)
         {
+            e.Reference.PacketReceived += _handlePacketReceived;
             _addToPool((IPEndPoint)e.Reference.GetSocket().RemoteEndPoint, e.Reference);
         }
 

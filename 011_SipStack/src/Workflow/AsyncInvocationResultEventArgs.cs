@@ -8,7 +8,7 @@ namespace SipStack.Workflow
     public class AsyncInvocationResultEventArgs : EventArgs
     {
         /// <summary>
-        /// Indicates if the operation was completed successfully 
+        /// Indicates that the operation failed
         /// and no additional invocations are possible
         /// </summary>
         public bool IsTerminal { get; private set; }

@@ -37,16 +37,15 @@ namespace skinny_stack.PacketModels
             if (msg_len < 4)
                 throw new Exception("Invalid IpPort content length: " + msg_len.ToString());
 
-            // NetworkToHostOrder swaps the bytes of the 32-bit value, and the cast keeps its low
-            // 16 bits.
-            this.RtpMediaPort = (short)IPAddress.NetworkToHostOrder(ReadInt32(data));
+            // The port is in network order in the low 16 bits of the field, as it is written.
+            this.RtpMediaPort = IPAddress.NetworkToHostOrder((short)ReadInt32(data));
         }
 
         protected override bool WritePacketFields(ByteBuffer dst)
         {
-            // HostToNetworkOrder(short) swaps the 16-bit value. It is then widened to int before
-            // it is written.
-            return Write(dst, (int)IPAddress.HostToNetworkOrder(this.RtpMediaPort));
+            // HostToNetworkOrder(short) swaps the 16-bit value. It is then widened to int without
+            // sign extension before it is written.
+            return Write(dst, (int)(ushort)IPAddress.HostToNetworkOrder(this.RtpMediaPort));
         }
 
         public override int MaxContentSize

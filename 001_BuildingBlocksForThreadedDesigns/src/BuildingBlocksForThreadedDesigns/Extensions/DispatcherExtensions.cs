@@ -8,7 +8,9 @@ namespace BuildingBlocksForThreadedDesigns.Extensions
 	{
 		/// <summary>
 		/// Runs the action synchronously on the dispatcher thread and rethrows any exception on the
-		/// caller. Calling this from a thread the dispatcher is itself blocked on would deadlock.
+		/// caller. Calling this from a thread the dispatcher is itself blocked on would deadlock. A
+		/// dispatcher whose thread has ended drops the action, and the caller gets
+		/// InvalidOperationException instead of waiting for it.
 		/// </summary>
 		public static void Invoke(this IDispatcher disp, Action action)
 		{
@@ -31,7 +33,11 @@ namespace BuildingBlocksForThreadedDesigns.Extensions
 							evt.Set();
 						}
 					});
-				evt.WaitOne();
+				while (!evt.WaitOne(100))
+				{
+					if (!disp.Thread.IsAlive)
+						throw new InvalidOperationException("The dispatcher thread has ended; the action was not run.");
+				}
 				evt.Dispose();
 				if (error != null)
 				{

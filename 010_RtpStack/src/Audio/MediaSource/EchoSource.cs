@@ -78,9 +78,8 @@ namespace RtpStack.Audio.MediaSource
                 switch (AudioStartCondition.Codec)
                 {
                     case AudioCodec.G729 :
-                        // Not precoded, so PacketDataLen is already in samples; for G729 it is
-                        // still multiplied by 8 here.
-                        _sourceDataLen = PacketDataLen * 8;
+                        // Not precoded, so PacketDataLen is already in samples, for G729 too.
+                        _sourceDataLen = PacketDataLen;
                         break;
                     default :
                         _sourceDataLen = PacketDataLen;

@@ -486,7 +486,8 @@ namespace SipStack.Core.Dialogs
             {
                 // The teardown depends on the last INVITE. While it is Proceeding, a CANCEL is
                 // sent. If it has already terminated, the session ends at once. Otherwise a CANCEL
-                // is sent only if a provisional response arrived, and a BYE is sent if not.
+                // is sent only if a provisional response arrived and no final one, and a BYE is
+                // sent if not.
                 switch (this.Context._lastInviteUac.State)
                 {
                     case UacTransactionState.Proceeding:
@@ -504,7 +505,7 @@ namespace SipStack.Core.Dialogs
                         break;
 
                     default:
-                        if (this.Context._lastInviteUac.ProvisionalResponse != null)
+                        if (this.Context._lastInviteUac.ProvisionalResponse != null && this.Context._lastInviteUac.FinalResponse == null)
                         {
                             this._cancel = new Cancel_UacTransaction(this.Context._lastInviteUac.InviteRequest, this.Context._lastInviteUac.DestinationEndpoint, this.Context._lastInviteUac.Transport, this.Context, this.Context._authHdr);
                             this.Context._lastInviteUac.CancelTransaction = this._cancel;

@@ -201,11 +201,18 @@ namespace SipStack.Core.Dialogs
                     break;
 
                 case UacTransactionState.CompletedUnsuccessfully_AuthenticationChallenged:
-                    // Unlike adding a binding, a challenged removal retries with no limit, each
-                    // time with expires 0.
-                    _remBindingTran = _createTransaction(0, _remBindingTran.AuthChallengeDigest);
-                    _remBindingTran.StateChanged += this._handleRemBindingTran;
-                    _remBindingTran.Start();
+                    // As when adding a binding, a challenged removal is retried once, with expires
+                    // 0 and the digest; a second challenge fails it.
+                    if (_failedAuthentication == false)
+                    {
+                        _failedAuthentication = true;
+
+                        _remBindingTran = _createTransaction(0, _remBindingTran.AuthChallengeDigest);
+                        _remBindingTran.StateChanged += this._handleRemBindingTran;
+                        _remBindingTran.Start();
+                    }
+                    else
+                        _changeState(RegistrationState.Failed, e.Reason);
                 break;
             }
         }
@@ -257,6 +264,7 @@ namespace SipStack.Core.Dialogs
                     // Removal of an active binding reports Unregistering until the expires-0
                     // transaction finishes.
                     _changeState(RegistrationState.Unregistering, String.Empty);
+                    _failedAuthentication = false;
                     _remBindingTran = _createTransaction(0, null);
                     _remBindingTran.StateChanged += this._handleRemBindingTran;
                     _remBindingTran.Start();
