@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Xunit;
 
 /// <summary>
 /// Starts and stops the real SIP servers the tests talk to, on 127.0.0.1 and a free port.
@@ -39,12 +40,29 @@ static class Servers
     }
 
     /// <summary>
-    /// sipp (sip-tester) on 127.0.0.1:port, playing one call of a scenario from the test folder.
+    /// sipp (sip-tester) on 127.0.0.1 and a free port plays one call of a scenario from the test
+    /// folder against a phone of line 1001; after the phone's steps sipp must end without an error.
     /// </summary>
-    public static Process Sipp(string scenario, int port, List<string> output)
+    public static void AgainstSipp(string scenario, string password, Action<Phone> steps)
     {
-        return Start("sipp", string.Format("-sf {0} -i 127.0.0.1 -p {1} -m 1 -nostdin -timeout 30s -timeout_error",
+        int port = FreeUdpPort();
+        var output = new List<string>();
+        Process sipp = Start("sipp", string.Format("-sf {0} -i 127.0.0.1 -p {1} -m 1 -nostdin -timeout 30s -timeout_error",
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, scenario), port), output);
+        using (var media = new Media())
+        using (var phone = new Phone("127.0.0.1:" + port, "1001", media, password))
+        {
+            try
+            {
+                steps(phone);
+                Assert.True(sipp.WaitForExit(20000), "sipp still running");
+                Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
+            }
+            finally
+            {
+                Stop(sipp);
+            }
+        }
     }
 
     /// <summary>

@@ -276,33 +276,20 @@ public class DigestAuthenticationTests
     [InlineData("wrong", RegistrationState.Failed, "Forbidden")]
     public void ChallengedRegisterIsRetriedWithTheDigestAndEndsAsTheRegistrarAnswers(string password, RegistrationState end, string reason)
     {
-        int port = Servers.FreeUdpPort();
-        var output = new List<string>();
-        Process sipp = Servers.Sipp("register-401.xml", port, output);
-        using (var media = new Media())
-        using (var phone = new Phone("127.0.0.1:" + port, "1001", media, password))
+        Servers.AgainstSipp("register-401.xml", password, phone =>
         {
-            try
+            var registration = phone.Telephony.MakeRegistration(phone.Line);
+            string end_reason = null;
+            registration.StateChanged += (s, e) =>
             {
-                var registration = phone.Telephony.MakeRegistration(phone.Line);
-                string end_reason = null;
-                registration.StateChanged += (s, e) =>
-                {
-                    if (e.NewState == end)
-                        end_reason = e.Reason;
-                    phone.RegistrationStates.Add(e.NewState);
-                };
-                registration.Register();
-                phone.RegistrationStates.WaitFor(end);
-                Assert.Equal(reason, end_reason);
-                Assert.True(sipp.WaitForExit(20000), "sipp still running");
-                Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
-            }
-            finally
-            {
-                Servers.Stop(sipp);
-            }
-        }
+                if (e.NewState == end)
+                    end_reason = e.Reason;
+                phone.RegistrationStates.Add(e.NewState);
+            };
+            registration.Register();
+            phone.RegistrationStates.WaitFor(end);
+            Assert.Equal(reason, end_reason);
+        });
     }
 }
 
@@ -314,49 +301,23 @@ public class SipPeerTests
     [Fact]
     public void RemovalChallengedAgainAfterItsDigestEndsFailed()
     {
-        int port = Servers.FreeUdpPort();
-        var output = new List<string>();
-        Process sipp = Servers.Sipp("unregister-401.xml", port, output);
-        using (var media = new Media())
-        using (var phone = new Phone("127.0.0.1:" + port, "1001", media, "s3cret"))
+        Servers.AgainstSipp("unregister-401.xml", "s3cret", phone =>
         {
-            try
-            {
-                phone.Register();
-                phone.Registration.Unregister();
-                phone.RegistrationStates.WaitFor(RegistrationState.Failed);
-                Assert.True(sipp.WaitForExit(20000), "sipp still running");
-                Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
-            }
-            finally
-            {
-                Servers.Stop(sipp);
-            }
-        }
+            phone.Register();
+            phone.Registration.Unregister();
+            phone.RegistrationStates.WaitFor(RegistrationState.Failed);
+        });
     }
 
     [Fact]
     public void CallAnsweredWithAnUnreadableAnswerAfterRingingIsEndedWithBye()
     {
-        int port = Servers.FreeUdpPort();
-        var output = new List<string>();
-        Process sipp = Servers.Sipp("invite-bad-answer.xml", port, output);
-        using (var media = new Media())
-        using (var phone = new Phone("127.0.0.1:" + port, "1001", media))
+        Servers.AgainstSipp("invite-bad-answer.xml", "", phone =>
         {
-            try
-            {
-                var states = new Seen<CallState>();
-                phone.Call("2000", states);
-                states.WaitFor(CallState.Ended);
-                Assert.True(sipp.WaitForExit(20000), "sipp still running");
-                Assert.True(sipp.ExitCode == 0, "sipp: " + string.Join("\n", output));
-            }
-            finally
-            {
-                Servers.Stop(sipp);
-            }
-        }
+            var states = new Seen<CallState>();
+            phone.Call("2000", states);
+            states.WaitFor(CallState.Ended);
+        });
     }
 
     /// <summary>
